@@ -1,0 +1,24 @@
+namespace DTaxView23.My
+{
+
+	[global::System.Runtime.CompilerServices.CompilerGenerated()]
+	[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "17.8.0.0")]
+	[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
+	internal sealed class MySettings : global::System.Configuration.ApplicationSettingsBase
+	{
+		
+		private static MySettings defaultInstance = ((MySettings)(global::System.Configuration.SettingsBase.Synchronized(new MySettings())));
+		
+		public MySettings()
+		{
+		}
+		
+		public static MySettings Default
+		{
+			get
+			{
+				return defaultInstance;
+			}
+		}
+	}
+}
