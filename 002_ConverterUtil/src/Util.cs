@@ -2274,7 +2274,7 @@ namespace ConverterUtil
 
             if (int.TryParse(sA, out iA) && int.TryParse(sB, out iB))
             {
-                result = (iA * iB / 100).ToString();
+                result = ((decimal)iA * iB / 100).ToString();
             }
             else if (decimal.TryParse(sA, out rA) && decimal.TryParse(sB, out rB))
             {
