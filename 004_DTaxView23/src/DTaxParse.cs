@@ -125,13 +125,13 @@ namespace @DTaxView23
                     sBlocks[Convert.ToInt32(iBlockId)] = Convert.ToString(Conversion.Val(sBlocks[Convert.ToInt32(iBlockId)])+1);
 					if (iPreId == 0)
 					{
-						oSB.AppendLine(Strings.Trim(Conversion.Str(iBlockId)) + "." + sBlocks[Convert.ToInt32(iBlockId)]);
-						oSB.AppendLine("\t" + Strings.Join(sParts, null));
+						oSB.Append(Strings.Trim(Conversion.Str(iBlockId)) + "." + sBlocks[Convert.ToInt32(iBlockId)] + "\r\n");
+						oSB.Append("\t" + Strings.Join(sParts, null) + "\r\n");
 					}
 					else
 					{
-                        oSB.AppendLine(Strings.Trim(Conversion.Str(iBlockId)) + "-" + iPreId.ToString() + "." + sBlocks[Convert.ToInt32(iBlockId)]);
-						oSB.AppendLine("\t" + Strings.Join(sParts, null));
+                        oSB.Append(Strings.Trim(Conversion.Str(iBlockId)) + "-" + iPreId.ToString() + "." + sBlocks[Convert.ToInt32(iBlockId)] + "\r\n");
+						oSB.Append("\t" + Strings.Join(sParts, null) + "\r\n");
 					}
 				}
 				else

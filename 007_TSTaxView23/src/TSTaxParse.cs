@@ -347,7 +347,7 @@ namespace TSTaxView23
             }
 
             cnt = (int)(cnt + 1);
-            Dump.AppendLine(str + "." + cnt);
+            Dump.Append(str + "." + cnt + "\r\n");
             foreach (XmlElement xn in Node.ChildNodes)
             {
                 if (xn.HasChildNodes && Operators.CompareString(xn.ChildNodes[0].Name, "#text", false) == 0)
@@ -357,12 +357,12 @@ namespace TSTaxView23
                     // "3/7/2023" becomes 2023-03-07.
                     if (DateTime.TryParse(xn.InnerText, out asDate))
                     {
-                        Dump.AppendLine("\t" + xn.Name + "," + asDate.Year.ToString() + "-" +
-                            asDate.Month.ToString().PadLeft(2, '0') + "-" + asDate.Day.ToString().PadLeft(2, '0'));
+                        Dump.Append("\t" + xn.Name + "," + asDate.Year.ToString() + "-" +
+                            asDate.Month.ToString().PadLeft(2, '0') + "-" + asDate.Day.ToString().PadLeft(2, '0') + "\r\n");
                     }
                     else
                     {
-                        Dump.AppendLine("\t" + xn.Name + "," + xn.InnerText);
+                        Dump.Append("\t" + xn.Name + "," + xn.InnerText + "\r\n");
                     }
                 }
 
