@@ -129,11 +129,11 @@ namespace Importer
             // returns into the same client list.
             if ((type & ConverterUtil.ProductTypes.Individual) != 0)
             {
-                total += Load(productFolder, modConstants.SysType.Indiv);
+                total += Load(productFolder, modConstants.SysType.Individual);
             }
             if ((type & ConverterUtil.ProductTypes.Business) != 0)
             {
-                total += Load(productFolder, modConstants.SysType.Corpora);
+                total += Load(productFolder, modConstants.SysType.Corporation);
                 total += Load(productFolder, modConstants.SysType.SCorporation);
                 total += Load(productFolder, modConstants.SysType.Partnership);
 
@@ -159,7 +159,7 @@ namespace Importer
         /// Load and append EvlaVo Clients from given data folder, keeps only returns of the given SysType
         /// </summary>
         /// <param name="productFolder">Path to EvlaVo application install folder</param>
-        /// <param name="sysType">Indiv, Corp, S-Corp, Partnership</param>
+        /// <param name="sysType">Individual, Corporation, SCorporation, Partnership</param>
         /// <returns>Number of returns loaded</returns>
         public int Load(string productFolder, modConstants.SysType sysType)
         {
@@ -341,7 +341,7 @@ namespace Importer
                 return null;
             }
 
-            ConverterUtil.ProductTypes prodType = client.WhichSystem == modConstants.SysType.Indiv
+            ConverterUtil.ProductTypes prodType = client.WhichSystem == modConstants.SysType.Individual
                                                       ? ConverterUtil.ProductTypes.Individual
                                                       : ConverterUtil.ProductTypes.Business;
             if (debugEvlaVo) { Log.DebugFormat("EvlaVoImporter.GetReturn found client: ID={0} LName={1} TPName={2} SPName={3}", client.ID, client.LastName, client.TPFirstName, client.SPFirstName); }
@@ -685,7 +685,7 @@ namespace Importer
             }
 
             //  Disambiguate non-dependents
-            if (client.WhichSystem == modConstants.SysType.Indiv)
+            if (client.WhichSystem == modConstants.SysType.Individual)
             {
                 ts2 = DateTime.Now;
 
@@ -916,7 +916,7 @@ namespace Importer
 
 
             }
-            if (client.WhichSystem != modConstants.SysType.Indiv)
+            if (client.WhichSystem != modConstants.SysType.Individual)
             {
 
                 // Corp
@@ -1657,7 +1657,7 @@ namespace Importer
                 }
             }
 
-            if (client.WhichSystem != modConstants.SysType.Indiv)
+            if (client.WhichSystem != modConstants.SysType.Individual)
             {
                 //
                 //  Rental Property charges are in INCS_B points, activity 29 

@@ -175,8 +175,8 @@ namespace Importer
         /// <param name="maps">The data conversion maps (for mapping input data to the data that we save.</param>
         private void Initialize(IImporter importer, string returnID, string tin, XmlDocument data, Dictionary<string, Dictionary<string, string>> maps)
         {
-            // The overloads without a product type default to STSUF.
-            Initialize(importer, returnID, tin, data, maps, ProductTypes.STSUF); 
+            // The overloads without a product type default to None.
+            Initialize(importer, returnID, tin, data, maps, ProductTypes.None); 
         }
         /// <summary>
         /// Initialization method to instantiat a new instance of the ImportReturn class.  The passed in data is parsed to an
@@ -1148,7 +1148,6 @@ namespace Importer
                             }
                             else
                             {
-                                int length;
                                 if (!int.TryParse(localops[i + 1], out length))
                                 {
                                     Log.ErrorFormat("LEFT length value '{0}' cannot be parsed to a decimal on FormNode: {1} Field: {2}.", localops[i + 1], formNode, field);
@@ -1211,7 +1210,7 @@ namespace Importer
                                 Log.Debug("ZEROPAD - extracting int value and outputting with zero padding");
                             }
 
-                            int val, length;
+                            int val;
                             // The width is the number after "ZEROPAD", so "ZEROPAD5" on "42" gives
                             // "00042". With no number, the width is the current data length.
                             if (!int.TryParse(localops[i].Substring(7), out length))

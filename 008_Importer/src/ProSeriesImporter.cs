@@ -71,7 +71,7 @@ namespace Importer
                 debugProSeries = true;           
             }
 
-            Initialize(productFolder, ProductTypes.PROFESSIONAL_TAX_SERVICES);
+            Initialize(productFolder, ProductTypes.Individual);
         }
 
         public ProSeriesImporter(string productFolder, ProductTypes type)
@@ -91,7 +91,7 @@ namespace Importer
 
         public void Initialize(string productFolder)
         {
-            Initialize(productFolder, ProductTypes.PROFESSIONAL_TAX_SERVICES);
+            Initialize(productFolder, ProductTypes.Individual);
         }
 
         public void Initialize(string productFolder, ProductTypes type)
@@ -102,24 +102,24 @@ namespace Importer
 
             try
             {
-                if (type == ProductTypes.PROFESSIONAL_TAX_SERVICES ||
-                    type == ProductTypes.BOTH)
+                if (type == ProductTypes.Individual ||
+                    type == ProductTypes.Both)
                 {
                     // Load Ind Clients
-                    LoadClients(Module1.SysType.INDIVIDUAL, productFolder);
+                    LoadClients(Module1.SysType.Individual, productFolder);
                 }
 
-                if (type == ProductTypes.GOVERNMENT_SERVICE_CENTER ||
-                    type == ProductTypes.BOTH)
+                if (type == ProductTypes.Business ||
+                    type == ProductTypes.Both)
                 {
                     // Load Corporate clients
-                    LoadClients(Module1.SysType.CORPORATE, productFolder);
+                    LoadClients(Module1.SysType.Corporation, productFolder);
 
-                    // Load NOLs
-                    LoadClients(Module1.SysType.NOL, productFolder);
+                    // Load S corporation clients
+                    LoadClients(Module1.SysType.SCorporation, productFolder);
 
-                    // Load Fid clients
-                    LoadClients(Module1.SysType.FIDUCIARY, productFolder);
+                    // Load partnership clients
+                    LoadClients(Module1.SysType.Partnership, productFolder);
                 }
 
                 if (Clients == null)
@@ -410,18 +410,18 @@ namespace Importer
                 switch (theGenInst.GetAttribute("TAXTYPE"))
                 {
                     case "1040":
-                        ReturnType = ReturnTypes.INDIVIDUAL;
+                        ReturnType = ReturnTypes._1040;
                         break;
                     case "1120":
-                        ReturnType = ReturnTypes.CORPORATE;
+                        ReturnType = ReturnTypes._1120;
                         theForm.SetFieldData(PEIPrefix + "CORPTYPE", "3");                  // Normal Corporation
                         break;
                     case "1120S":
-                        ReturnType = ReturnTypes.S_CORPORATE;
+                        ReturnType = ReturnTypes._1120S;
                         theForm.SetFieldData(PEIPrefix + "CORPTYPE", "2");                  // S-Corp
                         break;
                     case "1065":
-                        ReturnType = ReturnTypes.PARTNERSHIP;
+                        ReturnType = ReturnTypes._1065;
                         theForm.SetFieldData(PEIPrefix + "CORPTYPE", "1");                  // Partnership
                         break;
                     default:
@@ -443,7 +443,7 @@ namespace Importer
 
             // Removes leading and trailing blanks from form names
             PreProcessTrimReturnNameSpaces(Doc);
-            if (ReturnType == ReturnTypes.INDIVIDUAL)
+            if (ReturnType == ReturnTypes._1040)
             {
                 PreProcessAssets(Doc);
                 PreProcessAddress(Doc);
@@ -487,7 +487,7 @@ namespace Importer
                 Util.SaveReturn("ProSeriesReturns", Util.SortTaxReturnXml(Doc), returnID, "transformed-sorted");
             }
 
-            var pt = (ReturnType == ReturnTypes.INDIVIDUAL ? ProductTypes.PROFESSIONAL_TAX_SERVICES : ProductTypes.GOVERNMENT_SERVICE_CENTER);
+            var pt = (ReturnType == ReturnTypes._1040 ? ProductTypes.Individual : ProductTypes.Business);
             try
             {
                 R = new ImportReturn(this, returnID, theReturnID, Doc, staticMaps, pt);
@@ -557,16 +557,16 @@ namespace Importer
                 if (f8879.HasFieldAndDataIsNOTEmpty("EFINPIN"))
                     switch (ReturnType)
                     {
-                        case ReturnTypes.CORPORATE:
+                        case ReturnTypes._1120:
                             f8879.SetFieldData(PEIPrefix + "1120_EFINPIN", f8879.GetFieldData("EFINPIN"));
                             break;
-                        case ReturnTypes.S_CORPORATE:
+                        case ReturnTypes._1120S:
                             f8879.SetFieldData(PEIPrefix + "1120S_EFINPIN", f8879.GetFieldData("EFINPIN"));
                             break;
                     }
 
                 // Only the partnership return takes the PIN2 from the F8879
-                if ((f8879.HasFieldAndDataIsNOTEmpty("PIN2") && ReturnType == ReturnTypes.PARTNERSHIP))
+                if ((f8879.HasFieldAndDataIsNOTEmpty("PIN2") && ReturnType == ReturnTypes._1065))
                     f8879.SetFieldData(PEIPrefix + "1065_EFINPIN", f8879.GetFieldData("PIN2"));
 
 
@@ -623,15 +623,15 @@ namespace Importer
                 {
                     switch (ReturnType)
                     {
-                        case ReturnTypes.CORPORATE:
+                        case ReturnTypes._1120:
                             F1120S1WKS.SetFieldData(PEIPrefix + "1120_PTPIN", F1120S1WKS.GetFieldData("PTPIN"));
                             F1120S1WKS.SetFieldData(PEIPrefix + "1120_PINCODE", "1");
                             break;
-                        case ReturnTypes.S_CORPORATE:
+                        case ReturnTypes._1120S:
                             F1120S1WKS.SetFieldData(PEIPrefix + "1120S_PTPIN", F1120S1WKS.GetFieldData("PTPIN"));
                             F1120S1WKS.SetFieldData(PEIPrefix + "1120S_PINCODE", "1");
                             break;
-                        case ReturnTypes.PARTNERSHIP:
+                        case ReturnTypes._1065:
                             F1120S1WKS.SetFieldData(PEIPrefix + "1065_PTPIN", F1120S1WKS.GetFieldData("PTPIN"));
                             F1120S1WKS.SetFieldData(PEIPrefix + "1065_PINCODE", "1");
                             break;
@@ -641,13 +641,13 @@ namespace Importer
                 {
                     switch (ReturnType)
                     {
-                        case ReturnTypes.CORPORATE:
+                        case ReturnTypes._1120:
                             F1120S1WKS.SetFieldData(PEIPrefix + "1120_PINCODE", "2");
                             break;
-                        case ReturnTypes.S_CORPORATE:
+                        case ReturnTypes._1120S:
                             F1120S1WKS.SetFieldData(PEIPrefix + "1120S_PINCODE", "2");
                             break;
-                        case ReturnTypes.PARTNERSHIP:
+                        case ReturnTypes._1065:
                             F1120S1WKS.SetFieldData(PEIPrefix + "1065_PINCODE", "2");
                             break;
                     }
@@ -1120,7 +1120,7 @@ namespace Importer
                             String rowIndicator = field.GetAttribute("NAME").Substring(prefix.Length);
                             String EINam = theForm.GetFieldData("OTHLOEIN_" + rowIndicator);
 
-                            string PAYOTH = ReturnType == ReturnTypes.CORPORATE ? "X" : "";
+                            string PAYOTH = ReturnType == ReturnTypes._1120 ? "X" : "";
                             theForm.AppendRow(new string[] { txt, EINam }, PAYOTH);
                         }
                     }
@@ -1246,7 +1246,7 @@ namespace Importer
                         string txt = field.GetAttribute("DATA");
                         if (!txt.IsEmptyOrWhitespace())
                         {
-                            Doc.GetOrAddForm(EquityMethod).AppendRow(txt, ReturnType == ReturnTypes.PARTNERSHIP ? "LINE 5" : null);
+                            Doc.GetOrAddForm(EquityMethod).AppendRow(txt, ReturnType == ReturnTypes._1065 ? "LINE 5" : null);
                         }
                     }
                 }
@@ -1258,12 +1258,12 @@ namespace Importer
                         string txt = field.GetAttribute("DATA");
                         if (!txt.IsEmptyOrWhitespace())
                         {
-                            Doc.GetOrAddForm(EquityMethod).AppendRow(txt, ReturnType == ReturnTypes.PARTNERSHIP ? "LINE 1" : "X");
+                            Doc.GetOrAddForm(EquityMethod).AppendRow(txt, ReturnType == ReturnTypes._1065 ? "LINE 1" : "X");
                         }
                     }
                 }
                 //---------------
-                if (ReturnType == ReturnTypes.PARTNERSHIP)
+                if (ReturnType == ReturnTypes._1065)
                 {
                     foreach (XmlElement field in theForm.SelectNodes(StringExtensions.Formats("FIELD [ starts-with(@NAME, '{0}') ]", "SUBFINT_")))
                     {
@@ -1272,7 +1272,7 @@ namespace Importer
                             string txt = field.GetAttribute("DATA");
                             if (!txt.IsEmptyOrWhitespace())
                             {
-                                Doc.GetOrAddForm(EquityMethod).AppendRow(txt, ReturnType == ReturnTypes.PARTNERSHIP ? "LINE 3" : null);
+                                Doc.GetOrAddForm(EquityMethod).AppendRow(txt, ReturnType == ReturnTypes._1065 ? "LINE 3" : null);
                             }
                         }
                     }
@@ -1283,7 +1283,7 @@ namespace Importer
                             string txt = field.GetAttribute("DATA");
                             if (!txt.IsEmptyOrWhitespace())
                             {
-                                Doc.GetOrAddForm(EquityMethod).AppendRow(txt, ReturnType == ReturnTypes.PARTNERSHIP ? "LINE 4" : null);
+                                Doc.GetOrAddForm(EquityMethod).AppendRow(txt, ReturnType == ReturnTypes._1065 ? "LINE 4" : null);
                             }
                         }
                     }
@@ -1899,15 +1899,15 @@ namespace Importer
                     case F4835:     // Farm Rental Income and Expenses
                         // Individuals mark the disposition with COMX and business returns use
                         // DISP1.
-                        if ((ReturnType == ReturnTypes.INDIVIDUAL && node.GetFieldData("COMX") == "1") ||
-                            (ReturnType != ReturnTypes.INDIVIDUAL && node.GetFieldData("DISP1") == "1"))
+                        if ((ReturnType == ReturnTypes._1040 && node.GetFieldData("COMX") == "1") ||
+                            (ReturnType != ReturnTypes._1040 && node.GetFieldData("DISP1") == "1"))
                         {
                             node.SetAttribute("NAME", "F4835_DNC");
                             skip = true;
                             continue;
                         }
                         skip = false;
-                        if (ReturnType == ReturnTypes.INDIVIDUAL)
+                        if (ReturnType == ReturnTypes._1040)
                         {
                             actNoF4835 += 1;
                             node.SetAttribute("ActivityID", "F4835_" + actNoF4835.ToString("000"));
@@ -1936,7 +1936,7 @@ namespace Importer
                     case "F4835.FASSR":     // Farm Rental Income and Expenses - Assets
                     case "F8825WKS.FASS8":      // Rental Real Estate Income and Expenses - Assets
                         if (skip) { continue; }
-                        if (ReturnType == ReturnTypes.INDIVIDUAL)
+                        if (ReturnType == ReturnTypes._1040)
                         {
                             node.SetAttribute("ActivityID", "F4835_" + actNoF4835.ToString("000") + "_ASSET");
                         }
@@ -1971,13 +1971,13 @@ namespace Importer
                         {
                             switch (ReturnType)
                             {
-                                case ReturnTypes.CORPORATE:
+                                case ReturnTypes._1120:
                                     node.SetAttribute("ActivityID", "1 ACT 1 ASSET");
                                     break;
-                                case ReturnTypes.S_CORPORATE:
+                                case ReturnTypes._1120S:
                                     node.SetAttribute("ActivityID", "1 ACT 2 ASSET");
                                     break;
-                                case ReturnTypes.PARTNERSHIP:
+                                case ReturnTypes._1065:
                                     node.SetAttribute("ActivityID", "1 ACT 3 ASSET");
                                     break;
                                 default:
@@ -1991,7 +1991,7 @@ namespace Importer
                         break;
 
                     case "SCHF":        // Schedule F Farm Income and Expenses
-                        if (ReturnType == ReturnTypes.PARTNERSHIP)
+                        if (ReturnType == ReturnTypes._1065)
                         {
                             actNoAct07 += 1;
                             node.SetAttribute("ActivityID", "2 ACT 4_" + actNoAct07.ToString("000"));
@@ -2011,7 +2011,7 @@ namespace Importer
                             {
                                 node.SetAttribute("ActivityID", "3 ACT0 VEHICLE ASSET");
                             }
-                            else if (ReturnType == ReturnTypes.PARTNERSHIP)
+                            else if (ReturnType == ReturnTypes._1065)
                             {
                                 node.SetAttribute("ActivityID", "2 ACT 4_" + actNoAct07.ToString("000") + "_ASSET");
                             }
@@ -2932,7 +2932,7 @@ namespace Importer
                                         PLANTS_CODE_DB = "98";
                                         break;
                                    case "P":
-                                        if( ReturnType != ReturnTypes.INDIVIDUAL )
+                                        if( ReturnType != ReturnTypes._1040 )
                                         {
                                             PLANTS_CODE_DB = "30";
                                         }
@@ -2942,7 +2942,7 @@ namespace Importer
                                         }
                                         break;
                                    case "Q":
-                                        if( ReturnType == ReturnTypes.INDIVIDUAL )
+                                        if( ReturnType == ReturnTypes._1040 )
                                         {
                                             PLANTS_CODE_DB = "22";
                                         }
@@ -2956,7 +2956,7 @@ namespace Importer
                                         break;
                                     case "O":
                                     case "Z":
-                                        if (ReturnType == ReturnTypes.INDIVIDUAL || ASSETYPE == "Z")
+                                        if (ReturnType == ReturnTypes._1040 || ASSETYPE == "Z")
                                         {
                                             if (DEPRTYPE == "AMORT")
                                             {

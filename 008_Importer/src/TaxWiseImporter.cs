@@ -215,15 +215,15 @@ namespace Importer
                     // Business loads the three business systems, and both may be set together.
                     if ((type & ProductTypes.Individual) != 0)
                     {
-                        iLoaded += Load(User, userFolder, TTaxView23.modConstants.SysType._1040);
+                        iLoaded += Load(User, userFolder, TTaxView23.modConstants.SysType.Individual);
                     }
                     if ((type & ProductTypes.Business) != 0)
                     {
                         // Load rethrows, so a failure on one system type skips the remaining types
                         // for this user. Other users are still loaded.
-                        iLoaded += Load(User, userFolder, TTaxView23.modConstants.SysType.CCorp);
-                        iLoaded += Load(User, userFolder, TTaxView23.modConstants.SysType.Other);
-                        iLoaded += Load(User, userFolder, TTaxView23.modConstants.SysType.SCorp);
+                        iLoaded += Load(User, userFolder, TTaxView23.modConstants.SysType.Corporation);
+                        iLoaded += Load(User, userFolder, TTaxView23.modConstants.SysType.Partnership);
+                        iLoaded += Load(User, userFolder, TTaxView23.modConstants.SysType.SCorporation);
                     }
                 }
                 catch (Exception exception)
@@ -381,7 +381,7 @@ namespace Importer
                 else
                 {
                     // Every system other than 1040 is handled as a business return.
-                    returnType = (client.WhichSystem == TTaxView23.modConstants.SysType._1040) ?
+                    returnType = (client.WhichSystem == TTaxView23.modConstants.SysType.Individual) ?
                         ProductTypes.Individual : ProductTypes.Business;
                 }
                 string xml;
