@@ -227,7 +227,7 @@ namespace Importer
                 if (Clis == null || Clis.Count == 0)
                 {
                     // Try to append the data directory
-                    if (!productFolder.ToUpper().EndsWith("Data"))
+                    if (!productFolder.ToUpper().EndsWith("DATA"))
                     {
                         productFolder += "\\" + Util.TAX_YEAR_YY + "Data";
 
