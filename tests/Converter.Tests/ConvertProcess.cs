@@ -1,7 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.IO;
-using System.Linq;
 
 namespace Converter.Tests
 {
@@ -35,25 +32,10 @@ namespace Converter.Tests
             return 0;
         }
 
-        /// <summary>Runs the process and returns its output lines; a process still running after a minute (a message box) is ended and fails the test.</summary>
+        /// <summary>Runs this assembly as its own process and returns its output lines.</summary>
         public static string[] Run(params string[] args)
         {
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Converter.Tests.exe");
-            var start = new ProcessStartInfo("mono", string.Join(" ", new[] { exe }.Concat(args).Select(a => "\"" + a + "\"")))
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-            };
-            using (Process process = Process.Start(start))
-            {
-                var output = process.StandardOutput.ReadToEndAsync();
-                if (!process.WaitForExit(60000))
-                {
-                    process.Kill();
-                    throw new TimeoutException("ConvertProcess did not end: " + string.Join(" ", args));
-                }
-                return output.Result.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-            }
+            return global::Tests.TestProcess.Run("Converter.Tests.exe", args);
         }
     }
 }

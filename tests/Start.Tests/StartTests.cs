@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -44,21 +43,10 @@ namespace Tests
             Samples.Drake(Path.Combine(folder, "JONES.DI3"), (48, 0, Samples.DrakeIndividual("222333444", "MARY", "JONES", "")), (50, 0, "7000"));
             string target = Path.Combine(folder, "target.txt");
 
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Start.Tests.exe");
-            var start = new ProcessStartInfo("mono", $"\"{exe}\" Drake \"{folder}\" \"{target}\"") { UseShellExecute = false, RedirectStandardOutput = true };
-            using (Process process = Process.Start(start))
-            {
-                // A process still running after a minute waits on a message box: end it and fail.
-                if (!process.WaitForExit(60000))
-                {
-                    process.Kill();
-                    throw new TimeoutException("The main window did not finish converting.");
-                }
-                Assert.Equal(new[] {
-                    "Drake|Drake Business|EvlaVo|EvlaVo Business|ProSeries|ProSeries Business|TaxWise|TaxWise Business",
-                    "2 returns of 2 converted.  0 conversion errors." },
-                    process.StandardOutput.ReadToEnd().Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries));
-            }
+            Assert.Equal(new[] {
+                "Drake|Drake Business|EvlaVo|EvlaVo Business|ProSeries|ProSeries Business|TaxWise|TaxWise Business",
+                "2 returns of 2 converted.  0 conversion errors." },
+                TestProcess.Run("Start.Tests.exe", "Drake", folder, target));
             Assert.Equal(2, File.ReadAllLines(target).Length);
         }
     }
