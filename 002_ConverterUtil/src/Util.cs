@@ -553,7 +553,7 @@ namespace ConverterUtil
 
         public static String ByteArrayToString(byte[] arr)
         {
-            return new UTF8Encoding().GetString(arr);
+            return new BinaryEncoding().GetString(arr);
         }
 
         public static String StringToHexString(String str)

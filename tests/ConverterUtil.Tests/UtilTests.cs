@@ -123,6 +123,15 @@ namespace ConverterUtil.Tests
         }
 
         [Fact]
+        public void ByteStringsGiveTheirValuesBack()
+        {
+            foreach (object value in new object[] { -7L, 200, -1.5, -2.5f, -19.99m, (Currency)(-19.99m) })
+            {
+                Assert.Equal(value, Util.StringToType(Util.TypeToByteString(value), value.GetType()));
+            }
+        }
+
+        [Fact]
         public void ProductNamesGiveTheirProductsBack()
         {
             var names = Util.GetProductNames();
