@@ -59,6 +59,7 @@ namespace Converter
                 if ((string)settingsReader.GetValue("DebugConverter", typeof(string)) == "true")
                 {
                     debugReturnConverter = true;
+                    debugTilde = debugDash = true;
                 }
             }
             catch
@@ -454,6 +455,7 @@ namespace Converter
             process.StartInfo.FileName = "notepad";
             process.StartInfo.Arguments = path;
             process.Start();
+            process.Dispose();
         }
 
 
@@ -843,10 +845,8 @@ namespace Converter
                                     // Apply dash (-) renumbering.
                                     string[] expansionParts = row.Sequence.Split(new char[] { ',' }, 2);
                                     string[] numericSequence = expansionParts[0].Split('-');
-                                    // The part before the dash needs at least four characters; if
-                                    // it is shorter, this Substring throws and the catch below
-                                    // logs the error and moves to the next data item.
-                                    string prevSequence = numericSequence[0].Substring(2, 2);
+                                    // Each branch below sets the start from the part before the dash.
+                                    string prevSequence = numericSequence[0];
                                     string maxSequence = numericSequence[1];
                                     int base_Sequence = 0;
                                     int end_sequence = 0;

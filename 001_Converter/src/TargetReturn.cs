@@ -43,6 +43,7 @@ namespace Converter
                 if ((string)rdr.GetValue("DebugConverter", typeof(string)) == "true")
                 {
                     debugTarget = true;
+                    debugTarget8825 = true;
                 }
             }
             catch
@@ -63,9 +64,7 @@ namespace Converter
         #region Private variables
         private static bool debugTarget = false;
         /// <summary>
-        /// This is set from debugTarget only once, when the static fields are initialized and
-        /// before any constructor runs. It therefore stays false even after a constructor turns
-        /// debugTarget on.
+        /// Starts from debugTarget; the constructor turns both on together.
         /// </summary>
         private static bool debugTarget8825 = debugTarget;
 

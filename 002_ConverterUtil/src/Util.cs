@@ -1729,13 +1729,13 @@ namespace ConverterUtil
                 case "KOREA, DEMOCRATIC PEOPLE'S REPUBLIC OF (NORTH)": return "KN";
                 case "KOREA (NORTH)": return "KN";
                 case "KOREA, REPUBLIC OF (SOUTH)": return "KS";
-                case "KOREA (SOUTH) ": return "KS";
+                case "KOREA (SOUTH)": return "KS";
                 case "KOSOVO": return "YO";
                 case "KURILE ISLANDS": return "RS";
                 case "KUWAIT": return "KU";
                 case "KYRGYZSTAN": return "KG";
                 case "LAOS": return "LA"; 
-                case "LATVIA ": return "LG"; 
+                case "LATVIA": return "LG"; 
                 case "LEBANON": return "LE";
                 case "LESOTHO": return "LT";
                 case "LIBERIA": return "LI";
@@ -2324,12 +2324,12 @@ namespace ConverterUtil
             int iA, iB;
             decimal rA, rB;
 
-            if (int.TryParse(sA, out iA) && int.TryParse(sB, out iB) && int.TryParse(sPlaces, out iP))
+            if (int.TryParse(sA, out iA) && int.TryParse(sB, out iB))
             {
                 if (debugUtil) { Log.Debug("Util.Divide: integers passed, performing decimal math"); }
                 result = ((decimal)iA / (decimal)iB).ToString(format);
             }
-            else if (decimal.TryParse(sA, out rA) && decimal.TryParse(sB, out rB) && int.TryParse(sPlaces, out iP))
+            else if (decimal.TryParse(sA, out rA) && decimal.TryParse(sB, out rB))
             {
                 if (debugUtil) { Log.Debug("Util.Divide: decimals passed"); }
                 result = (rA / rB).ToString(format);

@@ -399,8 +399,8 @@ namespace @DTaxView23
 				var ms = new System.IO.MemoryStream();
 				
                 oDoc.Save(ms);
-                // The saved bytes are decoded as Windows-1252, the same code page the parser used.
-                sReturn = System.Text.Encoding.GetEncoding(1252).GetString(ms.ToArray());
+                // The saved bytes are read back as the UTF-8 that Save writes, its byte-order mark dropped.
+                sReturn = new System.IO.StreamReader(new System.IO.MemoryStream(ms.ToArray())).ReadToEnd();
 			}
 			
 			return sReturn;

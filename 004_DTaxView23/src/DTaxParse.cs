@@ -93,7 +93,7 @@ namespace @DTaxView23
 					{
 						string sTempBlock = "";
 						// Suck it up...
-						int loopTo3 = BLOCK_SIZE;
+						int loopTo3 = BLOCK_SIZE + 2;
 						for (j = 1; j <= loopTo3; j++)
 						{
 							sTempBlock += Conversions.ToString(Strings.Chr(Conversions.ToInteger(baDE22[i].data[j - 1])));

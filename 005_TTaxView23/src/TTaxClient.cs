@@ -190,9 +190,8 @@ namespace TTaxView23 {
                 xOutDoc.AppendChild(xRoot);
                 var stream = new MemoryStream();
                 xOutDoc.Save(stream);
-                // Decoded as code page 1252 to match how Parse read the decrypted file, so the
-                // text round-trips the same way.
-                functionReturnValue = System.Text.Encoding.GetEncoding(1252).GetString(stream.ToArray());
+                // Read back as the UTF-8 that Save writes, its byte-order mark dropped.
+                functionReturnValue = new StreamReader(new MemoryStream(stream.ToArray())).ReadToEnd();
             }
 
             return functionReturnValue;

@@ -81,7 +81,7 @@ namespace TTaxView23 {
             var fgpr = new Dictionary<string, string>();
 
             try {
-                sTempFile = Path.GetFullPath(sFileName) + Path.GetFileNameWithoutExtension(sFileName) + ".TMP_UTS";
+                sTempFile = Path.GetDirectoryName(Path.GetFullPath(sFileName)) + @"\" + Path.GetFileNameWithoutExtension(sFileName) + ".TMP_UTS";
                 if (IntPtr.Size == 4) {
                     DecryptFileUTS2022x86(ref sFileName, ref sTempFile);
                 }

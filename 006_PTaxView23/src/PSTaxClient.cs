@@ -219,9 +219,9 @@ namespace PTaxView23
 
             xmlDoc.Save(outStream);
 
-            // The bytes are decoded with code page 1252 while XmlDocument.Save writes its default
-            // encoding; non-ASCII text can differ from the declared encoding.
-            ToXML = Encoding.GetEncoding(1252).GetString(outStream.ToArray());
+            // The bytes are read back as the UTF-8 that XmlDocument.Save writes, its byte-order
+            // mark dropped.
+            ToXML = new StreamReader(new MemoryStream(outStream.ToArray())).ReadToEnd();
 
             return ToXML;
         }

@@ -29,14 +29,14 @@ namespace PTaxView23
 
             PSTaxClient tblResponder = new PSTaxClient();
 
-            // A temp file receives the decrypted output and is deleted after parsing; if parsing
-            // throws, it is left on disk.
+            // A temp file receives the decrypted output and is deleted after parsing, or when
+            // decrypting or parsing fails.
             string sTmpFile = Path.GetTempFileName();
 
             if (PSDecryptor.psDecrypt.Decrypt(DataToParse, sTmpFile) == 0)
             {                
-                sContents = PSDecryptor.psParser2023.ParseToDumpFile(sTmpFile);
-                System.IO.File.Delete(sTmpFile);
+                try { sContents = PSDecryptor.psParser2023.ParseToDumpFile(sTmpFile); }
+                finally { System.IO.File.Delete(sTmpFile); }
 
                 if (Strings.Len(Strings.Trim(sContents)) > 0)
                 {                    
@@ -74,6 +74,10 @@ namespace PTaxView23
 
                     LoadFromFile = tblResponder;
                 }                
+            }
+            else
+            {
+                System.IO.File.Delete(sTmpFile);
             }
 
             return LoadFromFile;
@@ -120,9 +124,9 @@ namespace PTaxView23
 
                             if (finfo == true)
                             {
-                                // Only the part after the first comma is kept; further commas cut
-                                // the value, e.g. "NAME,Smith, Inc" gives "Smith".
-                                string[] segData = Strings.Split(sPhone[i], ",", -1, CompareMethod.Binary);
+                                // Only the first comma splits key from value, so the value may
+                                // hold commas, e.g. "NAME,Smith, Inc" gives "Smith, Inc".
+                                string[] segData = Strings.Split(sPhone[i], ",", 2, CompareMethod.Binary);
 
                                 for (int j = 0, cnt = Information.UBound(sHeaderFind, 1); j <= cnt; j++)
                                 {

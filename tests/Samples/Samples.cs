@@ -52,7 +52,7 @@ namespace Tests
             byte[] buffer = new byte[1024];
             buffer[0] = (byte)id;
             buffer[1] = (byte)preId;
-            // The parser reads the body from byte 2 to byte 1021; the last two bytes are not read.
+            // The parser reads the body from byte 2 to byte 1023.
             Ansi.GetBytes(body.PadRight(1022)).CopyTo(buffer, 2);
             // DrakeDecrypt's three passes undone in reverse order, with the same starting keys.
             for (int i = 0; i < 1022; i++)

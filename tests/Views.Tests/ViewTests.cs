@@ -21,7 +21,7 @@ namespace Views.Tests
             string folder = Samples.NewFolder();
             Directory.CreateDirectory(Path.Combine(folder, "sub"));
             Directory.CreateDirectory(Path.Combine(folder, "Archive"));
-            Samples.Drake(Path.Combine(folder, "sub", "A.DI3"), (48, 0, Samples.DrakeIndividual("123456789", "JOHN", "SMITH", "JANE")), (48, 2, "second"));
+            Samples.Drake(Path.Combine(folder, "sub", "A.DI3"), (48, 0, Samples.DrakeIndividual("123456789", "JOHN", "SMITH", "JANE")), (48, 2, "second RENÉE".PadRight(1020) + "ZZ"));
             Samples.Drake(Path.Combine(folder, "Archive", "B.DI3"), (48, 0, Samples.DrakeIndividual("222222222", "OLD", "ONE", "")));
             Samples.Drake(Path.Combine(folder, "C.DC3"), (4, 0, Samples.DrakeBusiness("987654321", "ACME INC")));
             File.WriteAllText(Path.Combine(folder, "notes.txt"), "not a return");
@@ -35,6 +35,7 @@ namespace Views.Tests
             Assert.Equal("1040", (string)root.Attribute("TAXTYPE"));
             Assert.Equal(new[] { "48/1", "48-2/2" }, root.Elements("TAXFORM").Select(f => f.Attribute("NAME").Value + "/" + f.Attribute("INSTANCEMAJOR").Value));
             Assert.StartsWith("\t", root.Element("TAXFORM").Element("FORMDATA").Value);
+            Assert.Equal("\tsecond RENÉE".PadRight(1021) + "ZZ", root.Elements("TAXFORM").Last().Element("FORMDATA").Value);
 
             var corporations = loader.Load(folder, DTaxView23.modConstants.SysType.Corporation);
             var business = corporations.Item(0);
@@ -46,7 +47,7 @@ namespace Views.Tests
         public void TaxWiseLoadsThroughTheDecryptorAndRemovesLeftovers()
         {
             string folder = Samples.NewFolder();
-            Samples.TaxWise(Path.Combine(folder, "3I000001.TWI"), "AABF.1,10|JOHN", "AABF.1,11|SMITH", "AABF.1,13|123456789", "AABF.1,14|JANE", "AABF.1,20|", "W2.1,AAHZ.2,5|5000");
+            Samples.TaxWise(Path.Combine(folder, "3I000001.TWI"), "AABF.1,10|JOHN", "AABF.1,11|SMITH", "AABF.1,13|123456789", "AABF.1,14|JANE", "AABF.1,20|", "AABF.1,30|RENÉE", "W2.1,AAHZ.2,5|5000");
             Samples.TaxWise(Path.Combine(folder, "3C000002.TWC"), "AAAB.1,4|ACME INC", "AAAB.1,5|987654321");
             string leftover = Path.Combine(folder, "3I000003.TMP_UTS");
             File.WriteAllText(leftover, "AABF.1,13|999999999");
@@ -60,6 +61,7 @@ namespace Views.Tests
             var root = Root(client.ToXML());
             var aabf = root.Elements("TAXFORM").First(f => (string)f.Attribute("NAME") == "AABF");
             Assert.Equal("1", aabf.Elements("FIELD").First(f => (string)f.Attribute("NAME") == "20").Attribute("DATA").Value);
+            Assert.Equal("RENÉE", aabf.Elements("FIELD").First(f => (string)f.Attribute("NAME") == "30").Attribute("DATA").Value);
             var nested = root.Elements("TAXFORM").First(f => (string)f.Attribute("NAME") == "AAHZ");
             Assert.Equal(new[] { "PARENTFORM=W2", "PARENTMULT=1", "5=5000" }, nested.Elements("FIELD").Select(f => f.Attribute("NAME").Value + "=" + f.Attribute("DATA").Value));
             Assert.Empty(Directory.GetFiles(folder, "*TMP_UTS"));
@@ -72,8 +74,8 @@ namespace Views.Tests
         public void ProSeriesLoadsIdentityFromTheInfoBlock()
         {
             string folder = Samples.NewFolder();
-            Samples.ProSeries(Path.Combine(folder, "SMITH.23I"), "FINFOWKS.01", "\tTFN,JOHN", "\tTLN,SMITH", "\tSFN,JANE", "\tTSSN,123456789", "W2.01", "\tWAGES,5,000", "\tTFN,OTHER");
-            Samples.ProSeries(Path.Combine(folder, "ACME.23C"), "FINFOWKS.01", "\tNAME,ACME INC", "\tEIN,987654321");
+            Samples.ProSeries(Path.Combine(folder, "SMITH.23I"), "FINFOWKS.01", "\tTFN,JOHN", "\tTLN,SMITH", "\tSFN,JANE", "\tTSSN,123456789", "W2.01", "\tWAGES,5,000", "\tTFN,OTHER", "W3.01", "\tNAME,RENÉE");
+            Samples.ProSeries(Path.Combine(folder, "ACME.23C"), "FINFOWKS.01", "\tNAME,ACME, INC", "\tEIN,987654321");
             File.WriteAllText(Path.Combine(folder, "EMPTY.23I"), "");
 
             var loader = new PTaxView23.PSTaxLoader23();
@@ -82,9 +84,10 @@ namespace Views.Tests
             Assert.Equal(new[] { "123456789", "JOHN", "SMITH", "JANE" }, new[] { client.ID, client.TPFirstName, client.LastName, client.SPFirstName });
             var w2 = Root(client.ToXML()).Elements("TAXFORM").Single(f => (string)f.Attribute("NAME") == "W21");
             Assert.Equal("5,000", w2.Element("FIELD").Attribute("DATA").Value);
+            Assert.Equal("RENÉE", Root(client.ToXML()).Elements("TAXFORM").Single(f => (string)f.Attribute("NAME") == "W31").Element("FIELD").Attribute("DATA").Value);
 
             var business = loader.Load(folder, PTaxView23.Module1.SysType.Corporation).Item(0);
-            Assert.Equal(new[] { "987654321", "ACME INC" }, new[] { business.ID, business.BusinessName });
+            Assert.Equal(new[] { "987654321", "ACME, INC" }, new[] { business.ID, business.BusinessName });
         }
 
         [Fact]
