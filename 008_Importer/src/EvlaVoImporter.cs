@@ -1841,7 +1841,7 @@ namespace Importer
                         (primaryFirst + " " + primaryMiddle + " " + primaryLast + " " + primarySuffix).Replace("  ", " ").Trim();
                     if (consolName.Length > 0)
                     {
-                        tsname_varMaps0.Add(primarySSN, consolName);
+                        if (primarySSN != null) { tsname_varMaps0.Add(primarySSN, consolName); }
                         tsname_varMaps0.Add("T", consolName);
                         tsname_varMaps0.Add(" ", consolName);
                     }
@@ -1887,9 +1887,8 @@ namespace Importer
                         tslname_varMaps0.Add("J", primaryLast);
                         tsname_varMaps0.Add("J", consolName);
                     }
-                    // A missing pri_ssn makes this throw. The catch then skips the remaining VAR
-                    // entries, though the maps still get their T/J/blank entries below.
-                    if (primarySSN.Length == 9)
+                    // With no pri_ssn the taxpayer SSN stays the client's ID.
+                    if (primarySSN != null && primarySSN.Length == 9)
                     {
                         if (primarySSN != taxpayerSSN)
                         {

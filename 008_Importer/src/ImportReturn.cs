@@ -766,7 +766,7 @@ namespace Importer
 
                             // Activity IDs containing these forms get the suffix "__01" unless
                             // they already have a "__" part, so "1040_C1" becomes "1040_C1__01".
-                            if (data.Contains("1040_C1") || data.Contains("1040_F1") || data.Contains("4835"))
+                            if (data != null && (data.Contains("1040_C1") || data.Contains("1040_F1") || data.Contains("4835")))
                             {
                                 if (!data.Contains("__"))
                                     data += "__01";
@@ -1129,7 +1129,7 @@ namespace Importer
                                 {
                                     Log.DebugFormat("REPLACE - Replace('{0}', '{1}')", oldvalue, newvalue);
                                 }
-                                data = data.Replace(oldvalue, newvalue);
+                                data = data?.Replace(oldvalue, newvalue);
                                 i += 3;
                             }
                         }
@@ -1254,11 +1254,11 @@ namespace Importer
                                 // rate and "MILEM" uses the medical and moving rate. The product
                                 // is cut to a whole number by the int cast. A value that cannot be
                                 // parsed gives "0", not "".
-                                if (localops[i][4] == 'B')
+                                if (localops[i].Length > 4 && localops[i][4] == 'B')
                                 {
                                     val = (int)(val * Util.MILE_RATE_BUSINESS);
                                 }
-                                else if (localops[i][4] == 'M')
+                                else if (localops[i].Length > 4 && localops[i][4] == 'M')
                                 {
                                     val = (int)(val * Util.MILE_RATE_MED_MOVE);
                                 }

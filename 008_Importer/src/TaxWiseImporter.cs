@@ -2453,7 +2453,7 @@ namespace Importer
                                         // The base year itself gives 21, which the range test
                                         // rejects.
                                         int yearIndex = nolYears + 1 - (2023 - iYear);
-                                        if (yearIndex < 0 || yearIndex > nolYears)
+                                        if (yearIndex < 1 || yearIndex > nolYears)
                                         {
                                             Log.WarnFormat("NOL Year index out of range.  Year {0} index {1}", iYear, yearIndex);
                                             break;
@@ -2732,7 +2732,7 @@ namespace Importer
                                 else
                                 {
                                     string existingStr = associatedPropertyElement.GetAttribute("DATA");
-                                    if (existingStr.Substring(1, 1) != assetTarget)
+                                    if (existingStr.Length < 2 || existingStr.Substring(1, 1) != assetTarget)
                                     {
                                         Log.Debug("Updating associated property element");
                                         associatedPropertyElement.SetAttribute("DATA", "(" + assetTarget + ") " + existingStr);
@@ -3045,7 +3045,7 @@ namespace Importer
             if (String.Compare(mainAddress, physAddress, true) == 0 &&
                 String.Compare(mainCity, phyCity, true) == 0 &&
                 String.Compare(mainState, physState, true) == 0 &&
-                String.Compare(mainZip.Replace("-", ""), physZip.Replace("-", ""), true) == 0) //remove '-'
+                String.Compare(mainZip?.Replace("-", ""), physZip?.Replace("-", ""), true) == 0) //remove '-'
             {
                 source.SetFieldData(PEIPrefix + "PHYS_ADDR_SAME", "X");
             }

@@ -55,6 +55,8 @@ namespace Importer.Tests
         [InlineData("NAME", "TRIM,SUBSTR,10,99", "SMITH")]
         [InlineData("NAME", "TRIM,LEFT,4", "JOHN")]
         [InlineData("NAME", "TRIM,REPLACE,JOHN,JACK,LEFT,4", "JACK")]
+        [InlineData("NOSUCH", "REPLACE,JOHN,JACK", null)]
+        [InlineData("NOSUCH", "MORPHACTID", null)]
         [InlineData("PHONE", "STRIP()- ", "5551234567")]
         [InlineData("ST", "IS,CA,Y", "Y")]
         [InlineData("ST", "IS,NY,Y", "")]
