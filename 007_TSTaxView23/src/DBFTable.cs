@@ -205,9 +205,9 @@ namespace TSTaxView23
                         case "O": // Double
                         case "Y":
                             {
-                                // Eight-byte binary doubles, turned to text with the current
-                                // culture.
-                                value = Conversions.ToString(oRead.ReadDouble());
+                                // Eight-byte binary doubles, or for currency an eight-byte integer
+                                // scaled by 10000, turned to text with the current culture.
+                                value = field.Type == "Y" ? Conversions.ToString(oRead.ReadInt64() / 10000m) : Conversions.ToString(oRead.ReadDouble());
                                 break;
                             }
 

@@ -276,9 +276,8 @@ namespace TSTaxView23
                 doc.AppendChild(root);
                 MemoryStream memStream = new MemoryStream();
                 doc.Save(memStream);
-                // Bytes are decoded as 1252 to match the writer's encoding declaration in the
-                // saved XML.
-                string_0 = Encoding.GetEncoding(1252).GetString(memStream.ToArray());
+                // Bytes are decoded as UTF-8, the encoding XmlDocument.Save writes by default.
+                string_0 = Encoding.UTF8.GetString(memStream.ToArray());
             }
             else
                 string_0 = string.Empty;

@@ -150,8 +150,9 @@ namespace TSTaxView23
                         {
                             aClient.View = oClient.Parse(sPrs[i]);
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            modConstants.WriteLog(ex.Message + "LOAD");
                         }
 
                         if (!string.IsNullOrEmpty(aClient.View))
@@ -161,14 +162,15 @@ namespace TSTaxView23
 
                             bool bMatch = false;
                             // The 1120 check compares without upper-casing, while the other forms
-                            // are upper-cased first, so "1120s" still matches S corporations.
+                            // are upper-cased first, so "1120s" still matches S corporations; a
+                            // missing BP_TYPE upper-cases to an empty string and matches none.
                             if (WhichSystem == modConstants.SysType.Corporation && Operators.CompareString(clientInfo[0], "1120", false) == 0)
                                 bMatch = true;
-                            else if (WhichSystem == modConstants.SysType.SCorporation && Operators.CompareString(clientInfo[0].ToUpper(), "1120S", false) == 0)
+                            else if (WhichSystem == modConstants.SysType.SCorporation && Operators.CompareString(Microsoft.VisualBasic.Strings.UCase(clientInfo[0]), "1120S", false) == 0)
                                 bMatch = true;
-                            else if (WhichSystem == modConstants.SysType.Partnership && Operators.CompareString(clientInfo[0].ToUpper(), "1065", false) == 0)
+                            else if (WhichSystem == modConstants.SysType.Partnership && Operators.CompareString(Microsoft.VisualBasic.Strings.UCase(clientInfo[0]), "1065", false) == 0)
                                 bMatch = true;
-                            else if (WhichSystem == modConstants.SysType.Fiduciary && Operators.CompareString(clientInfo[0].ToUpper(), "1041", false) == 0)
+                            else if (WhichSystem == modConstants.SysType.Fiduciary && Operators.CompareString(Microsoft.VisualBasic.Strings.UCase(clientInfo[0]), "1041", false) == 0)
                                 bMatch = true;
 
                             if (bMatch)
@@ -197,7 +199,7 @@ namespace TSTaxView23
 
         /// <summary>
         /// Scans the dump for the section whose header before the dot equals MainHeaderToFind and
-        /// returns, in sHeaderFind order, the value after the first comma of each matching field;
+        /// returns, in sHeaderFind order, the text after the first comma of each matching field;
         /// fields not found stay null, and a later match overwrites an earlier one.
         /// </summary>
         private string[] GetClientInfo(string sContents,string[] sHeaderFind, string MainHeaderToFind)
@@ -236,8 +238,10 @@ namespace TSTaxView23
                         }
                         else if ((Operators.CompareString(Microsoft.VisualBasic.Strings.UCase(Microsoft.VisualBasic.Strings.Trim(mainHeader)), MainHeaderToFind, false) == 0))
                         {
-                            vRows[i].Replace("\t", "");
-                            arrCols = Microsoft.VisualBasic.Strings.Split(vRows[i], ",", -1, Microsoft.VisualBasic.CompareMethod.Binary);
+                            vRows[i] = vRows[i].Replace("\t", "");
+                            // Only the first comma ends the name, so a value such as "SMITH, JONES"
+                            // stays whole.
+                            arrCols = Microsoft.VisualBasic.Strings.Split(vRows[i], ",", 2, Microsoft.VisualBasic.CompareMethod.Binary);
                             for (j = 0; j <= sHeaderFind.GetUpperBound(0); j++)
                             {
                                 if ((Operators.CompareString(Microsoft.VisualBasic.Strings.UCase(sHeaderFind[j] ), Microsoft.VisualBasic.Strings.UCase(Microsoft.VisualBasic.Strings.Trim(arrCols[0].Replace("\t",""))), false) == 0) && arrCols.GetUpperBound(0) >= 1)

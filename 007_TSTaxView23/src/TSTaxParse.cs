@@ -135,16 +135,26 @@ namespace TSTaxView23
             if (!string.IsNullOrEmpty(VendorFile))
             {
                 string zipPassword = TSDecryptor.GetPassForZip(VendorFile);
-                // The password is taken from the archive itself through the decryptor.
-                ExtractZipFile(VendorFile, zipPassword, tmpDir);  // Password all files are encrypted with
-
-                string[] arrFiles = Directory.GetFiles(tmpDir, "*.*");
-                // Nested zip files are skipped; only the first remaining extracted file is dumped,
-                // in whatever order the directory listing returns it.
-                string[] ar = arrFiles.Where(val => !val.EndsWith(".zip",StringComparison.OrdinalIgnoreCase)).ToArray();
-                if (ar.Length > 0)
+                // The folder exists even when nothing extracts, and it goes with the decrypted
+                // files once the dump is made.
+                Directory.CreateDirectory(tmpDir);
+                try
                 {
-                    mContents = CreateDumpFormat(ar[0]);
+                    // The password is taken from the archive itself through the decryptor.
+                    ExtractZipFile(VendorFile, zipPassword, tmpDir);  // Password all files are encrypted with
+
+                    string[] arrFiles = Directory.GetFiles(tmpDir, "*.*");
+                    // Nested zip files are skipped; only the first remaining extracted file is dumped,
+                    // in whatever order the directory listing returns it.
+                    string[] ar = arrFiles.Where(val => !val.EndsWith(".zip",StringComparison.OrdinalIgnoreCase)).ToArray();
+                    if (ar.Length > 0)
+                    {
+                        mContents = CreateDumpFormat(ar[0]);
+                    }
+                }
+                finally
+                {
+                    Directory.Delete(tmpDir, true);
                 }
             }
            
@@ -287,7 +297,8 @@ namespace TSTaxView23
                     catch (Exception ex)
                     {
                         System.Diagnostics.Debugger.Break();
-
+                        if (modConstants.bLog)
+                            modConstants.WriteLog("TSTaxParse.LegacyParse>>>>>" + ex.Message);
                     }
 
                 }
@@ -348,14 +359,14 @@ namespace TSTaxView23
 
             cnt = (int)(cnt + 1);
             Dump.Append(str + "." + cnt + "\r\n");
-            foreach (XmlElement xn in Node.ChildNodes)
+            foreach (XmlNode xn in Node.ChildNodes)
             {
                 if (xn.HasChildNodes && Operators.CompareString(xn.ChildNodes[0].Name, "#text", false) == 0)
                 {
                     DateTime asDate;
-                    // Text that parses as a date is rewritten as yyyy-MM-dd, for example
-                    // "3/7/2023" becomes 2023-03-07.
-                    if (DateTime.TryParse(xn.InnerText, out asDate))
+                    // Text that is not a number and parses as a date is rewritten as yyyy-MM-dd, for
+                    // example "3/7/2023" becomes 2023-03-07, while "12.5" stays an amount.
+                    if (!Information.IsNumeric(xn.InnerText) && DateTime.TryParse(xn.InnerText, out asDate))
                     {
                         Dump.Append("\t" + xn.Name + "," + asDate.Year.ToString() + "-" +
                             asDate.Month.ToString().PadLeft(2, '0') + "-" + asDate.Day.ToString().PadLeft(2, '0') + "\r\n");
@@ -390,7 +401,7 @@ namespace TSTaxView23
 
         /// <summary>
         /// Turns the extracted XML file into the flat dump; the top element name is cut from the
-        /// raw text up to its first space.
+        /// raw text up to the first space, line break, "/" or ">" after it.
         /// </summary>
         private string CreateDumpFormat(string FilePath)
         {
@@ -398,7 +409,7 @@ namespace TSTaxView23
             XmlDocument xmldoc = new XmlDocument();
             StringBuilder Dump = new System.Text.StringBuilder();
 
-            string brk = "><";
+            char[] brk = { ' ', '\t', '\r', '\n', '/', '>' };
 
             string sContents = File.ReadAllText(FilePath,Encoding.UTF8);
             int nStartIndex  = 0;
@@ -409,14 +420,13 @@ namespace TSTaxView23
             {
                 // Without an XML declaration the name starts right after the opening "<".
                 nStartIndex = 1;
-                nDiff = sContents.IndexOf(" ") - 1;
+                nDiff = sContents.IndexOfAny(brk) - 1;
             }
             else
             {
-                // With a declaration the name starts after the "><" that joins the declaration to
-                // the first element.
-                nStartIndex = sContents.IndexOf(brk) + 2;
-                nDiff = sContents.IndexOf(" ", nStartIndex) - (nStartIndex);
+                // With a declaration the name starts after the first "<" that follows it.
+                nStartIndex = sContents.IndexOf('<', sContents.IndexOf("?>")) + 1;
+                nDiff = sContents.IndexOfAny(brk, nStartIndex) - (nStartIndex);
             }
 
 
@@ -435,14 +445,14 @@ namespace TSTaxView23
              {
                 // Only a load error whose message mentions the root element is retried, by reading
                 // up to the first element named TopElement and loading just that element; other
-                // errors leave the document empty.
+                // errors are thrown on to the caller.
                 if (ex.Message.ToLower().Contains("root"))
                 {
                     var sr = new StringReader(toAppend);
                     // Create an XmlReader
                     XmlReaderSettings settings = new XmlReaderSettings();
                     settings.ConformanceLevel = ConformanceLevel.Fragment;
-                    XmlReader reader = XmlReader.Create(sr);
+                    XmlReader reader = XmlReader.Create(sr, settings);
 
                     while (reader.Read())
                     {
@@ -457,6 +467,8 @@ namespace TSTaxView23
                     }
                     xmldoc.LoadXml(toAppend);
                 }
+                else
+                    throw;
             }
 
             XmlNode ns = xmldoc.SelectSingleNode("//" + TopElement);

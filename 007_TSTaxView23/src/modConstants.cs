@@ -16,9 +16,9 @@ namespace TSTaxView23
         public static bool bLog = false;
 
         /// <summary>
-        /// So only one client is open at a time 
+        /// So only one client is open at a time; named, so it is shared by every process
         /// </summary>
-        public static Mutex mutTS = new Mutex();
+        public static Mutex mutTS = new Mutex(false, "TSTaxView23");
         #endregion
 
         #region Private Variables
@@ -61,8 +61,7 @@ namespace TSTaxView23
                 oStream = new FileStream(Path, FileMode.Append);
             }
 
-            // BinaryWriter writes a length prefix before the string, so the log is not pure text.
-            var oWriter = new BinaryWriter(oStream);
+            var oWriter = new StreamWriter(oStream);
             oWriter.Write((Conversions.ToString(DateTime.Now) + " " + Message + "\r\n").ToString());
             oWriter.Close();
             oStream.Close();

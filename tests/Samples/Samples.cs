@@ -103,9 +103,9 @@ namespace Tests
         /// <summary>
         /// An EvlaVo archive (*.23.IR_, *.C_*) holding one XML return file; with a password its
         /// entry is AES-encrypted and, as the TSDecrypt stand-in reads it, the password is the
-        /// archive's comment.
+        /// archive's comment. The entry is named return.xml unless told.
         /// </summary>
-        public static void EvlaVo(string path, string xml, string password = null)
+        public static void EvlaVo(string path, string xml, string password = null, string entryName = "return.xml")
         {
             using (var zip = new ZipOutputStream(File.Create(path)))
             {
@@ -114,7 +114,7 @@ namespace Tests
                     zip.Password = password;
                     zip.SetComment(password);
                 }
-                var entry = new ZipEntry("return.xml");
+                var entry = new ZipEntry(entryName);
                 if (password != null)
                     entry.AESKeySize = 256;
                 zip.PutNextEntry(entry);

@@ -112,6 +112,28 @@ namespace Views.Tests
         }
 
         [Fact]
+        public void EvlaVoReadsEveryReturnShapeWholeAndLeavesNoExtractedFiles()
+        {
+            string folder = Samples.NewFolder();
+            string entry = Guid.NewGuid().ToString("N") + ".xml";
+            Samples.EvlaVo(Path.Combine(folder, "JOSE.23.IR_"), "<?xml version=\"1.0\" encoding=\"utf-8\"?>\r\n<RETURN VERSION=\"1\"><!-- saved --><CLIENT><PRI_FIRST>JOS\u00c9</PRI_FIRST><PRI_SSN>111111111</PRI_SSN></CLIENT><W2><WAGES>12.5</WAGES></W2></RETURN>", null, entry);
+            Samples.EvlaVo(Path.Combine(folder, "PLAIN.23.IR_"), "<RETURN><CLIENT><PRI_SSN>222222222</PRI_SSN></CLIENT></RETURN>", null, entry);
+            Samples.EvlaVo(Path.Combine(folder, "NOTYPE.C_1"), "<RETURN VERSION=\"1\"><CORPS><COMPANY>NO TYPE</COMPANY></CORPS></RETURN>");
+            Samples.EvlaVo(Path.Combine(folder, "PART.C_2"), "<RETURN VERSION=\"1\"><CORPS><BP_TYPE>1065</BP_TYPE><COMPANY>SMITH, JONES</COMPANY><EIN>111111111</EIN></CORPS></RETURN>");
+
+            var loader = new TSTaxView23.TSTaxLoader23();
+            var clients = loader.Load(folder, TSTaxView23.modConstants.SysType.Individual).Cast<TSTaxView23.TSTaxClient>().OrderBy(c => c.ID).ToList();
+            Assert.Equal(new[] { "111111111", "222222222" }, clients.Select(c => c.ID));
+            var root = Root(clients[0].ToXML());
+            Assert.Equal("JOS\u00c9", (string)root.Attribute("TPFIRSTNAME"));
+            Assert.Equal("12.5", root.Elements("TAXFORM").Single(f => (string)f.Attribute("NAME") == "W2").Element("FIELD").Attribute("DATA").Value);
+            Assert.DoesNotContain(Directory.GetDirectories(Path.GetTempPath()), d => File.Exists(Path.Combine(d, entry)));
+
+            var partners = loader.Load(folder, TSTaxView23.modConstants.SysType.Partnership);
+            Assert.Equal(new[] { "111111111/SMITH, JONES" }, partners.Cast<TSTaxView23.TSTaxClient>().Select(c => c.ID + "/" + c.BusinessName));
+        }
+
+        [Fact]
         public void ClientListsRoundTripAndRefuseOtherTypes()
         {
             var drake = new DTaxView23.DTaxClients();
