@@ -2238,7 +2238,7 @@ namespace ConverterUtil
 
             if (int.TryParse(sA, out iA) && int.TryParse(sB, out iB))
             {
-                result = (iA * iB).ToString(format);
+                result = ((decimal)iA * iB).ToString(format);
             }
             else if (decimal.TryParse(sA, out rA) && decimal.TryParse(sB, out rB))
             {

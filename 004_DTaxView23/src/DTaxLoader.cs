@@ -124,9 +124,9 @@ namespace @DTaxView23
 				int loopTo = Information.UBound(aFile_PTIN, 1);
 				for (i = 0; i <= loopTo; i++)
 				{
-					// Any path containing "ARCHIVE" in any case is skipped, including matches in
-					// parent folder names.
-					if (!aFile_PTIN[i].ToUpper().Contains("ARCHIVE"))
+					// Any path below DrakePath containing "ARCHIVE" in any case is skipped; the
+					// folders above it are not looked at.
+					if (!aFile_PTIN[i].Substring(DrakePath.Length).ToUpper().Contains("ARCHIVE"))
 					{
 						try
 						{
@@ -185,7 +185,7 @@ namespace @DTaxView23
 				int loopTo = Information.UBound(aFile_PTIN, 1);
 				for (i = 0; i <= loopTo; i++)
 				{
-					if (!aFile_PTIN[i].ToUpper().Contains("ARCHIVE"))
+					if (!aFile_PTIN[i].Substring(DrakePath.Length).ToUpper().Contains("ARCHIVE"))
 					{
 						try
 						{

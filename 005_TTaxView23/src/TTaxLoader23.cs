@@ -89,7 +89,7 @@ namespace TTaxView23 {
                 string[] xPiece;
                 {
                     for (i = 0; i <= Information.UBound(xLines, 1); i++) {
-                        xPiece = Strings.Split(xLines[i], ",");
+                        xPiece = Strings.Split(xLines[i], ",", 2);
                         if (Information.UBound(xPiece, 1) >= 1) {
                             // The header is compared without case, but the field number is
                             // compared as given after UCase.
@@ -97,9 +97,9 @@ namespace TTaxView23 {
                                 string joko = xPiece[1].Substring(0, xPiece[1].IndexOf(@"|"));
                                 for (j = 0; j <= Information.UBound(sFields, 1); j++) {
                                     if ((Strings.UCase(sFields[j]) ?? "") == (joko ?? "")) {
-                                        // Everything after the first "|" is the value. Because the
-                                        // line was split on commas first, any text past a comma in
-                                        // the value is lost.
+                                        // Everything after the first "|" is the value. The line
+                                        // is split at its first comma only, so the value keeps
+                                        // its commas.
                                         xReturn[j] = xPiece[1].Substring(checked(xPiece[1].IndexOf(@"|") + 1));
                                         break;
                                     }

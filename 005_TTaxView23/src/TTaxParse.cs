@@ -198,8 +198,10 @@ namespace TTaxView23 {
                                     sform = sMajor + "." + lField.ToString();
                                     xFormData.Append(sform + "\r\n");
                                     // Grandparent lines are written only for AAGK forms; parent
-                                    // lines are written for any form that has a parent.
-                                    if (Strings.Len(sType5) > 0 && (sMajor ?? "") == "AAGK") {
+                                    // lines are written for any form that has a parent. A
+                                    // three-part line holds the form itself in sType5, so it has
+                                    // no grandparent.
+                                    if (Strings.Len(sType5) > 0 && (sMajor ?? "") == "AAGK" && (sType5 ?? "") != sMajor) {
                                         xFormData.Append("	GRANDPARENTFORM," + sType5 + "\r\n");
                                         xFormData.Append("	GRANDPARENTMULT," + sType4 + "\r\n");
                                     }

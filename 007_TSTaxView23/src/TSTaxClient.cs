@@ -276,8 +276,8 @@ namespace TSTaxView23
                 doc.AppendChild(root);
                 MemoryStream memStream = new MemoryStream();
                 doc.Save(memStream);
-                // Bytes are decoded as UTF-8, the encoding XmlDocument.Save writes by default.
-                string_0 = Encoding.UTF8.GetString(memStream.ToArray());
+                // Read back as the UTF-8 that Save writes, its byte-order mark dropped.
+                string_0 = new StreamReader(new MemoryStream(memStream.ToArray())).ReadToEnd();
             }
             else
                 string_0 = string.Empty;

@@ -71,6 +71,7 @@ namespace ConverterUtil.Tests
         {
             Assert.Equal("4.69", Util.Multiply("2.345", "2", "2"));
             Assert.Equal("6.0", Util.Multiply("2", "3", "1"));
+            Assert.Equal("2500000000", Util.Multiply("25000000", "100", "0"));
             Assert.Equal("3.33", Util.Divide("10", "3", "2"));
             Assert.Equal("2.5", Util.Divide("10", "4", null));
 

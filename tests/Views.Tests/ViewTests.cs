@@ -41,14 +41,15 @@ namespace Views.Tests
             var business = corporations.Item(0);
             Assert.Equal(new[] { "987654321", "ACME INC" }, new[] { business.ID, business.BusinessName });
             Assert.Empty(loader.Load(folder, DTaxView23.modConstants.SysType.Partnership));
+            Assert.Equal("222222222", loader.Load(Path.Combine(folder, "Archive")).Item(0).ID);
         }
 
         [Fact]
         public void TaxWiseLoadsThroughTheDecryptorAndRemovesLeftovers()
         {
             string folder = Samples.NewFolder();
-            Samples.TaxWise(Path.Combine(folder, "3I000001.TWI"), "AABF.1,10|JOHN", "AABF.1,11|SMITH", "AABF.1,13|123456789", "AABF.1,14|JANE", "AABF.1,20|", "AABF.1,30|RENÉE", "W2.1,AAHZ.2,5|5000");
-            Samples.TaxWise(Path.Combine(folder, "3C000002.TWC"), "AAAB.1,4|ACME INC", "AAAB.1,5|987654321");
+            Samples.TaxWise(Path.Combine(folder, "3I000001.TWI"), "AABF.1,10|JOHN", "AABF.1,11|SMITH", "AABF.1,13|123456789", "AABF.1,14|JANE", "AABF.1,20|", "AABF.1,30|RENÉE", "W2.1,AAHZ.2,5|5000", "AAGB.1,AAGK.1,5|DESK");
+            Samples.TaxWise(Path.Combine(folder, "3C000002.TWC"), "AAAB.1,4|ACME, INC", "AAAB.1,5|987654321");
             string leftover = Path.Combine(folder, "3I000003.TMP_UTS");
             File.WriteAllText(leftover, "AABF.1,13|999999999");
 
@@ -64,10 +65,12 @@ namespace Views.Tests
             Assert.Equal("RENÉE", aabf.Elements("FIELD").First(f => (string)f.Attribute("NAME") == "30").Attribute("DATA").Value);
             var nested = root.Elements("TAXFORM").First(f => (string)f.Attribute("NAME") == "AAHZ");
             Assert.Equal(new[] { "PARENTFORM=W2", "PARENTMULT=1", "5=5000" }, nested.Elements("FIELD").Select(f => f.Attribute("NAME").Value + "=" + f.Attribute("DATA").Value));
+            var asset = root.Elements("TAXFORM").First(f => (string)f.Attribute("NAME") == "AAGK");
+            Assert.Equal(new[] { "PARENTFORM=AAGB", "PARENTMULT=1", "5=DESK" }, asset.Elements("FIELD").Select(f => f.Attribute("NAME").Value + "=" + f.Attribute("DATA").Value));
             Assert.Empty(Directory.GetFiles(folder, "*TMP_UTS"));
 
             var business = loader.Load(folder, TTaxView23.modConstants.SysType.Corporation).Item(0);
-            Assert.Equal(new[] { "987654321", "ACME INC" }, new[] { business.ID, business.BusinessName });
+            Assert.Equal(new[] { "987654321", "ACME, INC" }, new[] { business.ID, business.BusinessName });
         }
 
         [Fact]
