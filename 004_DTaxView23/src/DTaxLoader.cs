@@ -399,7 +399,8 @@ namespace @DTaxView23
 				var ms = new System.IO.MemoryStream();
 				
                 oDoc.Save(ms);
-                // The saved bytes are read back as the UTF-8 that Save writes, its byte-order mark dropped.
+                // The saved bytes are read back as the UTF-8 that Save writes, its byte-order
+                // mark dropped.
                 sReturn = new System.IO.StreamReader(new System.IO.MemoryStream(ms.ToArray())).ReadToEnd();
 			}
 			
