@@ -569,7 +569,7 @@ namespace ConverterUtil
             }
             if ((hexString.Length & 1) != 0)
             {
-                throw new ArgumentOutOfRangeException("hexString", (object)hexString, "hexString must contain an even number of characters.");
+                throw new ArgumentOutOfRangeException("hexString", hexString, "hexString must contain an even number of characters.");
             }
 
             byte[] bytes = new byte[hexString.Length / 2];
@@ -2327,7 +2327,7 @@ namespace ConverterUtil
             if (int.TryParse(sA, out iA) && int.TryParse(sB, out iB))
             {
                 if (debugUtil) { Log.Debug("Util.Divide: integers passed, performing decimal math"); }
-                result = ((decimal)iA / (decimal)iB).ToString(format);
+                result = ((decimal)iA / iB).ToString(format);
             }
             else if (decimal.TryParse(sA, out rA) && decimal.TryParse(sB, out rB))
             {
