@@ -815,8 +815,7 @@ namespace ConverterUtil
         public static byte[] CurrencyToByteArray(Currency value)
         {
             // decimal math is slower... only care about out to 4 decimal places 
-            Int64 I = (Int64)((decimal)value * 10000);
-            byte[] result = LongToByteArray(I);
+            byte[] result = LongToByteArray((Int64)((decimal)value * 10000));
 
             return result;
         }
@@ -1071,12 +1070,11 @@ namespace ConverterUtil
             }
 
             Log.DebugFormat("Writing XML file to: {0}", fileName);
-            string file = fileName;
 
             XmlWriterSettings writerSettings = new XmlWriterSettings();
             writerSettings.Indent = true;
 
-            using (XmlWriter writer = XmlWriter.Create(file, writerSettings))
+            using (XmlWriter writer = XmlWriter.Create(fileName, writerSettings))
             {
                 doc.Save(writer);
             }
