@@ -37,7 +37,7 @@ namespace DrakeDecrypt
                 int keyIndex = i % 7;
                 try
                 {
-                    int word = (int)buffer[(i + 1) * 2] | ((int)buffer[(i + 1) * 2 + 1] << 8);
+                    int word = buffer[(i + 1) * 2] | (buffer[(i + 1) * 2 + 1] << 8);
                     int key = wordKey[keyIndex];
                     int decoded = key ^ word;
                     // The key advances by the decoded word, so each word depends on the earlier
@@ -57,8 +57,8 @@ namespace DrakeDecrypt
                 int keyIndex = i % 14;
                 byte encoded = buffer[i + 2];
                 byte key = byteKey[keyIndex];
-                byte decoded = (byte)(key ^ (uint)encoded);
-                int nextKey = (int)((key + (uint)decoded) % 256);
+                byte decoded = (byte)(key ^ encoded);
+                int nextKey = (key + decoded) % 256;
                 byteKey[keyIndex] = (byte)nextKey;
                 buffer[i + 2] = decoded;
             }
