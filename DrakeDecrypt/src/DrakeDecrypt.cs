@@ -63,7 +63,7 @@ namespace DrakeDecrypt
                 buffer[i + 2] = decoded;
             }
             // Runs backwards to undo a front-to-back shuffle; each step XORs, then swaps. Example:
-            // i = 0 gives 7419457 % 47 = 131, swapping bytes 2 and 133.
+            // i = 0 gives 7419457 % 47 = 37, swapping bytes 2 and 39.
             for (int i = 1021; i >= 0; i--)
             {
                 buffer[i + 2] ^= 131;
