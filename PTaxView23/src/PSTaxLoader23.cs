@@ -27,7 +27,7 @@ namespace PTaxView23
             string DataToParse = DFile;
             string sContents;
 
-            PSTaxClient tblResponder = new PSTaxClient();
+            PSTaxClient oClient = new PSTaxClient();
 
             // A temp file receives the decrypted output and is deleted after parsing, or when
             // decrypting or parsing fails.
@@ -50,29 +50,29 @@ namespace PTaxView23
                             // indexing below throw to the caller.
                             string[] sVals = this.GetClientInfo(sContents, sHeader);
 
-                            tblResponder.TPFirstName = sVals[0];
-                            tblResponder.LastName = sVals[1];
-                            tblResponder.SPFirstName = sVals[2];
-                            tblResponder.ID = sVals[3];
+                            oClient.TPFirstName = sVals[0];
+                            oClient.LastName = sVals[1];
+                            oClient.SPFirstName = sVals[2];
+                            oClient.ID = sVals[3];
                             break;
 
                         case Module1.SysType.Fiduciary:
                         case Module1.SysType.Partnership:
                         case Module1.SysType.Corporation:
                         case Module1.SysType.SCorporation:                            
-                            string[] sHeader2 = new[] { "NAME", "EIN" };
-                            string[] sVals2 = this.GetClientInfo(sContents, sHeader2);
+                            string[] sBusinessHeader = new[] { "NAME", "EIN" };
+                            string[] sBusinessVals = this.GetClientInfo(sContents, sBusinessHeader);
 
-                            tblResponder.BusinessName = sVals2[0];
-                            tblResponder.ID = sVals2[1];
+                            oClient.BusinessName = sBusinessVals[0];
+                            oClient.ID = sBusinessVals[1];
                             
                             break;
                     }
 
-                    tblResponder.View = sContents;
-                    tblResponder.WhichSystem = WhichSystem;
+                    oClient.View = sContents;
+                    oClient.WhichSystem = WhichSystem;
 
-                    LoadFromFile = tblResponder;
+                    LoadFromFile = oClient;
                 }                
             }
             else
@@ -93,32 +93,32 @@ namespace PTaxView23
 
             string[] GetClientInfo = null;
             
-            string[] sPhone = new string[] { };
+            string[] sLines = new string[] { };
             string sPhone_Type = string.Empty;
-            string[] sResponse = new string[] { };
+            string[] sHeadParts = new string[] { };
             string[] oResponse = new string[] { };
             string sHeadName;
             bool finfo = false;
 
             try
             {
-                sPhone = new string[] { };
+                sLines = new string[] { };
                 oResponse = new string[] { };
 
                 oResponse = new string[Information.UBound(sHeaderFind, 1) + 1];
 
                 sHeadName = string.Empty;
-                sResponse = new string[] { };
+                sHeadParts = new string[] { };
 
-                sPhone = Strings.Split(sContents, "\r\n");
-                var loopTo = Information.UBound(sPhone, 1);
+                sLines = Strings.Split(sContents, "\r\n");
+                var loopTo = Information.UBound(sLines, 1);
                 for (int i = 0; i <= loopTo; i++)
                 {
-                    if (Strings.Len(Strings.Trim(sPhone[i])) > 0)
+                    if (Strings.Len(Strings.Trim(sLines[i])) > 0)
                     {
-                        sPhone[i] = sPhone[i].Replace("\t", "");
+                        sLines[i] = sLines[i].Replace("\t", "");
 
-                        if (sPhone[i].Contains(","))
+                        if (sLines[i].Contains(","))
                         {
                             // First Check To See If it is a variable
 
@@ -126,7 +126,7 @@ namespace PTaxView23
                             {
                                 // Only the first comma splits key from value, so the value may
                                 // hold commas, e.g. "NAME,Smith, Inc" gives "Smith, Inc".
-                                string[] segData = Strings.Split(sPhone[i], ",", 2, CompareMethod.Binary);
+                                string[] segData = Strings.Split(sLines[i], ",", 2, CompareMethod.Binary);
 
                                 for (int j = 0, cnt = Information.UBound(sHeaderFind, 1); j <= cnt; j++)
                                 {
@@ -148,8 +148,8 @@ namespace PTaxView23
                                 break;
                             }
 
-                            sResponse = Strings.Split(sPhone[i], ".", -1, CompareMethod.Binary);
-                            sHeadName = Strings.Trim(Strings.UCase(sResponse[0]));
+                            sHeadParts = Strings.Split(sLines[i], ".", -1, CompareMethod.Binary);
+                            sHeadName = Strings.Trim(Strings.UCase(sHeadParts[0]));
                             if (sHeadName.ToUpper().Trim().Contains("FINFOWKS"))
                             {
                                 finfo = true;
