@@ -86,8 +86,7 @@ namespace PTaxView23
             // Rewinding lets a stream that was just written or read be passed in directly.
             oStream.Position = 0;
 
-            PSTaxClients o = (PSTaxClients)bf.Deserialize(oStream);
-            return o;
+            return (PSTaxClients)bf.Deserialize(oStream);
         }
 
         private sealed class ClientsBinder : SerializationBinder

@@ -24,7 +24,6 @@ namespace PTaxView23
 
             LoadFromFile = null;
 
-            string DataToParse = DFile;
             string sContents;
 
             PSTaxClient oClient = new PSTaxClient();
@@ -33,7 +32,7 @@ namespace PTaxView23
             // decrypting or parsing fails.
             string sTmpFile = Path.GetTempFileName();
 
-            if (PSDecryptor.psDecrypt.Decrypt(DataToParse, sTmpFile) == 0)
+            if (PSDecryptor.psDecrypt.Decrypt(DFile, sTmpFile) == 0)
             {                
                 try { sContents = PSDecryptor.psParser2023.ParseToDumpFile(sTmpFile); }
                 finally { System.IO.File.Delete(sTmpFile); }
@@ -94,7 +93,6 @@ namespace PTaxView23
             string[] GetClientInfo = null;
             
             string[] sLines = new string[] { };
-            string sPhone_Type = string.Empty;
             string[] sHeadParts = new string[] { };
             string[] oResponse = new string[] { };
             string sHeadName;
