@@ -38,7 +38,7 @@ namespace TSTaxView23
             mutEvlaVo.WaitOne();
 
             Hashtable ht = new Hashtable();
-            string sTmp;
+            string sTable;
 
             var mContents = new StringBuilder();
 
@@ -50,32 +50,32 @@ namespace TSTaxView23
                 {
                     sDBFPath = Microsoft.VisualBasic.Strings.Left(sDBFPath, Microsoft.VisualBasic.Strings.Len(sDBFPath) - 1);
                 }
-                string[] sPrs = System.IO.Directory.GetFiles(sDBFPath, "*.dbf");
+                string[] sDBFFiles = System.IO.Directory.GetFiles(sDBFPath, "*.dbf");
                 // The hyphens are removed so the name matches the ID as stored in the table, for
                 // example "12-345" is searched as 12345.
                 string sFileToCheck = Microsoft.VisualBasic.Strings.Replace(Path.GetFileNameWithoutExtension(sVendorFile), "-", "", 1, -1, Microsoft.VisualBasic.CompareMethod.Binary);
-                int Upper1 = sPrs.GetUpperBound(0);
-                for (var i1 = 0; i1 <= Upper1; i1++)
+                int Upper = sDBFFiles.GetUpperBound(0);
+                for (var i = 0; i <= Upper; i++)
                 {
                     try
                     {
-                            sTmp = Path.GetFileNameWithoutExtension(sPrs[i1]);
-                            if (sTmp.Trim().ToUpper().CompareTo("STS_INST")!= 0 && Microsoft.VisualBasic.Strings.Mid(sTmp, 3, 1).CompareTo("_") != 0)
+                            sTable = Path.GetFileNameWithoutExtension(sDBFFiles[i]);
+                            if (sTable.Trim().ToUpper().CompareTo("STS_INST")!= 0 && Microsoft.VisualBasic.Strings.Mid(sTable, 3, 1).CompareTo("_") != 0)
                             {
                                 // exclude topic tables
-                                if (!sTmp.ToUpper().Contains("FORMLIST"))
+                                if (!sTable.ToUpper().Contains("FORMLIST"))
                                 {
                                     DBFTable dt = new DBFTable();
 
-                                    if (DBF.DictDBF.ContainsKey(sPrs[i1]) == false)
+                                    if (DBF.DictDBF.ContainsKey(sDBFFiles[i]) == false)
                                     {
-                                        dt.OpenAndRead(sPrs[i1]);
-                                        DBF.DictDBF.Add(sPrs[i1], dt);
+                                        dt.OpenAndRead(sDBFFiles[i]);
+                                        DBF.DictDBF.Add(sDBFFiles[i], dt);
 
                                     }
                                     else
                                     {
-                                        dt = DBF.DictDBF[sPrs[i1]];
+                                        dt = DBF.DictDBF[sDBFFiles[i]];
                                     }
                                     
                                     // Tables that have no unique-ID field are skipped.
@@ -90,7 +90,7 @@ namespace TSTaxView23
                                         {
                                             for (var y = 0; y <= arr.Count - 1; y++)
                                             {
-                                                mContents.Append(sTmp  + "." + (y + 1) + "\r\n");
+                                                mContents.Append(sTable  + "." + (y + 1) + "\r\n");
 
                                                 DataRow r = arr[y];
                                                
@@ -98,15 +98,15 @@ namespace TSTaxView23
                                                 {
                                                     if (!string.IsNullOrEmpty(modConstants.GetIt(r[x])))
                                                     {
-                                                        var col1 = r.Table.Columns[x].ColumnName;
-                                                        var val1 =  modConstants.GetIt(r[x]);
+                                                        var sColumn = r.Table.Columns[x].ColumnName;
+                                                        var sValue =  modConstants.GetIt(r[x]);
                                                         // A TYPE value longer than one character also yields
                                                         // a FORMTYPE line holding its first character.
-                                                        if(col1.ToUpper().Trim().CompareTo("TYPE") == 0 && !string.IsNullOrEmpty(val1) && val1.Length > 1)
+                                                        if(sColumn.ToUpper().Trim().CompareTo("TYPE") == 0 && !string.IsNullOrEmpty(sValue) && sValue.Length > 1)
                                                         {
-                                                            mContents.Append("\tFORMTYPE," + val1.Trim().Substring(0,1) + "\r\n");
+                                                            mContents.Append("\tFORMTYPE," + sValue.Trim().Substring(0,1) + "\r\n");
                                                         }
-                                                        mContents.Append("\t" + col1 + "," + val1.Trim()+ "\r\n");
+                                                        mContents.Append("\t" + sColumn + "," + sValue.Trim()+ "\r\n");
 
                                                     }
                                                 }

@@ -146,10 +146,10 @@ namespace TSTaxView23
                     string[] arrFiles = Directory.GetFiles(tmpDir, "*.*");
                     // Nested zip files are skipped; only the first remaining extracted file is dumped,
                     // in whatever order the directory listing returns it.
-                    string[] ar = arrFiles.Where(val => !val.EndsWith(".zip",StringComparison.OrdinalIgnoreCase)).ToArray();
-                    if (ar.Length > 0)
+                    string[] arrDataFiles = arrFiles.Where(val => !val.EndsWith(".zip",StringComparison.OrdinalIgnoreCase)).ToArray();
+                    if (arrDataFiles.Length > 0)
                     {
-                        mContents = CreateDumpFormat(ar[0]);
+                        mContents = CreateDumpFormat(arrDataFiles[0]);
                     }
                 }
                 finally
@@ -211,7 +211,7 @@ namespace TSTaxView23
         public string LegacyParse(string sVendorFile, string ReturnID)
         {
             Hashtable ht = new Hashtable();
-            string sTmp;
+            string sTable;
             var mContents = new StringBuilder();
           
             try
@@ -222,34 +222,34 @@ namespace TSTaxView23
                 {
                     sDBFPath = Microsoft.VisualBasic.Strings.Left(sDBFPath, Microsoft.VisualBasic.Strings.Len(sDBFPath) - 1);
                 }
-                string[] sPrs = System.IO.Directory.GetFiles(sDBFPath, "*.dbf");
+                string[] sDBFFiles = System.IO.Directory.GetFiles(sDBFPath, "*.dbf");
                 string sFileToCheck = Microsoft.VisualBasic.Strings.Replace(Path.GetFileNameWithoutExtension(sVendorFile), "-", "", 1, -1, Microsoft.VisualBasic.CompareMethod.Binary);
-                int Upper1 = sPrs.GetUpperBound(0);
-                for (var i1 = 0; i1 <= Upper1; i1++)
+                int Upper = sDBFFiles.GetUpperBound(0);
+                for (var i = 0; i <= Upper; i++)
                 {
                     try
                     {
-                            sTmp = Path.GetFileNameWithoutExtension(sPrs[i1]);
+                            sTable = Path.GetFileNameWithoutExtension(sDBFFiles[i]);
                             // Skips the STS_INST table and any table whose third character is an
                             // underscore.
-                            if (sTmp.Trim().ToUpper().CompareTo("STS_INST")!= 0 && Microsoft.VisualBasic.Strings.Mid(sTmp, 3, 1).CompareTo("_") != 0)
+                            if (sTable.Trim().ToUpper().CompareTo("STS_INST")!= 0 && Microsoft.VisualBasic.Strings.Mid(sTable, 3, 1).CompareTo("_") != 0)
                             {
                                 // exclude topic tables
-                                if (!sTmp.ToUpper().Contains("FORMLIST"))
+                                if (!sTable.ToUpper().Contains("FORMLIST"))
                                 {
                                     DBFTable dt = new DBFTable();
 
                                     // Tables are read once and cached by full path, so later calls
                                     // reuse the cached table rather than rereading the file.
-                                    if (DBF.DictDBF.ContainsKey(sPrs[i1]) == false)
+                                    if (DBF.DictDBF.ContainsKey(sDBFFiles[i]) == false)
                                     {
-                                        dt.OpenAndRead(sPrs[i1]);
-                                        DBF.DictDBF.Add(sPrs[i1], dt);
+                                        dt.OpenAndRead(sDBFFiles[i]);
+                                        DBF.DictDBF.Add(sDBFFiles[i], dt);
 
                                     }
                                     else
                                     {
-                                        dt = DBF.DictDBF[sPrs[i1]];
+                                        dt = DBF.DictDBF[sDBFFiles[i]];
                                     }
 
                                     if (dt.HasReturnID)
@@ -262,7 +262,7 @@ namespace TSTaxView23
                                         {
                                             for (var y = 0; y <= arr.Count - 1; y++)
                                             {
-                                                mContents.Append(sTmp  + "." + (y + 1) + "\r\n");
+                                                mContents.Append(sTable  + "." + (y + 1) + "\r\n");
 
                                                 DataRow r = arr[y];
                                                
@@ -270,16 +270,16 @@ namespace TSTaxView23
                                                 {
                                                     if (!string.IsNullOrEmpty(modConstants.GetIt(r[x])))
                                                     {
-                                                        var col1 = r.Table.Columns[x].ColumnName;
-                                                        var val1 =  modConstants.GetIt(r[x]);
+                                                        var sColumn = r.Table.Columns[x].ColumnName;
+                                                        var sValue =  modConstants.GetIt(r[x]);
                                                         // A TYPE value longer than one character also yields
                                                         // a FORMTYPE line holding its first character, for
                                                         // example "C1" gives FORMTYPE,C.
-                                                        if(col1.ToUpper().Trim().CompareTo("TYPE") == 0 && !string.IsNullOrEmpty(val1) && val1.Length > 1)
+                                                        if(sColumn.ToUpper().Trim().CompareTo("TYPE") == 0 && !string.IsNullOrEmpty(sValue) && sValue.Length > 1)
                                                         {
-                                                            mContents.Append("\tFORMTYPE," + val1.Trim().Substring(0,1) + "\r\n");
+                                                            mContents.Append("\tFORMTYPE," + sValue.Trim().Substring(0,1) + "\r\n");
                                                         }
-                                                        mContents.Append("\t" + col1 + "," + val1.Trim()+ "\r\n");
+                                                        mContents.Append("\t" + sColumn + "," + sValue.Trim()+ "\r\n");
 
                                                     }
                                                 }
@@ -349,16 +349,16 @@ namespace TSTaxView23
         /// </summary>
         private void AppendDump(XmlNode Node, StringBuilder Dump, Dictionary<string,string> Processed)
         {
-            var str = Node.Name;
+            var sName = Node.Name;
             int cnt = 0;
-            string holder = string.Empty;
-            if (Processed.TryGetValue(str.Trim().ToUpper(), out holder))
+            string sCount = string.Empty;
+            if (Processed.TryGetValue(sName.Trim().ToUpper(), out sCount))
             {
-                cnt = (int)Math.Round(Conversion.Val(holder));
+                cnt = (int)Math.Round(Conversion.Val(sCount));
             }
 
             cnt = (int)(cnt + 1);
-            Dump.Append(str + "." + cnt + "\r\n");
+            Dump.Append(sName + "." + cnt + "\r\n");
             foreach (XmlNode xn in Node.ChildNodes)
             {
                 if (xn.HasChildNodes && Operators.CompareString(xn.ChildNodes[0].Name, "#text", false) == 0)
@@ -392,11 +392,11 @@ namespace TSTaxView23
 
             // The count is stored only after the children are written, so a nested element with
             // the same name is numbered before its parent's count is updated.
-            if (Processed.ContainsKey(str.Trim().ToUpper()))
+            if (Processed.ContainsKey(sName.Trim().ToUpper()))
             {
-                Processed.Remove(str.Trim().ToUpper());
+                Processed.Remove(sName.Trim().ToUpper());
             }
-            Processed.Add(str.Trim().ToUpper(), cnt.ToString());
+            Processed.Add(sName.Trim().ToUpper(), cnt.ToString());
         }
 
         /// <summary>
@@ -471,8 +471,8 @@ namespace TSTaxView23
                     throw;
             }
 
-            XmlNode ns = xmldoc.SelectSingleNode("//" + TopElement);
-            AppendDump(ns, Dump, processed);
+            XmlNode oTopNode = xmldoc.SelectSingleNode("//" + TopElement);
+            AppendDump(oTopNode, Dump, processed);
             return Dump.ToString();
 
         }
