@@ -45,7 +45,7 @@ namespace TSTaxView23
 
             string sContents = string.Empty;
 
-            string[] nidsFileData;
+            string[] sFieldsToFind;
 
             string[] clientInfo = new string[0];
 
@@ -77,31 +77,31 @@ namespace TSTaxView23
 
                 if (WhichSystem == modConstants.SysType.Individual)
                 {
-                    nidsFileData = new string[] { "PRI_FIRST", "PRI_MID", "PRI_LAST", "SEC_FIRST", "PRI_SSN" };
+                    sFieldsToFind = new string[] { "PRI_FIRST", "PRI_MID", "PRI_LAST", "SEC_FIRST", "PRI_SSN" };
 
                     // Individual returns are the *.23.IR_ files; each one is parsed separately, so
                     // a file that fails is logged and skipped.
-                    string[] sPrs = System.IO.Directory.GetFiles(tmpDir, "*.23.IR_");
+                    string[] sReturnFiles = System.IO.Directory.GetFiles(tmpDir, "*.23.IR_");
 
-                    int Upper = sPrs.GetUpperBound(0);
-                    string sTmp2;
+                    int Upper = sReturnFiles.GetUpperBound(0);
+                    string sFile;
 
                     // Simply pass the ZIP files for tax return and the data can be decrypted and loaded
 
-                    TSTaxParse oClient = new TSTaxParse();
+                    TSTaxParse oParser = new TSTaxParse();
                     for (int i = 0; i <= Upper; i++)
                     {
-                        TSTaxClient aClient = new TSTaxClient();
-                        sTmp2 = sPrs[i];
+                        TSTaxClient oClient = new TSTaxClient();
+                        sFile = sReturnFiles[i];
                             try
                             {
                                 if (modConstants.bLog)
-                                    modConstants.WriteLog("Working File: " + sTmp2);
+                                    modConstants.WriteLog("Working File: " + sFile);
 
-                                aClient.View = oClient.Parse(sTmp2);
+                                oClient.View = oParser.Parse(sFile);
 
                                 if (modConstants.bLog)
-                                    modConstants.WriteLog("Parsed: " + sTmp2);
+                                    modConstants.WriteLog("Parsed: " + sFile);
                             }
                             catch(Exception ex)
                             {
@@ -109,26 +109,26 @@ namespace TSTaxView23
                      
                             }
 
-                        if (!string.IsNullOrEmpty(aClient.View))
+                        if (!string.IsNullOrEmpty(oClient.View))
                         {
                         
                             if (modConstants.bLog)
                                 modConstants.WriteLog("Getting details...");
 
 
-                            // The indexes follow the order of nidsFileData: 0 first name, 2 last
+                            // The indexes follow the order of sFieldsToFind: 0 first name, 2 last
                             // name, 3 spouse first name, 4 SSN.
-                            clientInfo = GetClientInfo(aClient.View, nidsFileData, "CLIENT");
-                            aClient.WhichSystem = modConstants.SysType.Individual;
-                            aClient.TPFirstName = clientInfo[0];
-                            aClient.LastName    = clientInfo[2];
-                            aClient.ID          = clientInfo[4];
-                            aClient.SPFirstName = clientInfo[3];
+                            clientInfo = GetClientInfo(oClient.View, sFieldsToFind, "CLIENT");
+                            oClient.WhichSystem = modConstants.SysType.Individual;
+                            oClient.TPFirstName = clientInfo[0];
+                            oClient.LastName    = clientInfo[2];
+                            oClient.ID          = clientInfo[4];
+                            oClient.SPFirstName = clientInfo[3];
 
                             if (modConstants.bLog)
-                                modConstants.WriteLog("Have details..." + aClient.ID + " adding to collection...");
+                                modConstants.WriteLog("Have details..." + oClient.ID + " adding to collection...");
 
-                            moClients.Add(aClient);
+                            moClients.Add(oClient);
 
                             if (modConstants.bLog)
                                 modConstants.WriteLog("Return Count: " + moClients.Count);
@@ -140,25 +140,25 @@ namespace TSTaxView23
                 {
                     // Every business return type shares the *.C_* pattern; the form number in
                     // BP_TYPE decides which system a return belongs to.
-                    string[] sPrs = System.IO.Directory.GetFiles(tmpDir, "*.C_*");
+                    string[] sReturnFiles = System.IO.Directory.GetFiles(tmpDir, "*.C_*");
 
-                    TSTaxParse oClient = new TSTaxParse();
-                    for (int i = 0; i <= sPrs.GetUpperBound(0); i++)
+                    TSTaxParse oParser = new TSTaxParse();
+                    for (int i = 0; i <= sReturnFiles.GetUpperBound(0); i++)
                     {
-                        TSTaxClient aClient = new TSTaxClient();
+                        TSTaxClient oClient = new TSTaxClient();
                         try
                         {
-                            aClient.View = oClient.Parse(sPrs[i]);
+                            oClient.View = oParser.Parse(sReturnFiles[i]);
                         }
                         catch (Exception ex)
                         {
                             modConstants.WriteLog(ex.Message + "LOAD");
                         }
 
-                        if (!string.IsNullOrEmpty(aClient.View))
+                        if (!string.IsNullOrEmpty(oClient.View))
                         {
-                            nidsFileData = new string[] { "BP_TYPE", "COMPANY", "EIN" };
-                            clientInfo = GetClientInfo(aClient.View, nidsFileData, "CORPS");
+                            sFieldsToFind = new string[] { "BP_TYPE", "COMPANY", "EIN" };
+                            clientInfo = GetClientInfo(oClient.View, sFieldsToFind, "CORPS");
 
                             bool bMatch = false;
                             // The 1120 check compares without upper-casing, while the other forms
@@ -175,10 +175,10 @@ namespace TSTaxView23
 
                             if (bMatch)
                             {
-                                aClient.BusinessName = clientInfo[1];
-                                aClient.ID           = clientInfo[2];
-                                aClient.WhichSystem  = WhichSystem;
-                                moClients.Add(aClient);
+                                oClient.BusinessName = clientInfo[1];
+                                oClient.ID           = clientInfo[2];
+                                oClient.WhichSystem  = WhichSystem;
+                                moClients.Add(oClient);
                             }
                         }
                     }
@@ -217,8 +217,8 @@ namespace TSTaxView23
 
                 string strTmp;
                 int i;
-                string[] arrTmp = new string[0];
-                arrTmp = new string[sHeaderFind.GetUpperBound(0) + 1];
+                string[] arrValues = new string[0];
+                arrValues = new string[sHeaderFind.GetUpperBound(0) + 1];
                 int j;
                 string[] arrCols = new string[0];
                 string mainHeader = string.Empty;
@@ -246,7 +246,7 @@ namespace TSTaxView23
                             {
                                 if ((Operators.CompareString(Microsoft.VisualBasic.Strings.UCase(sHeaderFind[j] ), Microsoft.VisualBasic.Strings.UCase(Microsoft.VisualBasic.Strings.Trim(arrCols[0].Replace("\t",""))), false) == 0) && arrCols.GetUpperBound(0) >= 1)
                                 {
-                                    arrTmp[j] = arrCols[1];
+                                    arrValues[j] = arrCols[1];
                                 }
                             }
                         }
@@ -254,7 +254,7 @@ namespace TSTaxView23
                 }
 
 
-                retInfos = arrTmp;
+                retInfos = arrValues;
              
              }
             catch (Exception ex)
