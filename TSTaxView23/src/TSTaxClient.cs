@@ -145,7 +145,7 @@ namespace TSTaxView23
         /// <returns>XML string of this class</returns>
         public string ToXML()
         {
-            string string_0;
+            string sXML;
             string[] strLines;
             XmlDocument doc = new XmlDocument();
             XmlElement taxform = null;
@@ -277,11 +277,11 @@ namespace TSTaxView23
                 MemoryStream memStream = new MemoryStream();
                 doc.Save(memStream);
                 // Read back as the UTF-8 that Save writes, its byte-order mark dropped.
-                string_0 = new StreamReader(new MemoryStream(memStream.ToArray())).ReadToEnd();
+                sXML = new StreamReader(new MemoryStream(memStream.ToArray())).ReadToEnd();
             }
             else
-                string_0 = string.Empty;
-            return string_0;
+                sXML = string.Empty;
+            return sXML;
         }
 
         /// <summary>
