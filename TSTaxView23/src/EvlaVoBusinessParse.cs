@@ -37,7 +37,6 @@ namespace TSTaxView23
             // lets the mutex be released.
             mutEvlaVo.WaitOne();
 
-            Hashtable ht = new Hashtable();
             string sTable;
 
             var mContents = new StringBuilder();

@@ -196,12 +196,10 @@ namespace TSTaxView23
                 switch (WhichSystem)
                 {
                     case modConstants.SysType.Individual:
-                        var oTemp = new TSTaxParse();
-                        _View = oTemp.LegacyParse(DBPath + "\\" + _ID.ToString(), _ReturnID);
+                        _View = new TSTaxParse().LegacyParse(DBPath + "\\" + _ID.ToString(), _ReturnID);
                         break;
                     default:
-                        var oTemp1 = new EvlaVoBusinessParse();
-                        _View = oTemp1.Parse(DBPath + "\\" + _ID.ToString(), nType);
+                        _View = new EvlaVoBusinessParse().Parse(DBPath + "\\" + _ID.ToString(), nType);
                         break;
                 }
             }

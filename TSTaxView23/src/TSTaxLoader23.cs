@@ -43,8 +43,6 @@ namespace TSTaxView23
 
             TSTaxClients moClients = new TSTaxClients();
 
-            string sContents = string.Empty;
-
             string[] sFieldsToFind;
 
             string[] clientInfo = new string[0];
@@ -65,15 +63,6 @@ namespace TSTaxView23
                 if (modConstants.bLog)
                     modConstants.WriteLog("Working Directory: " + Path);
 
-                string tmpDir = mWorkingDirectory;
-
-                if ((Microsoft.VisualBasic.Strings.Right(tmpDir, 1) == @"\"))
-                {
-                    tmpDir = Microsoft.VisualBasic.Strings.Left(tmpDir, Microsoft.VisualBasic.Strings.Len(tmpDir) - 1);
-                }
-
-                tmpDir = mWorkingDirectory;
-
 
                 if (WhichSystem == modConstants.SysType.Individual)
                 {
@@ -81,7 +70,7 @@ namespace TSTaxView23
 
                     // Individual returns are the *.23.IR_ files; each one is parsed separately, so
                     // a file that fails is logged and skipped.
-                    string[] sReturnFiles = System.IO.Directory.GetFiles(tmpDir, "*.23.IR_");
+                    string[] sReturnFiles = System.IO.Directory.GetFiles(mWorkingDirectory, "*.23.IR_");
 
                     int Upper = sReturnFiles.GetUpperBound(0);
                     string sFile;
@@ -140,7 +129,7 @@ namespace TSTaxView23
                 {
                     // Every business return type shares the *.C_* pattern; the form number in
                     // BP_TYPE decides which system a return belongs to.
-                    string[] sReturnFiles = System.IO.Directory.GetFiles(tmpDir, "*.C_*");
+                    string[] sReturnFiles = System.IO.Directory.GetFiles(mWorkingDirectory, "*.C_*");
 
                     TSTaxParse oParser = new TSTaxParse();
                     for (int i = 0; i <= sReturnFiles.GetUpperBound(0); i++)
@@ -215,7 +204,6 @@ namespace TSTaxView23
 
                 string[] vRows = new string[0];
 
-                string strTmp;
                 int i;
                 string[] arrValues = new string[0];
                 arrValues = new string[sHeaderFind.GetUpperBound(0) + 1];

@@ -210,7 +210,6 @@ namespace TSTaxView23
         /// </summary>
         public string LegacyParse(string sVendorFile, string ReturnID)
         {
-            Hashtable ht = new Hashtable();
             string sTable;
             var mContents = new StringBuilder();
           
