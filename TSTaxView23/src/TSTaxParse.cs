@@ -356,7 +356,7 @@ namespace TSTaxView23
                 cnt = (int)Math.Round(Conversion.Val(sCount));
             }
 
-            cnt = (int)(cnt + 1);
+            cnt = cnt + 1;
             Dump.Append(sName + "." + cnt + "\r\n");
             foreach (XmlNode xn in Node.ChildNodes)
             {

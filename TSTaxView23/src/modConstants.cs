@@ -62,7 +62,7 @@ namespace TSTaxView23
             }
 
             var oWriter = new StreamWriter(oStream);
-            oWriter.Write((Conversions.ToString(DateTime.Now) + " " + Message + "\r\n").ToString());
+            oWriter.Write(Conversions.ToString(DateTime.Now) + " " + Message + "\r\n");
             oWriter.Close();
             oStream.Close();
         }
@@ -77,7 +77,7 @@ namespace TSTaxView23
 
             try
             {
-                sTemp = Conversions.ToBoolean(Information.IsDBNull(RuntimeHelpers.GetObjectValue(cField))) ? string.Empty : Strings.Trim(Conversions.ToString(cField));
+                sTemp = Information.IsDBNull(RuntimeHelpers.GetObjectValue(cField)) ? string.Empty : Strings.Trim(Conversions.ToString(cField));
             }
             catch (Exception)
             {
