@@ -378,14 +378,11 @@ namespace TSTaxView23
 
             }
 
-            if (true)
+            foreach (XmlNode xn in Node.ChildNodes)
             {
-                foreach (XmlNode xn in Node.ChildNodes)
+                if (xn.HasChildNodes && Operators.CompareString(xn.ChildNodes[0].Name, "#text", false) != 0)
                 {
-                    if (xn.HasChildNodes && Operators.CompareString(xn.ChildNodes[0].Name, "#text", false) != 0)
-                    {
-                        AppendDump(xn, Dump, Processed);
-                    }
+                    AppendDump(xn, Dump, Processed);
                 }
             }
 
