@@ -95,10 +95,10 @@ namespace TSTaxView23
                                                
                                                 for (int x = 0; x <= r.Table.Columns.Count - 1; x++)
                                                 {
-                                                    if (!string.IsNullOrEmpty(modConstants.GetIt(r[x])))
+                                                    if (!string.IsNullOrEmpty(modConstants.GetFieldText(r[x])))
                                                     {
                                                         var sColumn = r.Table.Columns[x].ColumnName;
-                                                        var sValue =  modConstants.GetIt(r[x]);
+                                                        var sValue =  modConstants.GetFieldText(r[x]);
                                                         // A TYPE value longer than one character also yields
                                                         // a FORMTYPE line holding its first character.
                                                         if(sColumn.ToUpper().Trim().CompareTo("TYPE") == 0 && !string.IsNullOrEmpty(sValue) && sValue.Length > 1)

@@ -71,7 +71,7 @@ namespace TSTaxView23
         /// Returns the trimmed text of a field, or an empty string for DBNull or any value that
         /// fails to convert.
         /// </summary>
-        public static string GetIt(object cField)
+        public static string GetFieldText(object cField)
         {
             string sTemp;
 
