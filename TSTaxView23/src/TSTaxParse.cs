@@ -428,14 +428,14 @@ namespace TSTaxView23
 
             string TopElement = sContents.Substring(nStartIndex, nDiff);
            
-            var toAppend = sContents;
+            var sXml = sContents;
            
 
 
 
             try
              {
-                   xmldoc.LoadXml(toAppend);
+                   xmldoc.LoadXml(sXml);
              }
              catch (Exception ex)
              {
@@ -444,7 +444,7 @@ namespace TSTaxView23
                 // errors are thrown on to the caller.
                 if (ex.Message.ToLower().Contains("root"))
                 {
-                    var sr = new StringReader(toAppend);
+                    var sr = new StringReader(sXml);
                     // Create an XmlReader
                     XmlReaderSettings settings = new XmlReaderSettings();
                     settings.ConformanceLevel = ConformanceLevel.Fragment;
@@ -456,12 +456,12 @@ namespace TSTaxView23
                         {
                             if (Operators.CompareString (reader.Name, TopElement, false) == 0)
                             {
-                                toAppend = reader.ReadOuterXml();
+                                sXml = reader.ReadOuterXml();
                                 break;
                             }
                         }
                     }
-                    xmldoc.LoadXml(toAppend);
+                    xmldoc.LoadXml(sXml);
                 }
                 else
                     throw;
