@@ -829,13 +829,12 @@ namespace Converter
                         // Passes FieldOps to GetData unchanged.
                         IEnumerable<DataItem> formDataLoop = importReturn.GetData(formNodeTarget, fieldTarget, row.FieldOps);
 
-                        foreach (DataItem dataItem in formDataLoop)
+                        foreach (DataItem di in formDataLoop)
                         {
-                            DataItem di = dataItem;
                             try
                             {
                                 string formData = di.Data;
-                                string targetField; ;
+                                string targetField;
                                 int formOccurrence;
 
                                 // Dash expansion is re-parsed for every data item because the

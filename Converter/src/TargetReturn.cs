@@ -412,7 +412,7 @@ namespace Converter
                             Records[key].Sequences.Remove(seqKey);
                         }
                     }
-                };
+                }
 
             }
             if (debugTarget8825) { Log.Debug("PostProcess8825: Done processing 8825 records"); }
