@@ -281,7 +281,7 @@ namespace Converter
                 if (rec.Sequences.ContainsKey("$ACTIVITY"))
                 {
                     string activityKey = rec.Sequences["$ACTIVITY"];
-                    if (activityKey == "DO_NOT_MAP")
+                    if (activityKey == Util.DO_NOT_MAP)
                     {
                         if (debugTarget)
                         {
