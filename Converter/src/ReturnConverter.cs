@@ -843,10 +843,10 @@ namespace Converter
                                 {
                                     // Apply dash (-) renumbering.
                                     string[] expansionParts = row.Sequence.Split(new char[] { ',' }, 2);
-                                    string[] numericSequence = expansionParts[0].Split('-');
+                                    string[] sequenceParts = expansionParts[0].Split('-');
                                     // Each branch below sets the start from the part before the dash.
-                                    string prevSequence = numericSequence[0];
-                                    string maxSequence = numericSequence[1];
+                                    string sequenceStart = sequenceParts[0];
+                                    string maxSequence = sequenceParts[1];
                                     int base_Sequence = 0;
                                     int end_sequence = 0;
 
@@ -854,63 +854,63 @@ namespace Converter
                                     {
                                         Log.DebugFormat("ReturnConverter: Performing Dash (-) expansion for sequence {0}", row.Sequence);
                                     }
-                                    if (numericSequence[0].IsNumeric())
+                                    if (sequenceParts[0].IsNumeric())
                                     {
                                         staticSequenceParam = "";
-                                        prevSequence = numericSequence[0];
+                                        sequenceStart = sequenceParts[0];
                                         // With no prefix the width is only widened to fit the max
                                         // value, not forced to four digits as in the tilde case.
                                         maxLength = Math.Max(maxLength, maxSequence.Length);
                                         if (debugDash)
                                         {
-                                            Log.DebugFormat("ReturnConverter: Dash (-) expansion sequence {0}:  Numeric range expansion from {1} to {2}", row.Sequence, prevSequence.PadLeft(4, '0'), maxSequence.PadLeft(4, '0'));
+                                            Log.DebugFormat("ReturnConverter: Dash (-) expansion sequence {0}:  Numeric range expansion from {1} to {2}", row.Sequence, sequenceStart.PadLeft(4, '0'), maxSequence.PadLeft(4, '0'));
                                         }
                                     }
-                                    else if ((!numericSequence[0].Substring(0, 1).IsNumeric()) && numericSequence[0].Substring(1).IsNumeric())
+                                    else if ((!sequenceParts[0].Substring(0, 1).IsNumeric()) && sequenceParts[0].Substring(1).IsNumeric())
                                     {
-                                        staticSequenceParam = numericSequence[0].Substring(0, 1);
-                                        prevSequence = numericSequence[0].Substring(1);
-                                        maxLength = Math.Max(prevSequence.Length, 3);
+                                        staticSequenceParam = sequenceParts[0].Substring(0, 1);
+                                        sequenceStart = sequenceParts[0].Substring(1);
+                                        maxLength = Math.Max(sequenceStart.Length, 3);
                                         if (debugDash)
                                         {
-                                            Log.DebugFormat("ReturnConverter: Dash (-) expansion sequence {0}:  Single Alpha range expansion from '{1}' {2} to {3}", row.Sequence, staticSequenceParam, prevSequence.PadLeft(maxLength, '0'), maxSequence.PadLeft(maxLength, '0'));
+                                            Log.DebugFormat("ReturnConverter: Dash (-) expansion sequence {0}:  Single Alpha range expansion from '{1}' {2} to {3}", row.Sequence, staticSequenceParam, sequenceStart.PadLeft(maxLength, '0'), maxSequence.PadLeft(maxLength, '0'));
                                         }
                                     }
-                                    else if ((!numericSequence[0].Substring(0, 2).IsNumeric()) && numericSequence[0].Substring(2).IsNumeric())
+                                    else if ((!sequenceParts[0].Substring(0, 2).IsNumeric()) && sequenceParts[0].Substring(2).IsNumeric())
                                     {
-                                        staticSequenceParam = numericSequence[0].Substring(0, 2);
-                                        prevSequence = numericSequence[0].Substring(2);
-                                        maxLength = Math.Max(prevSequence.Length, 2);
+                                        staticSequenceParam = sequenceParts[0].Substring(0, 2);
+                                        sequenceStart = sequenceParts[0].Substring(2);
+                                        maxLength = Math.Max(sequenceStart.Length, 2);
                                         if (debugDash)
                                         {
-                                            Log.DebugFormat("ReturnConverter: Dash (-) expansion sequence {0}:  Single Alpha range expansion from '{1}' {2} to {3}", row.Sequence, staticSequenceParam, prevSequence.PadLeft(maxLength, '0'), maxSequence.PadLeft(maxLength, '0'));
+                                            Log.DebugFormat("ReturnConverter: Dash (-) expansion sequence {0}:  Single Alpha range expansion from '{1}' {2} to {3}", row.Sequence, staticSequenceParam, sequenceStart.PadLeft(maxLength, '0'), maxSequence.PadLeft(maxLength, '0'));
                                         }
                                     }
-                                    else if ((!numericSequence[0].Substring(0, 3).IsNumeric()) && numericSequence[0].Substring(3).IsNumeric())
+                                    else if ((!sequenceParts[0].Substring(0, 3).IsNumeric()) && sequenceParts[0].Substring(3).IsNumeric())
                                     {
-                                        staticSequenceParam = numericSequence[0].Substring(0, 3);
-                                        prevSequence = numericSequence[0].Substring(3);
-                                        maxLength = prevSequence.Length;
+                                        staticSequenceParam = sequenceParts[0].Substring(0, 3);
+                                        sequenceStart = sequenceParts[0].Substring(3);
+                                        maxLength = sequenceStart.Length;
                                         if (debugDash)
                                         {
-                                            Log.DebugFormat("ReturnConverter: Dash (-) expansion sequence {0}:  Single Alpha range expansion from '{1}' {2} to {3}", row.Sequence, staticSequenceParam, prevSequence.PadLeft(maxLength, '0'), maxSequence.PadLeft(maxLength, '0'));
+                                            Log.DebugFormat("ReturnConverter: Dash (-) expansion sequence {0}:  Single Alpha range expansion from '{1}' {2} to {3}", row.Sequence, staticSequenceParam, sequenceStart.PadLeft(maxLength, '0'), maxSequence.PadLeft(maxLength, '0'));
                                         }
                                     }
-                                    else if ((!numericSequence[0].Substring(0, 4).IsNumeric()) && numericSequence[0].Substring(4).IsNumeric())
+                                    else if ((!sequenceParts[0].Substring(0, 4).IsNumeric()) && sequenceParts[0].Substring(4).IsNumeric())
                                     {
-                                        staticSequenceParam = numericSequence[0].Substring(0, 4);
-                                        prevSequence = numericSequence[0].Substring(4);
-                                        maxLength = prevSequence.Length;
+                                        staticSequenceParam = sequenceParts[0].Substring(0, 4);
+                                        sequenceStart = sequenceParts[0].Substring(4);
+                                        maxLength = sequenceStart.Length;
                                         if (debugDash)
                                         {
-                                            Log.DebugFormat("ReturnConverter: Dash (-) expansion sequence {0}:  Single Alpha range expansion from '{1}' {2} to {3}", row.Sequence, staticSequenceParam, prevSequence.PadLeft(maxLength, '0'), maxSequence.PadLeft(maxLength, '0'));
+                                            Log.DebugFormat("ReturnConverter: Dash (-) expansion sequence {0}:  Single Alpha range expansion from '{1}' {2} to {3}", row.Sequence, staticSequenceParam, sequenceStart.PadLeft(maxLength, '0'), maxSequence.PadLeft(maxLength, '0'));
                                         }
 
                                     }
                                     else
                                     {
                                         throw new Exception(String.Format("ReturnConverter: Dash (-) expansion:  Odd sequence range {0} - not yet implemented",
-                                                numericSequence[0]));
+                                                sequenceParts[0]));
                                     }
 
                                     if (expansionParts.Count() > 1)
@@ -937,19 +937,19 @@ namespace Converter
                                         }
                                         if (debugDash)
                                         {
-                                            Log.DebugFormat("ReturnConverter: Dash (-) expansion sequence {0}:  {1} to {2} step {3}", row.Sequence, prevSequence.PadLeft(maxLength, '0'), maxSequence.PadLeft(maxLength, '0'), stepSequence);
+                                            Log.DebugFormat("ReturnConverter: Dash (-) expansion sequence {0}:  {1} to {2} step {3}", row.Sequence, sequenceStart.PadLeft(maxLength, '0'), maxSequence.PadLeft(maxLength, '0'), stepSequence);
                                         }
                                     }
-                                    if (!int.TryParse(prevSequence, out base_Sequence))
+                                    if (!int.TryParse(sequenceStart, out base_Sequence))
                                     {
-                                        Log.WarnFormat("Dash (-) expansion cannot parse base value '{0}' from sequence map '{1}' on form ({2}) field {3}", prevSequence, row.Sequence, row.FormNode, row.Field);
+                                        Log.WarnFormat("Dash (-) expansion cannot parse base value '{0}' from sequence map '{1}' on form ({2}) field {3}", sequenceStart, row.Sequence, row.FormNode, row.Field);
                                         // A break here ends reading data for this row, not only
                                         // for this item.
                                         break;
                                     }
                                     if (!int.TryParse(maxSequence, out end_sequence))
                                     {
-                                        Log.WarnFormat("Dash (-) expansion cannot parse max value '{0}' from sequence map '{1}' on form ({2}) field {3}", numericSequence[1], row.Sequence, row.FormNode, row.Field);
+                                        Log.WarnFormat("Dash (-) expansion cannot parse max value '{0}' from sequence map '{1}' on form ({2}) field {3}", sequenceParts[1], row.Sequence, row.FormNode, row.Field);
                                         break;
                                     }
                                     if (debugDash)
