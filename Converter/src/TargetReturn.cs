@@ -485,18 +485,18 @@ namespace Converter
                     sb.Append(occurrence.ToString("0000000"));
                 }
 
-                foreach (KeyValuePair<string, string> sequenceKey in Sequences)
+                foreach (KeyValuePair<string, string> sequenceEntry in Sequences)
                 {
                     // to save heaps of grief, trim off the seq values appended to this function
-                    string sequence = sequenceKey.Value.Trim();
+                    string sequence = sequenceEntry.Value.Trim();
                     // A $FORCE sequence is never written out, but a non-blank value keeps a short
                     // record from being dropped.
-                    if (sequenceKey.Key.StartsWith("$FORCE"))
+                    if (sequenceEntry.Key.StartsWith("$FORCE"))
                     {
-                        forceKey = sequenceKey.Value;
+                        forceKey = sequenceEntry.Value;
                     }
                     // keys that start with $ probably aren't meant to be written out
-                    if (!sequenceKey.Key.StartsWith("$") && !(String.IsNullOrEmpty(sequence)))
+                    if (!sequenceEntry.Key.StartsWith("$") && !(String.IsNullOrEmpty(sequence)))
                     {
                         string outKey;
                         // A key of the form "#<letters><number>", with one to three non-numeric
@@ -505,35 +505,35 @@ namespace Converter
                         // collapsed, followed by a space and the letters. If that entry is
                         // missing, Xlink.AUTOB64 is used. Keys that fit none of these forms, and
                         // functions that return empty, are skipped.
-                        if (sequenceKey.Key.StartsWith("#"))
+                        if (sequenceEntry.Key.StartsWith("#"))
                         {
                             // need to interpret the value
                             string forceValue = RecordId.Left(12).Trim();
                             while (forceValue.Contains("  ")) { forceValue = forceValue.Replace("  ", " "); }
                             string forceParam;
                             int forceValueInt;
-                            if (!sequenceKey.Key.Substring(1, 1).IsNumeric() && sequenceKey.Key.Substring(2).IsNumeric())
+                            if (!sequenceEntry.Key.Substring(1, 1).IsNumeric() && sequenceEntry.Key.Substring(2).IsNumeric())
                             {
-                                forceParam = sequenceKey.Key.Substring(1, 1);
-                                forceValueInt = int.Parse(sequenceKey.Key.Substring(2));
+                                forceParam = sequenceEntry.Key.Substring(1, 1);
+                                forceValueInt = int.Parse(sequenceEntry.Key.Substring(2));
                             }
-                            else if (!sequenceKey.Key.Substring(1, 2).IsNumeric() && sequenceKey.Key.Substring(3).IsNumeric())
+                            else if (!sequenceEntry.Key.Substring(1, 2).IsNumeric() && sequenceEntry.Key.Substring(3).IsNumeric())
                             {
-                                forceParam = sequenceKey.Key.Substring(1, 2);
-                                forceValueInt = int.Parse(sequenceKey.Key.Substring(3));
+                                forceParam = sequenceEntry.Key.Substring(1, 2);
+                                forceValueInt = int.Parse(sequenceEntry.Key.Substring(3));
                             }
-                            else if (!sequenceKey.Key.Substring(1, 3).IsNumeric() && sequenceKey.Key.Substring(4).IsNumeric())
+                            else if (!sequenceEntry.Key.Substring(1, 3).IsNumeric() && sequenceEntry.Key.Substring(4).IsNumeric())
                             {
-                                forceParam = sequenceKey.Key.Substring(1, 3);
-                                forceValueInt = int.Parse(sequenceKey.Key.Substring(4));
+                                forceParam = sequenceEntry.Key.Substring(1, 3);
+                                forceValueInt = int.Parse(sequenceEntry.Key.Substring(4));
                             }
                             else
                             {
-                                Log.ErrorFormat("TargetReturn.ToString:  Item {0} [{1}] # processing: invalid sequence value", RecordId, sequenceKey.Key);
+                                Log.ErrorFormat("TargetReturn.ToString:  Item {0} [{1}] # processing: invalid sequence value", RecordId, sequenceEntry.Key);
                                 continue;
                             }
                             forceValue = forceValue + " " + forceParam;
-                            if (debugTarget) { Log.DebugFormat("TargetReturn.ToString:  Item {0} [{1}] # processing: Looking up dictionary function {2}", forceValue, sequenceKey.Key, forceValue); }
+                            if (debugTarget) { Log.DebugFormat("TargetReturn.ToString:  Item {0} [{1}] # processing: Looking up dictionary function {2}", forceValue, sequenceEntry.Key, forceValue); }
                             string forceSeq;
                             if (Xlink.PoundDict.ContainsKey(forceValue))
                             {
@@ -541,21 +541,21 @@ namespace Converter
                             }
                             else
                             {
-                                if (debugTarget) { Log.DebugFormat("TargetReturn.ToString:  Item {0} [{1}] # processing: dictionary key of {2} not defined, using default AUTOB64.", RecordId, sequenceKey.Key, forceValue); }
+                                if (debugTarget) { Log.DebugFormat("TargetReturn.ToString:  Item {0} [{1}] # processing: dictionary key of {2} not defined, using default AUTOB64.", RecordId, sequenceEntry.Key, forceValue); }
                                 forceSeq = Xlink.AUTOB64(forceValueInt);
                             }
                             if (String.IsNullOrEmpty(forceSeq))
                             {
-                                if (debugTarget) { Log.WarnFormat("TargetReturn.ToString:  Item {0} [{1}] # processing: Function {2}({3} returned '{4}', skipping!", RecordId, sequenceKey.Key, forceValue, forceValueInt, forceSeq ?? "<NULL>"); }
+                                if (debugTarget) { Log.WarnFormat("TargetReturn.ToString:  Item {0} [{1}] # processing: Function {2}({3} returned '{4}', skipping!", RecordId, sequenceEntry.Key, forceValue, forceValueInt, forceSeq ?? "<NULL>"); }
                                 continue;
                             }
                             outKey = forceParam + forceSeq;
-                            if (debugTarget) { Log.DebugFormat("TargetReturn.ToString:  Item {0} [{1}] # processing: Function {2}({3} returned '{4}', creating sequence {5}", RecordId, sequenceKey.Key, forceValue, forceValueInt, forceSeq ?? "<NULL>", outKey); }
+                            if (debugTarget) { Log.DebugFormat("TargetReturn.ToString:  Item {0} [{1}] # processing: Function {2}({3} returned '{4}', creating sequence {5}", RecordId, sequenceEntry.Key, forceValue, forceValueInt, forceSeq ?? "<NULL>", outKey); }
                         }
                         else
                         {
                             // normal key
-                            outKey = sequenceKey.Key;
+                            outKey = sequenceEntry.Key;
                         }
 
                         // Each sequence is written as "[key]value", with the key cut to four
