@@ -508,49 +508,49 @@ namespace Converter
                         if (sequenceEntry.Key.StartsWith("#"))
                         {
                             // need to interpret the value
-                            string forceValue = RecordId.Left(12).Trim();
-                            while (forceValue.Contains("  ")) { forceValue = forceValue.Replace("  ", " "); }
-                            string forceParam;
-                            int forceValueInt;
+                            string poundKey = RecordId.Left(12).Trim();
+                            while (poundKey.Contains("  ")) { poundKey = poundKey.Replace("  ", " "); }
+                            string poundLetters;
+                            int poundNumber;
                             if (!sequenceEntry.Key.Substring(1, 1).IsNumeric() && sequenceEntry.Key.Substring(2).IsNumeric())
                             {
-                                forceParam = sequenceEntry.Key.Substring(1, 1);
-                                forceValueInt = int.Parse(sequenceEntry.Key.Substring(2));
+                                poundLetters = sequenceEntry.Key.Substring(1, 1);
+                                poundNumber = int.Parse(sequenceEntry.Key.Substring(2));
                             }
                             else if (!sequenceEntry.Key.Substring(1, 2).IsNumeric() && sequenceEntry.Key.Substring(3).IsNumeric())
                             {
-                                forceParam = sequenceEntry.Key.Substring(1, 2);
-                                forceValueInt = int.Parse(sequenceEntry.Key.Substring(3));
+                                poundLetters = sequenceEntry.Key.Substring(1, 2);
+                                poundNumber = int.Parse(sequenceEntry.Key.Substring(3));
                             }
                             else if (!sequenceEntry.Key.Substring(1, 3).IsNumeric() && sequenceEntry.Key.Substring(4).IsNumeric())
                             {
-                                forceParam = sequenceEntry.Key.Substring(1, 3);
-                                forceValueInt = int.Parse(sequenceEntry.Key.Substring(4));
+                                poundLetters = sequenceEntry.Key.Substring(1, 3);
+                                poundNumber = int.Parse(sequenceEntry.Key.Substring(4));
                             }
                             else
                             {
                                 Log.ErrorFormat("TargetReturn.ToString:  Item {0} [{1}] # processing: invalid sequence value", RecordId, sequenceEntry.Key);
                                 continue;
                             }
-                            forceValue = forceValue + " " + forceParam;
-                            if (debugTarget) { Log.DebugFormat("TargetReturn.ToString:  Item {0} [{1}] # processing: Looking up dictionary function {2}", forceValue, sequenceEntry.Key, forceValue); }
-                            string forceSeq;
-                            if (Xlink.PoundDict.ContainsKey(forceValue))
+                            poundKey = poundKey + " " + poundLetters;
+                            if (debugTarget) { Log.DebugFormat("TargetReturn.ToString:  Item {0} [{1}] # processing: Looking up dictionary function {2}", poundKey, sequenceEntry.Key, poundKey); }
+                            string poundSeq;
+                            if (Xlink.PoundDict.ContainsKey(poundKey))
                             {
-                                forceSeq = Xlink.PoundDict[forceValue](forceValueInt);
+                                poundSeq = Xlink.PoundDict[poundKey](poundNumber);
                             }
                             else
                             {
-                                if (debugTarget) { Log.DebugFormat("TargetReturn.ToString:  Item {0} [{1}] # processing: dictionary key of {2} not defined, using default AUTOB64.", RecordId, sequenceEntry.Key, forceValue); }
-                                forceSeq = Xlink.AUTOB64(forceValueInt);
+                                if (debugTarget) { Log.DebugFormat("TargetReturn.ToString:  Item {0} [{1}] # processing: dictionary key of {2} not defined, using default AUTOB64.", RecordId, sequenceEntry.Key, poundKey); }
+                                poundSeq = Xlink.AUTOB64(poundNumber);
                             }
-                            if (String.IsNullOrEmpty(forceSeq))
+                            if (String.IsNullOrEmpty(poundSeq))
                             {
-                                if (debugTarget) { Log.WarnFormat("TargetReturn.ToString:  Item {0} [{1}] # processing: Function {2}({3} returned '{4}', skipping!", RecordId, sequenceEntry.Key, forceValue, forceValueInt, forceSeq ?? "<NULL>"); }
+                                if (debugTarget) { Log.WarnFormat("TargetReturn.ToString:  Item {0} [{1}] # processing: Function {2}({3} returned '{4}', skipping!", RecordId, sequenceEntry.Key, poundKey, poundNumber, poundSeq ?? "<NULL>"); }
                                 continue;
                             }
-                            outKey = forceParam + forceSeq;
-                            if (debugTarget) { Log.DebugFormat("TargetReturn.ToString:  Item {0} [{1}] # processing: Function {2}({3} returned '{4}', creating sequence {5}", RecordId, sequenceEntry.Key, forceValue, forceValueInt, forceSeq ?? "<NULL>", outKey); }
+                            outKey = poundLetters + poundSeq;
+                            if (debugTarget) { Log.DebugFormat("TargetReturn.ToString:  Item {0} [{1}] # processing: Function {2}({3} returned '{4}', creating sequence {5}", RecordId, sequenceEntry.Key, poundKey, poundNumber, poundSeq ?? "<NULL>", outKey); }
                         }
                         else
                         {
