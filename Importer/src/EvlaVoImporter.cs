@@ -1004,7 +1004,7 @@ namespace Importer
                 //
                 // Build business worksheets
                 // Schedule L (1120) records required
-                // Done: Balance sheet report structures.  For 1120, 1120S, 1065
+                // Balance sheet report structures for 1120, 1120S, 1065
                 //
                 if (debugEvlaVo) { Log.Debug("EvlaVoImporter.GetReturn: Processing business worksheets"); }
                 ts2 = DateTime.Now;

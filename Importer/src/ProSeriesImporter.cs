@@ -2018,7 +2018,7 @@ namespace Importer
                             else
                             {
                                 // Non-partnership SCHF assets still get copied. The parent SCHF
-                                // was renamed to _DNC at 1941, but skip is not set, so it does not
+                                // was renamed to _DNC above, but skip is not set, so it does not
                                 // block them.
                                 node.SetAttribute("ActivityID", "1 ACT 2_ASSET");
                             }
