@@ -290,10 +290,8 @@ namespace Importer
                     Log.InfoFormat("Skipping empty return ({0} of {1})", index + 1, Clients.Count);
                     continue;
                 }
-                string returnID = client.ID;
-
                 counter++;
-                returns.Add(returnID);
+                returns.Add(client.ID);
             }
             Log.Debug("EvlaVoImporter.GetReturnList sorting list");
             returns.Sort();

@@ -273,9 +273,7 @@ namespace Importer
                     continue;
                 }
 
-                string rID = Cli.ID;
-
-                list.Add(rID);
+                list.Add(Cli.ID);
              }
 
             Log.Debug("ProSeriesImporter.GetReturnList sorting list");
