@@ -186,7 +186,7 @@ namespace Importer
                         Log.DebugFormat("No tax return files loaded from {0} ({1})!", fullpath, (tlist == null ? "null" : "zero"));
                     }
 
-                    fullpath = productFolder + (string)patterns.GetValue(0);
+                    fullpath = productFolder + patterns[0];
                     if (debugEvlaVo)
                     {
                         Log.DebugFormat("Attempting to load EvlaVo {1} from {0}", fullpath, sysType);
@@ -202,7 +202,7 @@ namespace Importer
                         Log.DebugFormat("No tax return files loaded from {0} ({1})!", fullpath, (tlist == null ? "null" : "zero"));
                     }
 
-                    fullpath = productFolder + (string)patterns.GetValue(1);
+                    fullpath = productFolder + patterns[1];
                     if (debugEvlaVo)
                     {
                         Log.DebugFormat("Attempting to load EvlaVo {1} from {0}", fullpath, sysType);
