@@ -1381,7 +1381,7 @@ namespace Importer
                                                        staccumElement, stdeprElement;
 
                 // svcdtDate stays MinValue when svc_dt is missing or unparsable, which makes the
-                // 2023 test below false.
+                // tax-year test below false.
                 DateTime svcdtDate = DateTime.MinValue;
 
                 decimal sec179 = 0, spec179 = 0;
@@ -1459,12 +1459,12 @@ namespace Importer
                 if (fedAdjBonus == 0 && stAdjBonus == 0 && fStSpecBonus == 0 && sStSpecBonus == 0) declspecValue = "X";
 
                 // Accumulated values are floored at zero. The service-year branch subtracts the
-                // 179 and special bonus only for assets placed in service in 2023; other years
+                // 179 and special bonus only for assets placed in service in the tax year; other years
                 // keep st_depr unchanged. Example: accum=5000, ded=1000, spec_adj=300 gives
                 // fedAccum=3700.
                 decimal fedAccumDepr = Math.Max(accumBasis - sec179 - stAdjBonus, 0), // Accum minus excess
                         stAccumDepr = Math.Max(slAccum - fStSpec179 - sStSpecBonus, 0),  // Accum minus excess
-                        stDepr = svcdtDate.Year == 2023
+                        stDepr = svcdtDate.Year == ConverterUtil.Util.ITAX_YEAR
                                     ? sl179Accum - fStSpec179 - fStSpecBonus
                                     : sl179Accum;                        // Accum minus excess
 

@@ -588,7 +588,7 @@ namespace Importer
                         // FYENDMO 12 gives 20230101 to 20231231. A value outside 1 to 12 that
                         // still parses (such as 13 or 0) yields months 2 or 1. A negative value
                         // gives a month below 1, and the DateTime constructor throws on it.
-                        DateTime date1 = new DateTime(2023, FYMON % 12 + 1, 1);
+                        DateTime date1 = new DateTime(Util.ITAX_YEAR, FYMON % 12 + 1, 1);
                         DateTime date2 = date1.AddYears(1);
                         // The end date is one day before the same month a year later, so leap
                         // years and month lengths are handled by DateTime itself.
@@ -747,9 +747,9 @@ namespace Importer
             // Allowable NOL lookback in years....
             for (int NDX = 1; NDX < (NOL_COUNT + 1); NDX++)
             {
-                // NOLYear[0] is never filled or read. Index n holds the year n years before 2023,
+                // NOLYear[0] is never filled or read. Index n holds the year n years before the tax year,
                 // so NDX 1 is 2022 and NDX 20 is 2003.
-                NOLYear[NDX] = 2023 - NDX;
+                NOLYear[NDX] = Util.ITAX_YEAR - NDX;
             }
 
             XmlElement theForm = Doc.GetForm("FNOLWKS");
