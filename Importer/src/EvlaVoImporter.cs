@@ -315,7 +315,7 @@ namespace Importer
             string taxpayerSSN, dataXML;
             DateTime tsTotal = DateTime.Now; // total time
 
-            DateTime ts2 = DateTime.Now;
+            DateTime tsStep = DateTime.Now;
 
             if (debugEvlaVo) { Log.Debug("EvlaVoImporter.GetReturn searching for return"); }
 
@@ -372,7 +372,7 @@ namespace Importer
 
             if (debugEvlaVo)
             {
-                Log.DebugFormat("EvlaVoImporter.GetReturn.Perf: Return {0} Loaded XML in {1} seconds", client.ID, (DateTime.Now - ts2).TotalSeconds);
+                Log.DebugFormat("EvlaVoImporter.GetReturn.Perf: Return {0} Loaded XML in {1} seconds", client.ID, (DateTime.Now - tsStep).TotalSeconds);
             }
             //
             // Preprocess file into XmlDocument
@@ -386,7 +386,7 @@ namespace Importer
             }
             if (debugEvlaVo)
             {
-                Log.DebugFormat("EvlaVoImporter.GetReturn.Perf: Return {0} Loaded XML and regex in {1} seconds", client.ID, (DateTime.Now - ts2).TotalSeconds);
+                Log.DebugFormat("EvlaVoImporter.GetReturn.Perf: Return {0} Loaded XML and regex in {1} seconds", client.ID, (DateTime.Now - tsStep).TotalSeconds);
             }
 
 
@@ -419,11 +419,11 @@ namespace Importer
             XmlElement root = (XmlElement)doc.SelectSingleNode("/TAXRETURN");
 
             if (debugEvlaVo) { Log.Debug("EvlaVoImporter: Iterate through all nodes"); }
-            ts2 = DateTime.Now;
+            tsStep = DateTime.Now;
             try
             {
                 List<int> uniqueRecordcode = new List<int>();
-                DateTime ts3 = DateTime.Now;
+                DateTime tsPart = DateTime.Now;
                 TimeSpan emptyTime = TimeSpan.Zero,
                          dupeTime = TimeSpan.Zero,
                          caseTime = TimeSpan.Zero,
@@ -446,7 +446,7 @@ namespace Importer
                                             taxform.GetAttribute("NAME"), taxform.GetAttribute("INSTANCEMAJOR"));
                         }
 
-                        ts3 = DateTime.Now;
+                        tsPart = DateTime.Now;
                         // Records with no fields are only renamed to BLANK_<name>. They skip
                         // dedupe, renaming and address handling.
                         if (taxform.GetFieldCount() == 0)
@@ -455,8 +455,8 @@ namespace Importer
                         }
                         else
                         {
-                            emptyTime += DateTime.Now - ts3;
-                            ts3 = DateTime.Now;
+                            emptyTime += DateTime.Now - tsPart;
+                            tsPart = DateTime.Now;
                             // Duplicate detection compares hash codes of the whole inner XML. Two
                             // different records that happen to collide would also be flagged as
                             // duplicates.
@@ -473,8 +473,8 @@ namespace Importer
                             {
                                 uniqueRecordcode.Add(hash);
                             }
-                            dupeTime += DateTime.Now - ts3;
-                            ts3 = DateTime.Now;
+                            dupeTime += DateTime.Now - tsPart;
+                            tsPart = DateTime.Now;
                             if (taxform.HasAttribute("NAME"))
                             {
                                 // The upper-case check compares against the original NAME. The
@@ -502,11 +502,11 @@ namespace Importer
                                     taxform.SetAttribute("NAME", originalFormOrWorksheet);
                                 }
                             }
-                            caseTime += DateTime.Now - ts3;
-                            ts3 = DateTime.Now;
+                            caseTime += DateTime.Now - tsPart;
+                            tsPart = DateTime.Now;
                             //
                             // Lower-case all fields
-                            ts3 = DateTime.Now;
+                            tsPart = DateTime.Now;
                             foreach (XmlNode fieldNode in taxform.ChildNodes)
                             {
                                 if (fieldNode is XmlElement)
@@ -524,8 +524,8 @@ namespace Importer
                                     }
                                 }
                             }
-                            lowerTime += DateTime.Now - ts3;
-                            ts3 = DateTime.Now;
+                            lowerTime += DateTime.Now - tsPart;
+                            tsPart = DateTime.Now;
                             //
                             // Set up meaningful attributes for many records
                             //
@@ -534,7 +534,7 @@ namespace Importer
                                     taxform.SetAttribute("_" + nameattrstr, taxform.GetFieldData(nameattrstr));
                                 }
                             }
-                            setupTime += DateTime.Now - ts3;
+                            setupTime += DateTime.Now - tsPart;
 
                             //
                             // Update form codes that aren't clear enough
@@ -545,7 +545,7 @@ namespace Importer
                                 taxform.SetAttribute("NAME", originalFormOrWorksheet);
                             }
 
-                            ts3 = DateTime.Now;
+                            tsPart = DateTime.Now;
                             //
                             // Process and update foreign addresses
                             if (taxform.HasAttribute("NAME"))
@@ -597,7 +597,7 @@ namespace Importer
                                     }
                                 }
                             }
-                            foreignTime += DateTime.Now - ts3;
+                            foreignTime += DateTime.Now - tsPart;
                         }
                     }
                 }
@@ -634,13 +634,13 @@ namespace Importer
             }
             if (debugEvlaVo)
             {
-                Log.DebugFormat("EvlaVoImporter.GetReturn.Perf: Return {0} Iterate through all nodes: {1} seconds", client.ID, (DateTime.Now - ts2).TotalSeconds);
+                Log.DebugFormat("EvlaVoImporter.GetReturn.Perf: Return {0} Iterate through all nodes: {1} seconds", client.ID, (DateTime.Now - tsStep).TotalSeconds);
             }
 
             //
             // Remove Duplicates
             //
-            ts2 = DateTime.Now;
+            tsStep = DateTime.Now;
             // Duplicates are kept in debug mode so they can be inspected in saved output. They
             // still stay out of the link maps.
             if (!debugEvlaVo)
@@ -657,7 +657,7 @@ namespace Importer
                     }
                 }
             }
-            ts2 = DateTime.Now;
+            tsStep = DateTime.Now;
             //
             //  Fixup FEES worksheets
             //      <TAXFORM name="fees">
@@ -679,13 +679,13 @@ namespace Importer
 
             if (debugEvlaVo)
             {
-                Log.DebugFormat("EvlaVoImporter.GetReturn.Perf: Return {0} Fixing up fee record id: {1} seconds", client.ID, (DateTime.Now - ts2).TotalSeconds);
+                Log.DebugFormat("EvlaVoImporter.GetReturn.Perf: Return {0} Fixing up fee record id: {1} seconds", client.ID, (DateTime.Now - tsStep).TotalSeconds);
             }
 
             //  Disambiguate non-dependents
             if (client.WhichSystem == modConstants.SysType.Individual)
             {
-                ts2 = DateTime.Now;
+                tsStep = DateTime.Now;
 
                 if (debugEvlaVo) {Log.Debug("EvlaVoImporter: Flag non dependents");}
                 list = doc.SelectNodes("TAXRETURN/TAXFORM [ @NAME='DEP_CHIL']");
@@ -713,10 +713,10 @@ namespace Importer
                 }
                 if (debugEvlaVo)
                 {
-                    Log.DebugFormat("EvlaVoImporter.GetReturn.Perf: Return {0} Flag non dependents: {1} seconds", client.ID, (DateTime.Now - ts2).TotalSeconds);
+                    Log.DebugFormat("EvlaVoImporter.GetReturn.Perf: Return {0} Flag non dependents: {1} seconds", client.ID, (DateTime.Now - tsStep).TotalSeconds);
                 }
 
-                ts2 = DateTime.Now;
+                tsStep = DateTime.Now;
 
                 //
                 //  Fixup Schedule B records to reflect Interest/Dividend information
@@ -759,10 +759,10 @@ namespace Importer
                 }
                 if (debugEvlaVo)
                 {
-                    Log.DebugFormat("EvlaVoImporter.GetReturn.Perf: Return {0} Flag Schedule B worksheets: {1} seconds", client.ID, (DateTime.Now - ts2).TotalSeconds);
+                    Log.DebugFormat("EvlaVoImporter.GetReturn.Perf: Return {0} Flag Schedule B worksheets: {1} seconds", client.ID, (DateTime.Now - tsStep).TotalSeconds);
                 }
 
-                ts2 = DateTime.Now;
+                tsStep = DateTime.Now;
                 if (debugEvlaVo) {Log.Debug("EvlaVoImporter: Flag Schedule B interest records");}
                 list = doc.SelectNodes("TAXRETURN/TAXFORM [ @NAME='SCH_BWKSINT']");
 
@@ -809,10 +809,10 @@ namespace Importer
                 }
                 if (debugEvlaVo)
                 {
-                    Log.DebugFormat("EvlaVoImporter.GetReturn.Perf: Return {0} Flag Schedule B interest records: {1} seconds", client.ID, (DateTime.Now - ts2).TotalSeconds);
+                    Log.DebugFormat("EvlaVoImporter.GetReturn.Perf: Return {0} Flag Schedule B interest records: {1} seconds", client.ID, (DateTime.Now - tsStep).TotalSeconds);
                 }
 
-                ts2 = DateTime.Now;
+                tsStep = DateTime.Now;
                 if (debugEvlaVo) {Log.Debug("EvlaVoImporter: Flag short/long term schedule D");}
                 list = doc.SelectNodes("TAXRETURN/TAXFORM [ @NAME='SCH_DWKS']");
 
@@ -831,7 +831,7 @@ namespace Importer
 
                 if (debugEvlaVo)
                 {
-                    Log.DebugFormat("EvlaVoImporter.GetReturn.Perf: Return {0} Flag schedule D worksheets: {1} seconds", client.ID, (DateTime.Now - ts2).TotalSeconds);
+                    Log.DebugFormat("EvlaVoImporter.GetReturn.Perf: Return {0} Flag schedule D worksheets: {1} seconds", client.ID, (DateTime.Now - tsStep).TotalSeconds);
                 }
                 //
                 //  Fixup Schedule E records: non-rental records are renamed SCH_EWKS_<e_type>,
@@ -841,7 +841,7 @@ namespace Importer
                 //
                 // Flag records in Sch E
                 //
-                ts2 = DateTime.Now;
+                tsStep = DateTime.Now;
                 if (debugEvlaVo) { Log.Debug("EvlaVoImporter: Sched E: Flag Schedule E records"); }
                 list = doc.SelectNodes("TAXRETURN/TAXFORM [ @NAME='SCH_EWKS']");
                 int formOcurrance = 0;
@@ -873,13 +873,13 @@ namespace Importer
 
                 if (debugEvlaVo)
                 {
-                    Log.DebugFormat("EvlaVoImporter.GetReturn.Perf: Return {0} Flag Schedule E worksheets: {1} seconds", client.ID, (DateTime.Now - ts2).TotalSeconds);
+                    Log.DebugFormat("EvlaVoImporter.GetReturn.Perf: Return {0} Flag Schedule E worksheets: {1} seconds", client.ID, (DateTime.Now - tsStep).TotalSeconds);
                 }
 
                 //
                 //  Tag F1065, F1120S records if they are marked as disposed, make a new record name 
                 //
-                ts2 = DateTime.Now;
+                tsStep = DateTime.Now;
                 List<string> forms = new List<string>();
                 forms.Add("F1065");
                 forms.Add("F1120S");
@@ -909,7 +909,7 @@ namespace Importer
                 }
                 if (debugEvlaVo)
                 {
-                    Log.DebugFormat("EvlaVoImporter.GetReturn.Perf: Return {0} Flag disposed forms: {1} seconds", client.ID, (DateTime.Now - ts2).TotalSeconds);
+                    Log.DebugFormat("EvlaVoImporter.GetReturn.Perf: Return {0} Flag disposed forms: {1} seconds", client.ID, (DateTime.Now - tsStep).TotalSeconds);
                 }
 
 
@@ -1005,12 +1005,12 @@ namespace Importer
                 // Balance sheet report structures for 1120, 1120S, 1065
                 //
                 if (debugEvlaVo) { Log.Debug("EvlaVoImporter.GetReturn: Processing business worksheets"); }
-                ts2 = DateTime.Now;
+                tsStep = DateTime.Now;
                 {
                     // Balance Sheet statements
-                    int counter = 0, liabCount = 0;
+                    int assetCount = 0, liabCount = 0;
                     {
-                        counter = 0;
+                        assetCount = 0;
                         liabCount = 0;
                         int equCount = 0;
                         int incCount = 0, decCount = 0, income = 0, deduct = 0;
@@ -1045,10 +1045,10 @@ namespace Importer
                                         case "OI":
                                         case "OA":
                                             // Asset 
-                                            counter++;
+                                            assetCount++;
 
                                             stmt.SetAttribute("NAME", "BALANCESHEET_ASSET"); // tell processor to do 'balance sheet' processing
-                                            stmt.SetAttribute("INSTANCEMAJOR", counter);
+                                            stmt.SetAttribute("INSTANCEMAJOR", assetCount);
                                             break;
 
                                         case "CL":
@@ -1213,7 +1213,7 @@ namespace Importer
                     }
                 }
             }
-            ts2 = DateTime.Now;
+            tsStep = DateTime.Now;
             if (debugEvlaVo) { Log.Debug("EvlaVoImporter: Processing Linkid maps..."); }
 
             //
@@ -1277,7 +1277,7 @@ namespace Importer
             staticMaps.Add("LINKINST", linkid2forminstMap);
             if (debugEvlaVo)
             {
-                Log.DebugFormat("EvlaVoImporter.GetReturn.Perf: Return {0} Build linkid maps: {1} seconds", client.ID, (DateTime.Now - ts2).TotalSeconds);
+                Log.DebugFormat("EvlaVoImporter.GetReturn.Perf: Return {0} Build linkid maps: {1} seconds", client.ID, (DateTime.Now - tsStep).TotalSeconds);
             }
 
             //
@@ -1286,7 +1286,7 @@ namespace Importer
             //    so we'll have to do another loop
             //
             if (debugEvlaVo) { Log.Debug("EvlaVoImporter: Processing Link from..."); }
-            ts2 = DateTime.Now;
+            tsStep = DateTime.Now;
 
             // The second pass is required because a link_from can appear before the form carrying
             // the matching link_id. The maps must be complete before any link_from is resolved.
@@ -1338,7 +1338,7 @@ namespace Importer
             }
             if (debugEvlaVo)
             {
-                Log.DebugFormat("EvlaVoImporter.GetReturn.Perf: Return {0} Set up link_from attributes: {1} seconds", client.ID, (DateTime.Now - ts2).TotalSeconds);
+                Log.DebugFormat("EvlaVoImporter.GetReturn.Perf: Return {0} Set up link_from attributes: {1} seconds", client.ID, (DateTime.Now - tsStep).TotalSeconds);
             }
 
             //
@@ -1347,7 +1347,7 @@ namespace Importer
             //      create numeric 'hard' attributes on the source TS asset record for use later during computations.
             //
 
-            ts2 = DateTime.Now;
+            tsStep = DateTime.Now;
             if (debugEvlaVo) { Log.Debug("EvlaVoImporter: Processing assets/DEPR records"); }
             list = doc.SelectNodes("TAXRETURN/TAXFORM [ @NAME='DEPR']");
 
@@ -1483,24 +1483,24 @@ namespace Importer
             }
             if (debugEvlaVo)
             {
-                Log.DebugFormat("EvlaVoImporter.GetReturn.Perf: Return {0} Process depreciation records: {1} seconds", client.ID, (DateTime.Now - ts2).TotalSeconds);
+                Log.DebugFormat("EvlaVoImporter.GetReturn.Perf: Return {0} Process depreciation records: {1} seconds", client.ID, (DateTime.Now - tsStep).TotalSeconds);
             }
 
             //
             //  Processing Statement records into "flat" data records
             //
 
-            ts2 = DateTime.Now;
+            tsStep = DateTime.Now;
             if (debugEvlaVo) { Log.Debug("EvlaVoImporter: Processing statement records"); }
             // Find statements
-            string[] statestatementTypes = { "SUPP_STM", "SUPP_STM_C_OE", "SCH_ESTM", "SUPP_STM_F_OE", "SUPP_STM_DEPR_AE" };
-            foreach (String statestatementType in statestatementTypes)
+            string[] statementTypes = { "SUPP_STM", "SUPP_STM_C_OE", "SCH_ESTM", "SUPP_STM_F_OE", "SUPP_STM_DEPR_AE" };
+            foreach (String statementType in statementTypes)
             {
-                string newStatementBaseType = "TBL_" + statestatementType;
+                string newStatementBaseType = "TBL_" + statementType;
 
-                if (debugEvlaVo) { Log.DebugFormat("EvlaVoImporter: Processing {0} statement records into {1}", statestatementType, newStatementBaseType); }
-                list = doc.SelectNodes("TAXRETURN/TAXFORM [ @NAME='" + statestatementType + "']");
-                if (debugEvlaVo) { Log.DebugFormat("EvlaVoImporter: {0} {1} statement records", list.Count, statestatementType); }
+                if (debugEvlaVo) { Log.DebugFormat("EvlaVoImporter: Processing {0} statement records into {1}", statementType, newStatementBaseType); }
+                list = doc.SelectNodes("TAXRETURN/TAXFORM [ @NAME='" + statementType + "']");
+                if (debugEvlaVo) { Log.DebugFormat("EvlaVoImporter: {0} {1} statement records", list.Count, statementType); }
 
                 // SUPP_STM rows are grouped per parent form name, giving TBL_SUPP_STM_<form>. The
                 // other statement types share one TBL_ name and are told apart only by OCCUR.
@@ -1509,7 +1509,7 @@ namespace Importer
                     foreach (XmlElement stmt in list)
                     {
                         if (debugEvlaVo) { Log.DebugFormat("EvlaVoImporter: Processing statement record {0}", ConverterUtil.Util.GetFullXPathFromNode(stmt)); }
-                        string newStatementType = "TBL_" + statestatementType;
+                        string newStatementType = "TBL_" + statementType;
                         XmlElement linkidElement = (XmlElement)stmt.SelectSingleNode("FIELD [ @NAME='link_from']");
                         if (linkidElement == null)
                         {
@@ -1535,7 +1535,7 @@ namespace Importer
                             {
                                 if (debugEvlaVo) { Log.DebugFormat("EvlaVoImporter: cannot identify parent form for statement with link id {0}", linkfrom); }
                             }
-                            if ((statestatementType == "SUPP_STM") && !String.IsNullOrEmpty(formName))
+                            if ((statementType == "SUPP_STM") && !String.IsNullOrEmpty(formName))
                             {
                                 newStatementType = newStatementType + "_" + formName;
                             }
@@ -1633,7 +1633,7 @@ namespace Importer
             }
             if (debugEvlaVo)
             {
-                Log.DebugFormat("EvlaVoImporter.GetReturn.Perf: Return {0} Flatten statement records: {1} seconds", client.ID, (DateTime.Now - ts2).TotalSeconds);
+                Log.DebugFormat("EvlaVoImporter.GetReturn.Perf: Return {0} Flatten statement records: {1} seconds", client.ID, (DateTime.Now - tsStep).TotalSeconds);
             }
             //
             // Generic mapping form and tax type
@@ -1663,12 +1663,12 @@ namespace Importer
                 {
                     if (debugEvlaVo) { Log.Debug("EvlaVoImporter.GetReturn: Processing business 'Schedule E' (8825) worksheets"); }
 
-                    XmlNodeList list2 = root.GetForms("SCH_EWKS");
-                    if (debugEvlaVo) { Log.DebugFormat("EvlaVoImporter.GetReturn: Processing {0} 8825 worksheets", list2.Count); }
+                    XmlNodeList scheduleEWorksheets = root.GetForms("SCH_EWKS");
+                    if (debugEvlaVo) { Log.DebugFormat("EvlaVoImporter.GetReturn: Processing {0} 8825 worksheets", scheduleEWorksheets.Count); }
 
                     // Business Schedule E worksheets are renamed F8825_PROP after the link maps
                     // were built. Statements linked to them still refer to SCH_EWKS.
-                    foreach (XmlElement worksheet in list2)
+                    foreach (XmlElement worksheet in scheduleEWorksheets)
                     {
                         worksheet.SetAttribute("OLDNAME", worksheet.GetAttribute("NAME"));
                         worksheet.SetAttribute("NAME", "F8825_PROP");
@@ -1676,17 +1676,17 @@ namespace Importer
                     }
 
 
-                    XmlNodeList list3 = root.GetForms("TBL_SCH_ESTM");
-                    if (debugEvlaVo) { Log.DebugFormat("EvlaVoImporter.GetReturn: Processing {0} 8825 expense worksheets", list3.Count); }
+                    XmlNodeList expenseStatements = root.GetForms("TBL_SCH_ESTM");
+                    if (debugEvlaVo) { Log.DebugFormat("EvlaVoImporter.GetReturn: Processing {0} 8825 expense worksheets", expenseStatements.Count); }
 
                     XmlElement incbpage = null;
-                    if (list3.Count > 0)
+                    if (expenseStatements.Count > 0)
                     {
                         incbpage = root.GetOrAddForm("INCS_B");
                     }
 
 
-                    foreach (XmlElement worksheet in list3)
+                    foreach (XmlElement worksheet in expenseStatements)
                     {
                         int prop_occur = worksheet.GetAttributeInt("OCCUR");
 
@@ -1710,7 +1710,7 @@ namespace Importer
                                 string desc = worksheet.GetFieldData(strFld);
                                 if (debugEvlaVo) { Log.DebugFormat("... adding {0} as codfe 29 property {1}", desc, prop_occur); }
 
-                                // incbpage is non-null here because it was created whenever list3
+                                // incbpage is non-null here because it was created whenever expenseStatements
                                 // has any entries.
                                 incbpage.AppendRow(desc, "29", prop_occur.ToString());
                             }
@@ -1733,18 +1733,18 @@ namespace Importer
             //
             // Initialize VariableMaps for ImportInterface return
             //
-            Dictionary<string, string> ts_varMaps0;
-            Dictionary<string, string> tsin_varMaps0;
-            Dictionary<string, string> tsors_varMaps0;
-            Dictionary<string, string> tsname_varMaps0;
-            Dictionary<string, string> tsfname_varMaps0;
-            Dictionary<string, string> tslname_varMaps0;
-            ts_varMaps0 = new Dictionary<string, string>();
-            tsin_varMaps0 = new Dictionary<string, string>(3);
-            tsors_varMaps0 = new Dictionary<string, string>(2);
-            tsfname_varMaps0 = new Dictionary<string, string>(3);
-            tslname_varMaps0 = new Dictionary<string, string>(3);
-            tsname_varMaps0 = new Dictionary<string, string>(3);
+            Dictionary<string, string> ts_varMaps;
+            Dictionary<string, string> tsin_varMaps;
+            Dictionary<string, string> tsors_varMaps;
+            Dictionary<string, string> tsname_varMaps;
+            Dictionary<string, string> tsfname_varMaps;
+            Dictionary<string, string> tslname_varMaps;
+            ts_varMaps = new Dictionary<string, string>();
+            tsin_varMaps = new Dictionary<string, string>(3);
+            tsors_varMaps = new Dictionary<string, string>(2);
+            tsfname_varMaps = new Dictionary<string, string>(3);
+            tslname_varMaps = new Dictionary<string, string>(3);
+            tsname_varMaps = new Dictionary<string, string>(3);
             try
             {
                 // Build Variables for BizContext substitutions
@@ -1773,9 +1773,9 @@ namespace Importer
                     if (element != null)
                     {
                         secondarySSN = element.GetAttribute("DATA");
-                        tsin_varMaps0.Add("S", secondarySSN);
-                        tsors_varMaps0.Add(secondarySSN, "2");
-                        tsors_varMaps0.Add("S", "2");
+                        tsin_varMaps.Add("S", secondarySSN);
+                        tsors_varMaps.Add(secondarySSN, "2");
+                        tsors_varMaps.Add("S", "2");
                     }
                     // ----------------- FIRST
                     string primaryFirst = null;
@@ -1786,15 +1786,15 @@ namespace Importer
                     if (element != null)
                     {
                         primaryFirst = element.GetAttribute("DATA");
-                        tsfname_varMaps0.Add("T", primaryFirst);
-                        tsfname_varMaps0.Add(" ", primaryFirst);
+                        tsfname_varMaps.Add("T", primaryFirst);
+                        tsfname_varMaps.Add(" ", primaryFirst);
 
                     }
                     element = (XmlElement)clientNode.SelectSingleNode("FIELD [ @NAME='sec_first']");
                     if (element != null)
                     {
                         secondaryFirst = element.GetAttribute("DATA");
-                        tsfname_varMaps0.Add("S", secondaryFirst);
+                        tsfname_varMaps.Add("S", secondaryFirst);
                     }
                     string primaryMiddle = null;
                     string secondaryMiddle = null;
@@ -1810,19 +1810,19 @@ namespace Importer
                     if (element != null)
                     {
                         primaryLast = element.GetAttribute("DATA");
-                        tslname_varMaps0.Add("T", primaryLast);
-                        tslname_varMaps0.Add(" ", primaryLast);
+                        tslname_varMaps.Add("T", primaryLast);
+                        tslname_varMaps.Add(" ", primaryLast);
                     }
                     element = (XmlElement)clientNode.SelectSingleNode("FIELD [ @NAME='sec_last']");
                     if (element != null)
                     {
                         secondaryLast = element.GetAttribute("DATA");
-                        tslname_varMaps0.Add("S", secondaryLast);
+                        tslname_varMaps.Add("S", secondaryLast);
                     }
                     else if ((secondarySSN != null) && (secondarySSN.Length > 0))
                     {
                         secondaryLast = primaryLast;
-                        tslname_varMaps0.Add("S", secondaryLast);
+                        tslname_varMaps.Add("S", secondaryLast);
                     }
 
                     string primarySuffix = null;
@@ -1839,11 +1839,11 @@ namespace Importer
                         (primaryFirst + " " + primaryMiddle + " " + primaryLast + " " + primarySuffix).Replace("  ", " ").Trim();
                     if (consolName.Length > 0)
                     {
-                        if (primarySSN != null) { tsname_varMaps0.Add(primarySSN, consolName); }
-                        tsname_varMaps0.Add("T", consolName);
-                        tsname_varMaps0.Add(" ", consolName);
+                        if (primarySSN != null) { tsname_varMaps.Add(primarySSN, consolName); }
+                        tsname_varMaps.Add("T", consolName);
+                        tsname_varMaps.Add(" ", consolName);
                     }
-                    ts_varMaps0.Add("$TNAME", consolName ?? "");
+                    ts_varMaps.Add("$TNAME", consolName ?? "");
 
                     string spousename =
                         (secondaryFirst + " " + secondaryMiddle + " " +
@@ -1851,10 +1851,10 @@ namespace Importer
                     // A spouse name of one character or less is not mapped.
                     if (spousename.Length > 1)
                     {
-                        tsname_varMaps0.Add("S", spousename);
-                        tsname_varMaps0.Add(secondarySSN, spousename);
+                        tsname_varMaps.Add("S", spousename);
+                        tsname_varMaps.Add(secondarySSN, spousename);
                     }
-                    ts_varMaps0.Add("$SNAME", spousename ?? "");
+                    ts_varMaps.Add("$SNAME", spousename ?? "");
 
                     // Joint taxpayers not resolvable in spreadsheet export for names
                     if ((secondarySSN != null) && (secondarySSN.Length > 0))
@@ -1875,15 +1875,15 @@ namespace Importer
                                               secondaryFirst + " " + secondaryMiddle + " " + primaryLast).Replace("  ", " ");
                         }
 
-                        tsfname_varMaps0.Add("J", jointFirst);
-                        tslname_varMaps0.Add("J", jointLast);
-                        tsname_varMaps0.Add("J", jointName);
+                        tsfname_varMaps.Add("J", jointFirst);
+                        tslname_varMaps.Add("J", jointLast);
+                        tsname_varMaps.Add("J", jointName);
                     }
                     else
                     {
-                        tsfname_varMaps0.Add("J", primaryFirst);
-                        tslname_varMaps0.Add("J", primaryLast);
-                        tsname_varMaps0.Add("J", consolName);
+                        tsfname_varMaps.Add("J", primaryFirst);
+                        tslname_varMaps.Add("J", primaryLast);
+                        tsname_varMaps.Add("J", consolName);
                     }
                     // With no pri_ssn the taxpayer SSN stays the client's ID.
                     if (primarySSN != null && primarySSN.Length == 9)
@@ -1894,27 +1894,27 @@ namespace Importer
                         }
                     }
 
-                    ts_varMaps0.Add("$TLNAME", primaryLast ?? "");
+                    ts_varMaps.Add("$TLNAME", primaryLast ?? "");
 
 
                     if (!String.IsNullOrEmpty(secondarySSN))
                     {
                         if (String.IsNullOrEmpty(secondaryLast))
                         {
-                            ts_varMaps0.Add("$SLNAME", primaryLast ?? "");
+                            ts_varMaps.Add("$SLNAME", primaryLast ?? "");
                         }
                         else
                         {
-                            ts_varMaps0.Add("$SLNAME", secondaryLast ?? "");
+                            ts_varMaps.Add("$SLNAME", secondaryLast ?? "");
                         }
                     }
                     else
                     {
-                        ts_varMaps0.Add("$SLNAME", "");
+                        ts_varMaps.Add("$SLNAME", "");
                     }
-                    ts_varMaps0.Add("$FS", filingStatus);
-                    ts_varMaps0.Add("$TTIN", primarySSN);
-                    ts_varMaps0.Add("$STIN", secondarySSN);
+                    ts_varMaps.Add("$FS", filingStatus);
+                    ts_varMaps.Add("$TTIN", primarySSN);
+                    ts_varMaps.Add("$STIN", secondarySSN);
                 }
             }
             catch (Exception ex)
@@ -1924,19 +1924,19 @@ namespace Importer
 
             // Taxpayer entries are added after the try. If sec_ssn equals the taxpayer SSN, or the
             // SSN was never set, the Add calls can throw here.
-            tsin_varMaps0.Add("T", taxpayerSSN);
-            tsin_varMaps0.Add(" ", taxpayerSSN);
-            tsin_varMaps0.Add("J", taxpayerSSN);
-            tsors_varMaps0.Add(taxpayerSSN, "1");
-            tsors_varMaps0.Add("T", "1");
-            tsors_varMaps0.Add(" ", "1");
-            tsors_varMaps0.Add("J", "1");
-            staticMaps.Add("TSTIN", tsin_varMaps0);
-            staticMaps.Add("TORS", tsors_varMaps0);
-            staticMaps.Add("TSFNAME", tsfname_varMaps0);
-            staticMaps.Add("TSLNAME", tslname_varMaps0);
-            staticMaps.Add("TSNAME", tsname_varMaps0);
-            staticMaps.Add("VAR", ts_varMaps0);
+            tsin_varMaps.Add("T", taxpayerSSN);
+            tsin_varMaps.Add(" ", taxpayerSSN);
+            tsin_varMaps.Add("J", taxpayerSSN);
+            tsors_varMaps.Add(taxpayerSSN, "1");
+            tsors_varMaps.Add("T", "1");
+            tsors_varMaps.Add(" ", "1");
+            tsors_varMaps.Add("J", "1");
+            staticMaps.Add("TSTIN", tsin_varMaps);
+            staticMaps.Add("TORS", tsors_varMaps);
+            staticMaps.Add("TSFNAME", tsfname_varMaps);
+            staticMaps.Add("TSLNAME", tslname_varMaps);
+            staticMaps.Add("TSNAME", tsname_varMaps);
+            staticMaps.Add("VAR", ts_varMaps);
 
 
             try
@@ -2246,13 +2246,13 @@ namespace Importer
                             string outMethod = "S/L";
                             // An empty convention is treated as half-year, so the MACRS tables
                             // below apply.
-                            string convention1 = conv == "" ? "HY" : conv;
+                            string convention = conv == "" ? "HY" : conv;
 
 
                             if (outClass == "" && depmeth == "200 DB")
                             {
                                 // MACRS - Personal property (3, 5, 7, 10 years life)
-                                if (convention1 == "MQ" || convention1 == "HY")
+                                if (convention == "MQ" || convention == "HY")
                                 {
                                     outMethod = "200";
                                     switch (life)
@@ -2287,7 +2287,7 @@ namespace Importer
 
                             if (outClass == "" & depmeth == "150 DB")
                             {
-                                if (convention1 == "MQ" || convention1 == "HY")
+                                if (convention == "MQ" || convention == "HY")
                                 {
                                     outMethod = "150";
                                     switch (life)
@@ -2322,7 +2322,7 @@ namespace Importer
                             }
                             if (outClass == "" & depmeth == "DB")
                             {
-                                if (convention1 == "MQ" || convention1 == "HY")
+                                if (convention == "MQ" || convention == "HY")
                                 {
                                     outMethod = "ACR";
                                     switch (life)
@@ -2345,7 +2345,7 @@ namespace Importer
                                 outMethod = "S/L";
                                 // An "S/L" convention is replaced by half-year, since
                                 // straight-line is a method here, not a convention.
-                                convention1 = convention1 == "S/L" ? "HY" : convention1;
+                                convention = convention == "S/L" ? "HY" : convention;
                                 switch (life)
                                 {
                                     case "27.5":
@@ -2401,7 +2401,7 @@ namespace Importer
                                 outClass = "98";
                             }
                             Log.DebugFormat("COMPUTE ASSET results:  Class={0} Method={1} GDS={2} ADS={3} Convention={4}",
-                                            outClass, outMethod, outGds, outAds, convention1);
+                                            outClass, outMethod, outGds, outAds, convention);
 
                             // All derived values are computed every call, and the subformula only
                             // picks which one is returned.
@@ -2411,7 +2411,7 @@ namespace Importer
                                 case "METH": return outMethod;
                                 case "GDS": return outGds;
                                 case "ADS": return outAds;
-                                case "CONV": return convention1;
+                                case "CONV": return convention;
                                 default:
                                     Log.WarnFormat("Compute: Subformula parameter '{0}' does not exist.  Specified formula: {1}", fparts[1], formula);
                                     return "";
