@@ -367,7 +367,7 @@ namespace Importer
             }
 
             XmlElement theForm = null;
-            string ClientID = string.Empty;
+            string spouseSSN = string.Empty;
             XmlNode theField = null;
             XmlElement theGenInst;
 
@@ -375,16 +375,16 @@ namespace Importer
             //  Go through returns and make needed changes to the import data
 
             // Add TSJ to the income statement
-            ClientID = string.Empty;
+            spouseSSN = string.Empty;
             theField = Doc.SelectSingleNode(string.Format("TAXRETURN/TAXFORM [ @NAME='{0}'] / FIELD [ @NAME='SSSN' ]", FINFOWKS));
             if (theField != null && theField.Attributes["DATA"] != null)
             {
-                ClientID = theField.Attributes["DATA"].Value;
+                spouseSSN = theField.Attributes["DATA"].Value;
             }
 
             staticMaps.Add("TSJTOTIN", new Dictionary<string, string>()
                        { {"T", theReturnID },
-                         {"S",       ClientID },
+                         {"S",       spouseSSN },
                          {"J",       theReturnID }
                        });
             #endregion
@@ -573,11 +573,11 @@ namespace Importer
 
         private void PreProcessInfoWks(XmlDocument Doc)
         {
-            XmlElement F1120S1WKS = Doc.GetForm(FINFOWKS);
-            if (F1120S1WKS != null)
+            XmlElement infoWks = Doc.GetForm(FINFOWKS);
+            if (infoWks != null)
             {
                 // We need to figure out the dates for business returns from the FYENDMO
-                String FYENDMO = F1120S1WKS.GetFieldData("FYENDMO");
+                String FYENDMO = infoWks.GetFieldData("FYENDMO");
                 if (FYENDMO.NotEmptyOrWhitespace())
                 {
                     int FYMON;
@@ -593,13 +593,13 @@ namespace Importer
                         // The end date is one day before the same month a year later, so leap
                         // years and month lengths are handled by DateTime itself.
                         DateTime date3 = date2.AddDays(-1);
-                        F1120S1WKS.SetFieldData(PEIPrefix + "FiscalStart", date1.ToString("yyyyMMdd"));
-                        F1120S1WKS.SetFieldData(PEIPrefix + "FiscalEnd", date3.ToString("yyyyMMdd"));
+                        infoWks.SetFieldData(PEIPrefix + "FiscalStart", date1.ToString("yyyyMMdd"));
+                        infoWks.SetFieldData(PEIPrefix + "FiscalEnd", date3.ToString("yyyyMMdd"));
                     }
                 }
 
                 // If the ending date is 12/31, then we want import to not try to "fiscalize" it.
-                string SHORTEND = F1120S1WKS.GetFieldData("SHORTEND");
+                string SHORTEND = infoWks.GetFieldData("SHORTEND");
                 if (SHORTEND.NotEmptyOrWhitespace())
                 {
                     DateTime date;
@@ -610,70 +610,70 @@ namespace Importer
                         {
                             // The short-period fields are renamed instead of deleted, so the data
                             // is kept but no longer matches the names the import reads.
-                            F1120S1WKS.RenameField("SHORTEND","SHORTEND_DNC");
-                            F1120S1WKS.RenameField("SHORTBEG", "SHORTBEG_DNC");
+                            infoWks.RenameField("SHORTEND","SHORTEND_DNC");
+                            infoWks.RenameField("SHORTBEG", "SHORTBEG_DNC");
                         }
                     }
                 }
 
                 // PTIN goes into PIN
-                if (F1120S1WKS.HasFieldAndDataIsNOTEmpty("PTPIN"))
+                if (infoWks.HasFieldAndDataIsNOTEmpty("PTPIN"))
                 {
                     switch (ReturnType)
                     {
                         case ReturnTypes._1120:
-                            F1120S1WKS.SetFieldData(PEIPrefix + "1120_PTPIN", F1120S1WKS.GetFieldData("PTPIN"));
-                            F1120S1WKS.SetFieldData(PEIPrefix + "1120_PINCODE", "1");
+                            infoWks.SetFieldData(PEIPrefix + "1120_PTPIN", infoWks.GetFieldData("PTPIN"));
+                            infoWks.SetFieldData(PEIPrefix + "1120_PINCODE", "1");
                             break;
                         case ReturnTypes._1120S:
-                            F1120S1WKS.SetFieldData(PEIPrefix + "1120S_PTPIN", F1120S1WKS.GetFieldData("PTPIN"));
-                            F1120S1WKS.SetFieldData(PEIPrefix + "1120S_PINCODE", "1");
+                            infoWks.SetFieldData(PEIPrefix + "1120S_PTPIN", infoWks.GetFieldData("PTPIN"));
+                            infoWks.SetFieldData(PEIPrefix + "1120S_PINCODE", "1");
                             break;
                         case ReturnTypes._1065:
-                            F1120S1WKS.SetFieldData(PEIPrefix + "1065_PTPIN", F1120S1WKS.GetFieldData("PTPIN"));
-                            F1120S1WKS.SetFieldData(PEIPrefix + "1065_PINCODE", "1");
+                            infoWks.SetFieldData(PEIPrefix + "1065_PTPIN", infoWks.GetFieldData("PTPIN"));
+                            infoWks.SetFieldData(PEIPrefix + "1065_PINCODE", "1");
                             break;
                     }
                 }
-                if (F1120S1WKS.GetFieldData("AI2") == "1")              // PTIN previously filed
+                if (infoWks.GetFieldData("AI2") == "1")              // PTIN previously filed
                 {
                     switch (ReturnType)
                     {
                         case ReturnTypes._1120:
-                            F1120S1WKS.SetFieldData(PEIPrefix + "1120_PINCODE", "2");
+                            infoWks.SetFieldData(PEIPrefix + "1120_PINCODE", "2");
                             break;
                         case ReturnTypes._1120S:
-                            F1120S1WKS.SetFieldData(PEIPrefix + "1120S_PINCODE", "2");
+                            infoWks.SetFieldData(PEIPrefix + "1120S_PINCODE", "2");
                             break;
                         case ReturnTypes._1065:
-                            F1120S1WKS.SetFieldData(PEIPrefix + "1065_PINCODE", "2");
+                            infoWks.SetFieldData(PEIPrefix + "1065_PINCODE", "2");
                             break;
                     }
                 }
 
                 #region Try to fix addressing issues
-                string theCountry = F1120S1WKS.GetFieldData("COUNTRY");
+                string theCountry = infoWks.GetFieldData("COUNTRY");
                 bool domesticAddress = theCountry.IsEmptyOrWhitespace();
-                bool supressDeliveryAddress = F1120S1WKS.GetFieldData("PHYSADDN") == "1";
-                string theAddress = F1120S1WKS.GetFieldData("ADDR");
-                string theCity = F1120S1WKS.GetFieldData("CITY");
-                string theState = F1120S1WKS.GetFieldData("ST");
-                string theZip = F1120S1WKS.GetFieldData("ZIP");
-                string theForeignState = F1120S1WKS.GetFieldData("PROVINCE");
-                string theForeignZip = F1120S1WKS.GetFieldData("POSTCODE"); 
+                bool supressDeliveryAddress = infoWks.GetFieldData("PHYSADDN") == "1";
+                string theAddress = infoWks.GetFieldData("ADDR");
+                string theCity = infoWks.GetFieldData("CITY");
+                string theState = infoWks.GetFieldData("ST");
+                string theZip = infoWks.GetFieldData("ZIP");
+                string theForeignState = infoWks.GetFieldData("PROVINCE");
+                string theForeignZip = infoWks.GetFieldData("POSTCODE"); 
                 if (domesticAddress)
                 {
-                    F1120S1WKS.SetFieldData(PEIPrefix + "ADDR", theAddress);
-                    F1120S1WKS.SetFieldData(PEIPrefix + "CITY", theCity);
-                    F1120S1WKS.SetFieldData(PEIPrefix + "ST", theState);
-                    F1120S1WKS.SetFieldData(PEIPrefix + "ZIP", theZip);
+                    infoWks.SetFieldData(PEIPrefix + "ADDR", theAddress);
+                    infoWks.SetFieldData(PEIPrefix + "CITY", theCity);
+                    infoWks.SetFieldData(PEIPrefix + "ST", theState);
+                    infoWks.SetFieldData(PEIPrefix + "ZIP", theZip);
                 }
                 else
                 {
-                    F1120S1WKS.SetFieldData(PEIPrefix + "FOREIGN_ADDR", theAddress);
-                    F1120S1WKS.SetFieldData(PEIPrefix + "FOREIGN_CITY", theCity);
-                    F1120S1WKS.SetFieldData(PEIPrefix + "FOREIGN_PROVINCE", theForeignState);
-                    F1120S1WKS.SetFieldData(PEIPrefix + "FOREIGN_ZIP", theForeignZip);
+                    infoWks.SetFieldData(PEIPrefix + "FOREIGN_ADDR", theAddress);
+                    infoWks.SetFieldData(PEIPrefix + "FOREIGN_CITY", theCity);
+                    infoWks.SetFieldData(PEIPrefix + "FOREIGN_PROVINCE", theForeignState);
+                    infoWks.SetFieldData(PEIPrefix + "FOREIGN_ZIP", theForeignZip);
                 }
 
                 string theDeliveryAddressKnown = PEIPrefix + "PHYS_DOMESTIC_INDICATOR";
@@ -690,48 +690,48 @@ namespace Importer
                 if (supressDeliveryAddress)
                 {
                     //If supressdelivery is true, then the mailing address is same in both (thus no data in the delivery field
-                    F1120S1WKS.SetFieldData(PEIPrefix + "PHYS_ADDR_SAME", "X");
+                    infoWks.SetFieldData(PEIPrefix + "PHYS_ADDR_SAME", "X");
                     if (domesticAddress)
                     {
-                        F1120S1WKS.SetFieldData(theDeliveryAddressKnown, "X");
-                        F1120S1WKS.SetFieldData(theDeliveryAddress, theAddress);
-                        F1120S1WKS.SetFieldData(theDeliveryCity, theCity);
-                        F1120S1WKS.SetFieldData(theDeliveryState, theState);
-                        F1120S1WKS.SetFieldData(theDeliveryZip, theZip);
+                        infoWks.SetFieldData(theDeliveryAddressKnown, "X");
+                        infoWks.SetFieldData(theDeliveryAddress, theAddress);
+                        infoWks.SetFieldData(theDeliveryCity, theCity);
+                        infoWks.SetFieldData(theDeliveryState, theState);
+                        infoWks.SetFieldData(theDeliveryZip, theZip);
                     }
                     else
                     {
-                        F1120S1WKS.SetFieldData(theForeignDeliveryAddressKnown, "X");
-                        F1120S1WKS.SetFieldData(theForeignDeliveryAddress, theAddress);
-                        F1120S1WKS.SetFieldData(theForeignDeliveryCity, theCity);
-                        F1120S1WKS.SetFieldData(theForeignDeliveryState, theForeignState);
-                        F1120S1WKS.SetFieldData(theForeignDeliveryZip, theForeignZip);
-                        F1120S1WKS.SetFieldData(theForeignDeliveryCountry, theCountry);
+                        infoWks.SetFieldData(theForeignDeliveryAddressKnown, "X");
+                        infoWks.SetFieldData(theForeignDeliveryAddress, theAddress);
+                        infoWks.SetFieldData(theForeignDeliveryCity, theCity);
+                        infoWks.SetFieldData(theForeignDeliveryState, theForeignState);
+                        infoWks.SetFieldData(theForeignDeliveryZip, theForeignZip);
+                        infoWks.SetFieldData(theForeignDeliveryCountry, theCountry);
                     }
                 }
                 else
                 {
                     // Delivery address country is in PHYSFC; empty means a US address
 
-                    string theDeliveryFC = F1120S1WKS.GetFieldData("PHYSFC");
+                    string theDeliveryFC = infoWks.GetFieldData("PHYSFC");
                     if (theDeliveryFC.IsEmptyOrWhitespace())
                     {
                         // Domestic Delivery Address
-                        F1120S1WKS.SetFieldData(theDeliveryAddressKnown, "X");
-                        F1120S1WKS.SetFieldData(theDeliveryAddress, F1120S1WKS.GetFieldData("PHYSADDR"));
-                        F1120S1WKS.SetFieldData(theDeliveryCity, F1120S1WKS.GetFieldData("PHYSCITY"));
-                        F1120S1WKS.SetFieldData(theDeliveryState, F1120S1WKS.GetFieldData("PHYSST"));
-                        F1120S1WKS.SetFieldData(theDeliveryZip, F1120S1WKS.GetFieldData("PHYSZIP"));
+                        infoWks.SetFieldData(theDeliveryAddressKnown, "X");
+                        infoWks.SetFieldData(theDeliveryAddress, infoWks.GetFieldData("PHYSADDR"));
+                        infoWks.SetFieldData(theDeliveryCity, infoWks.GetFieldData("PHYSCITY"));
+                        infoWks.SetFieldData(theDeliveryState, infoWks.GetFieldData("PHYSST"));
+                        infoWks.SetFieldData(theDeliveryZip, infoWks.GetFieldData("PHYSZIP"));
                     }
                     else
                     {
                         // Foreign Delivery Address
-                        F1120S1WKS.SetFieldData(theForeignDeliveryAddressKnown, "X");
-                        F1120S1WKS.SetFieldData(theForeignDeliveryAddress, F1120S1WKS.GetFieldData("PHYSADDR"));
-                        F1120S1WKS.SetFieldData(theForeignDeliveryCity, F1120S1WKS.GetFieldData("PHYSCITY"));
-                        F1120S1WKS.SetFieldData(theForeignDeliveryState, F1120S1WKS.GetFieldData("PHYSPROV"));
-                        F1120S1WKS.SetFieldData(theForeignDeliveryZip, F1120S1WKS.GetFieldData("PHYSCODE"));
-                        F1120S1WKS.SetFieldData(theForeignDeliveryCountry, theDeliveryFC);
+                        infoWks.SetFieldData(theForeignDeliveryAddressKnown, "X");
+                        infoWks.SetFieldData(theForeignDeliveryAddress, infoWks.GetFieldData("PHYSADDR"));
+                        infoWks.SetFieldData(theForeignDeliveryCity, infoWks.GetFieldData("PHYSCITY"));
+                        infoWks.SetFieldData(theForeignDeliveryState, infoWks.GetFieldData("PHYSPROV"));
+                        infoWks.SetFieldData(theForeignDeliveryZip, infoWks.GetFieldData("PHYSCODE"));
+                        infoWks.SetFieldData(theForeignDeliveryCountry, theDeliveryFC);
                     }
 
                 }
@@ -1068,12 +1068,12 @@ namespace Importer
                 {
                     if (descNode.HasAttribute("DATA"))
                     {
-                        string descAmt = descNode.GetAttribute("DATA");
-                        if (!descAmt.IsEmptyOrWhitespace())
+                        string descText = descNode.GetAttribute("DATA");
+                        if (!descText.IsEmptyOrWhitespace())
                         {
                             String rowIndicator = descNode.GetAttribute("NAME").Substring(descName.Length);
                             String eoyAmt = sourceForm.GetFieldData(EOY_Amt_name + rowIndicator);
-                            Doc.GetOrAddForm(destFormName).AppendRow(new string[]{descAmt, eoyAmt }, code);
+                            Doc.GetOrAddForm(destFormName).AppendRow(new string[]{descText, eoyAmt }, code);
                         }
 
                     }
@@ -1427,13 +1427,13 @@ namespace Importer
                 }
 
                 parentTCC = false;
-                XmlElement cd2 = Doc.SelectSingleNode(StringExtensions.Formats("TAXRETURN/TAXFORM [ @NAME='{0}'] / FIELD [ @NAME='{1}{2}' ]", FINFOWKS, "L6C4_", dep)) as XmlElement;
-                if (cd2 != null && cd2.HasAttribute("DATA"))
+                XmlElement relField = Doc.SelectSingleNode(StringExtensions.Formats("TAXRETURN/TAXFORM [ @NAME='{0}'] / FIELD [ @NAME='{1}{2}' ]", FINFOWKS, "L6C4_", dep)) as XmlElement;
+                if (relField != null && relField.HasAttribute("DATA"))
                 {
-                    string RelCode = cd2.GetAttribute("DATA").ToUpper();
+                    string RelCode = relField.GetAttribute("DATA").ToUpper();
                     parentTCC = (RelCode == "PARENT" || RelCode == "GRANDPARENT");
                     if (RelCode == "FOSTERCHILD")
-                        cd2.SetAttribute("DATA", "FOSTER CHILD");
+                        relField.SetAttribute("DATA", "FOSTER CHILD");
                 }
                 // Two independent counters number the output. For example, slots with codes L, Q,
                 // N become PEI_L6C1A_1, PEI_NonDep_L6C1A_1 and PEI_L6C1A_2. Empty slots still
