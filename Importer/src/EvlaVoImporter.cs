@@ -1639,9 +1639,9 @@ namespace Importer
             // Generic mapping form and tax type
             //
             if (debugEvlaVo) { Log.Debug("EvlaVoImporter.GetReturn:  creating DUMMY TAXFORM for generic mapping"); }
-            XmlElement tsvar = doc.CreateElement("TAXFORM");
-            tsvar.SetAttribute("NAME", "DUMMY");
-            root.AppendChild(tsvar);
+            XmlElement dummyForm = doc.CreateElement("TAXFORM");
+            dummyForm.SetAttribute("NAME", "DUMMY");
+            root.AppendChild(dummyForm);
 
             String rootEntityType = root.GetAttribute("TAXTYPE");
             if (debugEvlaVo) { Log.DebugFormat("EvlaVoImporter.GetReturn:  Setting TAXTTYPE tp {0} for all TAXFORMs", rootEntityType); }

@@ -1716,10 +1716,10 @@ namespace Importer
                         newTaxForm.AppendChild(payerField);
                         root.AppendChild(newTaxForm);
 
-                        XmlElement t1g = Doc.SelectSingleNode(StringExtensions.Formats("/TAXRETURN/TAXFORM [ @NAME='ZFSCHB' ] / FIELD [ @NAME='{0}{1}' ]", "G1AMT_", idx)) as XmlElement;
-                        if (t1g != null && t1g.HasAttribute("DATA") && !string.IsNullOrEmpty(t1g.GetAttribute("DATA")))
+                        XmlElement tsjField = Doc.SelectSingleNode(StringExtensions.Formats("/TAXRETURN/TAXFORM [ @NAME='ZFSCHB' ] / FIELD [ @NAME='{0}{1}' ]", "G1AMT_", idx)) as XmlElement;
+                        if (tsjField != null && tsjField.HasAttribute("DATA") && !string.IsNullOrEmpty(tsjField.GetAttribute("DATA")))
                         {
-                            newTaxForm.SetFieldData("PEI_TSJ", t1g.GetAttribute("DATA"));
+                            newTaxForm.SetFieldData("PEI_TSJ", tsjField.GetAttribute("DATA"));
                         }
                         newTaxFormIdx += 1;
                     }
@@ -1758,10 +1758,10 @@ namespace Importer
 
                         root.AppendChild(newTaxForm);
 
-                        XmlElement t1g = Doc.SelectSingleNode(StringExtensions.Formats("/TAXRETURN/TAXFORM [ @NAME='ZFSCHB' ] / FIELD [ @NAME='{0}{1}' ]", "GQDIV_", idx)) as XmlElement;
-                        if (t1g != null && t1g.HasAttribute("DATA") && !string.IsNullOrEmpty(t1g.GetAttribute("DATA")))
+                        XmlElement tsjField = Doc.SelectSingleNode(StringExtensions.Formats("/TAXRETURN/TAXFORM [ @NAME='ZFSCHB' ] / FIELD [ @NAME='{0}{1}' ]", "GQDIV_", idx)) as XmlElement;
+                        if (tsjField != null && tsjField.HasAttribute("DATA") && !string.IsNullOrEmpty(tsjField.GetAttribute("DATA")))
                         {
-                            newTaxForm.SetFieldData("PEI_TSJ", t1g.GetAttribute("DATA"));
+                            newTaxForm.SetFieldData("PEI_TSJ", tsjField.GetAttribute("DATA"));
                         }
 
                         newTaxFormIdx += 1;
