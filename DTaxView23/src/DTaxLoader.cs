@@ -7,7 +7,7 @@ using System.Xml;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
 
-namespace @DTaxView23
+namespace DTaxView23
 {
 	public class DTaxLoader23
 	{

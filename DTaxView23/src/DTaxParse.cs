@@ -3,7 +3,7 @@ using System.Text;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
 
-namespace @DTaxView23
+namespace DTaxView23
 {
 	// Based on Drake's Tax Decrypt...
 	internal class DTaxParse

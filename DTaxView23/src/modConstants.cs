@@ -1,6 +1,6 @@
 using Microsoft.VisualBasic.CompilerServices;
 
-namespace @DTaxView23
+namespace DTaxView23
 {
 	[StandardModule()]
 	public sealed class modConstants
