@@ -21,16 +21,14 @@ namespace DTaxView23
 		{
 			DTaxClient alClient = default(DTaxClient);
 			string sD = string.Empty;
-			string sDFile = DFile;
 			DTaxParse oD = new DTaxParse();
 			try
 			{
-				sD = oD.Parse(sDFile);
+				sD = oD.Parse(DFile);
 			}
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
 				ProjectData.ClearProjectError();
 			}
 			// Empty parse output means no blocks, and no client is built.
@@ -42,14 +40,13 @@ namespace DTaxView23
 					""
 				};
 				int iStart = default(int);
-				modConstants.SysType switchVariable = WhichSystem;
 				// The identity sits in a different numbered block for each return type: 48 for
 				// individual, 43 for fiduciary, 4 for the rest.
-				if (switchVariable == modConstants.SysType.Individual)
+				if (WhichSystem == modConstants.SysType.Individual)
 				{
 					iStart = 48;
 				}
-				else if (switchVariable == modConstants.SysType.Fiduciary)
+				else if (WhichSystem == modConstants.SysType.Fiduciary)
 				{
 					iStart = 43;
 				}
@@ -70,8 +67,7 @@ namespace DTaxView23
 					else if ((Strings.Len(Strings.Join(aBlockID, "")) > 0) && Conversion.Val(aBlockID[0]) == iStart)
 					{
 						// SSN..
-						modConstants.SysType switchVariable1 = WhichSystem;
-						if (switchVariable1 == modConstants.SysType.Individual)
+						if (WhichSystem == modConstants.SysType.Individual)
 						{
 							// Fixed columns are 1-based and counted from the leading tab. The
 							// individual ID takes 9 characters from column 3, and first names are
@@ -81,7 +77,7 @@ namespace DTaxView23
 							oClient.TPFirstName = Strings.Trim(Strings.Mid(aLines[i], 12, 20));
 							oClient.SPFirstName = Strings.Trim(Strings.Mid(aLines[i], 230, 20));
 						}
-						else if (switchVariable1 == modConstants.SysType.Fiduciary)
+						else if (WhichSystem == modConstants.SysType.Fiduciary)
 						{
 							// Business returns start the ID one column earlier than individual
 							// ones. The name is 50 wide for fiduciary and 35 for the others.
@@ -140,7 +136,6 @@ namespace DTaxView23
 						catch (Exception ex)
 						{
 							ProjectData.SetProjectError(ex);
-							Exception ex2 = ex;
 							ProjectData.ClearProjectError();
 						}
 					}
@@ -197,7 +192,6 @@ namespace DTaxView23
 						catch (Exception ex)
 						{
 							ProjectData.SetProjectError(ex);
-							Exception ex2 = ex;
 							ProjectData.ClearProjectError();
 						}
 					}
@@ -366,9 +360,8 @@ namespace DTaxView23
 							// is swallowed, so that line is dropped.
 							if (Operators.CompareString(Strings.Left(aBlocks[i], 1), "\t", false) == 0)
 							{
-								string sPackFormData = aBlocks[i];
 								XmlElement oFormData = oDoc.CreateElement("FORMDATA");
-								XmlCDataSection oCData = oDoc.CreateCDataSection(sPackFormData);
+								XmlCDataSection oCData = oDoc.CreateCDataSection(aBlocks[i]);
 								oFormData.AppendChild(oCData);
 								oCurrForm.AppendChild(oFormData);
 							}
@@ -392,7 +385,7 @@ namespace DTaxView23
 						
 						}
 					}
-					catch (Exception ex) { ProjectData.SetProjectError(ex); Exception ex2 = ex; ProjectData.ClearProjectError(); }
+					catch (Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
 				}
 			
 				oDoc.AppendChild(oRoot);
@@ -483,9 +476,7 @@ namespace DTaxView23
 			BinaryFormatter bf = new BinaryFormatter();
 			bf.Binder = new ClientsBinder();
 			oStream.Position = 0L;
-			DTaxClients oResults = (DTaxClients)bf.Deserialize(oStream);
-			
-			return oResults;
+			return (DTaxClients)bf.Deserialize(oStream);
 		}
 		
 		// Only the client list types may be read back from a stream.
