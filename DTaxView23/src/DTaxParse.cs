@@ -122,15 +122,15 @@ namespace DTaxView23
 					
                     // sBlocks counts how often each block ID has appeared, giving instance numbers
                     // 1, 2, and so on. Its 1000 slots hold any byte-valued ID.
-                    sBlocks[Convert.ToInt32(iBlockId)] = Convert.ToString(Conversion.Val(sBlocks[Convert.ToInt32(iBlockId)])+1);
+                    sBlocks[iBlockId] = Convert.ToString(Conversion.Val(sBlocks[iBlockId])+1);
 					if (iPreId == 0)
 					{
-						oSB.Append(Strings.Trim(Conversion.Str(iBlockId)) + "." + sBlocks[Convert.ToInt32(iBlockId)] + "\r\n");
+						oSB.Append(Strings.Trim(Conversion.Str(iBlockId)) + "." + sBlocks[iBlockId] + "\r\n");
 						oSB.Append("\t" + Strings.Join(sParts, null) + "\r\n");
 					}
 					else
 					{
-                        oSB.Append(Strings.Trim(Conversion.Str(iBlockId)) + "-" + iPreId.ToString() + "." + sBlocks[Convert.ToInt32(iBlockId)] + "\r\n");
+                        oSB.Append(Strings.Trim(Conversion.Str(iBlockId)) + "-" + iPreId.ToString() + "." + sBlocks[iBlockId] + "\r\n");
 						oSB.Append("\t" + Strings.Join(sParts, null) + "\r\n");
 					}
 				}
