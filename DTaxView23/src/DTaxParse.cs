@@ -59,8 +59,7 @@ namespace DTaxView23
 			ub = nRead - 1;
 			baDE22 = new ByteArray[ub+1];
 			cBlkID = new string[ub+1];
-			int loopTo1 = nRead;
-			for (i = 1; i <= loopTo1; i++)
+			for (i = 1; i <= nRead; i++)
 			{
 				// Ends up with 1024 bytes, not BLOCK_SIZE, and the decrypt works on this buffer in
 				// place.
@@ -70,8 +69,7 @@ namespace DTaxView23
 			}
 			
 			// Decrypt
-			int loopTo2 = nRead;
-			for (i = 1; i <= loopTo2; i++)
+			for (i = 1; i <= nRead; i++)
 			{
 				DrakeDecrypt.DrakeDecrypt oDecrypt = new DrakeDecrypt.DrakeDecrypt();
 				oDecrypt.Decrypt(baDE22[i - 1].data);
@@ -93,8 +91,7 @@ namespace DTaxView23
 					{
 						string sTempBlock = "";
 						// Suck it up...
-						int loopTo3 = BLOCK_SIZE + 2;
-						for (j = 1; j <= loopTo3; j++)
+						for (j = 1; j <= BLOCK_SIZE + 2; j++)
 						{
 							sTempBlock += Conversions.ToString(Strings.Chr(Conversions.ToInteger(baDE22[i].data[j - 1])));
 						}
