@@ -43,7 +43,7 @@ namespace DTaxView23
 			int ub;
 			int iBlockId = default;
 			int iPreId = default;
-			ByteArray[] baDE22;
+			ByteArray[] baRecords;
 			int nRead;
 			int i;
 			int b;
@@ -57,7 +57,7 @@ namespace DTaxView23
 			// Number of blocks in file...
 			nRead = (int)Math.Round(Strings.Len(s) / (double)(BLOCK_SIZE+2));
 			ub = nRead - 1;
-			baDE22 = new ByteArray[ub+1];
+			baRecords = new ByteArray[ub+1];
 			cBlkID = new string[ub+1];
 			for (i = 1; i <= nRead; i++)
 			{
@@ -65,14 +65,14 @@ namespace DTaxView23
 				// place.
 				sTemp = Strings.Mid(s,(i-1)*1024+1, 1024);
 				cBlkID[i - 1] = Strings.Left(sTemp, 2);
-				baDE22[i - 1].data = System.Text.Encoding.GetEncoding(1252).GetBytes(sTemp);
+				baRecords[i - 1].data = System.Text.Encoding.GetEncoding(1252).GetBytes(sTemp);
 			}
 			
 			// Decrypt
 			for (i = 1; i <= nRead; i++)
 			{
 				DrakeDecrypt.DrakeDecrypt oDecrypt = new DrakeDecrypt.DrakeDecrypt();
-				oDecrypt.Decrypt(baDE22[i - 1].data);
+				oDecrypt.Decrypt(baRecords[i - 1].data);
 			}
 			StringBuilder oSB = new StringBuilder();
 			
@@ -93,7 +93,7 @@ namespace DTaxView23
 						// Suck it up...
 						for (j = 1; j <= BLOCK_SIZE + 2; j++)
 						{
-							sTempBlock += Conversions.ToString(Strings.Chr(Conversions.ToInteger(baDE22[i].data[j - 1])));
+							sTempBlock += Conversions.ToString(Strings.Chr(Conversions.ToInteger(baRecords[i].data[j - 1])));
 						}
 						
 						sParts = (string[])Utils.CopyArray(sParts, new string[b+1]);
