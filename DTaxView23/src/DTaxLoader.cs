@@ -512,7 +512,7 @@ namespace DTaxView23
 		}
 		public void Dispose()
 		{
-			// Do not change this code.  Put cleanup code in Dispose(ByVal disposing As Boolean) above.
+			// Do not change this code.  Put cleanup code in Dispose(bool disposing) above.
 			this.Dispose(true);
 			GC.SuppressFinalize(this);
 		}
