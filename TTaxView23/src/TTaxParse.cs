@@ -18,11 +18,11 @@ namespace TTaxView23 {
         /// </summary>
         [DllImport("TDecrypt.x86.dll", EntryPoint = "DecryptFileUTS2023", ExactSpelling = true, CharSet = CharSet.Ansi, SetLastError = true)]
         [return: MarshalAs(UnmanagedType.I4)]
-        public static extern int DecryptFileUTS2022x86([MarshalAs(UnmanagedType.VBByRefStr)] ref string sSrcFile, [MarshalAs(UnmanagedType.VBByRefStr)] ref string sDstFile);
+        public static extern int DecryptFileUTS2023x86([MarshalAs(UnmanagedType.VBByRefStr)] ref string sSrcFile, [MarshalAs(UnmanagedType.VBByRefStr)] ref string sDstFile);
 
         [DllImport("TDecrypt.x64.dll", EntryPoint = "DecryptFileUTS2023", ExactSpelling = true, CharSet = CharSet.Ansi, SetLastError = true)]
         [return: MarshalAs(UnmanagedType.I4)]
-        public static extern int DecryptFileUTS2022x64([MarshalAs(UnmanagedType.VBByRefStr)] ref string sSrcFile, [MarshalAs(UnmanagedType.VBByRefStr)] ref string sDstFile);
+        public static extern int DecryptFileUTS2023x64([MarshalAs(UnmanagedType.VBByRefStr)] ref string sSrcFile, [MarshalAs(UnmanagedType.VBByRefStr)] ref string sDstFile);
 
         public string SimpleParse(string sFile) {
             string functionReturnValue;
@@ -34,10 +34,10 @@ namespace TTaxView23 {
                 // nothing is not mistaken for fresh data.
                 modConstants.CleanUpfile(sTempFile);
                 if (IntPtr.Size == 4) {
-                    DecryptFileUTS2022x86(ref sFile, ref sTempFile);
+                    DecryptFileUTS2023x86(ref sFile, ref sTempFile);
                 }
                 else if (IntPtr.Size == 8) {
-                    DecryptFileUTS2022x64(ref sFile, ref sTempFile);
+                    DecryptFileUTS2023x64(ref sFile, ref sTempFile);
                 }
 
                 // If decryption produced no file, this read throws and the method returns an empty
@@ -83,10 +83,10 @@ namespace TTaxView23 {
             try {
                 sTempFile = Path.GetDirectoryName(Path.GetFullPath(sFileName)) + @"\" + Path.GetFileNameWithoutExtension(sFileName) + ".TMP_UTS";
                 if (IntPtr.Size == 4) {
-                    DecryptFileUTS2022x86(ref sFileName, ref sTempFile);
+                    DecryptFileUTS2023x86(ref sFileName, ref sTempFile);
                 }
                 else if (IntPtr.Size == 8) {
-                    DecryptFileUTS2022x64(ref sFileName, ref sTempFile);
+                    DecryptFileUTS2023x64(ref sFileName, ref sTempFile);
                 }
 
                 sFileContent = System.Text.Encoding.GetEncoding(1252).GetString(System.IO.File.ReadAllBytes(sTempFile));
