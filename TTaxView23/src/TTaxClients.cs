@@ -69,8 +69,7 @@ namespace TTaxView23 {
             BinaryFormatter bf = new BinaryFormatter();
             bf.Binder = new ClientsBinder();
             oStream.Position = 0;
-            var client = (TTaxClients)bf.Deserialize(oStream);
-            return client;
+            return (TTaxClients)bf.Deserialize(oStream);
         }
 
         /// <summary>

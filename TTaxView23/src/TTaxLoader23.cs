@@ -15,11 +15,9 @@ namespace TTaxView23 {
         public TTaxClient LoadFromFile(string DFile, SysType WhichSystem) {
             string sContents;
             string[] xFields;
-            string sDestination = DFile;
-            // input file
             var Parser = new TTaxParse();
             var client = new TTaxClient();
-            sContents = Parser.SimpleParse(sDestination);
+            sContents = Parser.SimpleParse(DFile);
             if (Strings.Len(sContents) > 0) {
                 switch (WhichSystem) {
                     case SysType.Individual: {
@@ -68,8 +66,7 @@ namespace TTaxView23 {
                 }
             }
 
-            string xData = Parser.Parse(sDestination);
-            client.View = xData;
+            client.View = Parser.Parse(DFile);
             client.WhichSystem = WhichSystem;
             return client;
         }
@@ -113,8 +110,6 @@ namespace TTaxView23 {
             }
             catch (Exception ex) {
                 ProjectData.SetProjectError(ex);
-                Exception exc = ex;
-
                 functionReturnValue = null;
                 ProjectData.ClearProjectError();
             }

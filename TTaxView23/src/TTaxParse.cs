@@ -50,8 +50,6 @@ namespace TTaxView23 {
             }
             catch (Exception ex) {
                 ProjectData.SetProjectError(ex);
-                Exception e = ex;
-
                 functionReturnValue = string.Empty;
                 ProjectData.ClearProjectError();
             }
