@@ -91,9 +91,9 @@ namespace TTaxView23 {
                             // The header is compared without case, but the field number is
                             // compared as given after UCase.
                             if ((Strings.Split(xPiece[0], ".")[0].ToUpper() ?? "") == (sHeader.ToUpper() ?? "") && xPiece[1].Contains(@"|")) {
-                                string joko = xPiece[1].Substring(0, xPiece[1].IndexOf(@"|"));
+                                string sField = xPiece[1].Substring(0, xPiece[1].IndexOf(@"|"));
                                 for (j = 0; j <= Information.UBound(sFields, 1); j++) {
-                                    if ((Strings.UCase(sFields[j]) ?? "") == (joko ?? "")) {
+                                    if ((Strings.UCase(sFields[j]) ?? "") == (sField ?? "")) {
                                         // Everything after the first "|" is the value. The line
                                         // is split at its first comma only, so the value keeps
                                         // its commas.
