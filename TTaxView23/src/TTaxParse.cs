@@ -67,16 +67,16 @@ namespace TTaxView23 {
             int i;
             string[] sLines;
 
-            long lComma;
+            long lPipe;
             string sText = string.Empty;
             var xFormData = new StringBuilder();
-            int lField = default;
+            int iInstance = default;
             var xorder = new StringBuilder();
             string sform = string.Empty;
             string sMajor = string.Empty;
             string sTempFile = default;
-            string sType = string.Empty;
-            var fgpr = new Dictionary<string, string>();
+            string sField = string.Empty;
+            var oParents = new Dictionary<string, string>();
 
             try {
                 sTempFile = Path.GetDirectoryName(Path.GetFullPath(sFileName)) + @"\" + Path.GetFileNameWithoutExtension(sFileName) + ".TMP_UTS";
@@ -99,13 +99,13 @@ namespace TTaxView23 {
                                 // Everything after the first "|" is the value; an empty or blank
                                 // value becomes "1". A line with no "|" reuses the previous line's
                                 // form and value.
-                                lComma = Strings.InStr(1, sLines[i], "|");
-                                string sType2 = string.Empty;
-                                string sType3 = string.Empty;
-                                string sType4 = string.Empty;
-                                string sType5 = string.Empty;
-                                if (lComma > 0) {
-                                    sText = Strings.Mid(sLines[i], (int)lComma + 1);
+                                lPipe = Strings.InStr(1, sLines[i], "|");
+                                string sParentMult = string.Empty;
+                                string sParentForm = string.Empty;
+                                string sGrandparentMult = string.Empty;
+                                string sGrandparentForm = string.Empty;
+                                if (lPipe > 0) {
+                                    sText = Strings.Mid(sLines[i], (int)lPipe + 1);
                                     switch (Strings.Len(Strings.Trim(sText))) {
                                         case 0: {
                                                 sText = "1";
@@ -116,69 +116,69 @@ namespace TTaxView23 {
                                     // The number of comma parts decides the nesting: 2 is form
                                     // plus field, 3 adds a parent form, 4 adds a grandparent form.
                                     // The last part is always the field name.
-                                    var sMajorMinor = Strings.Split(Strings.Left(sLines[i], (int)lComma - 1), ",");
+                                    var sMajorMinor = Strings.Split(Strings.Left(sLines[i], (int)lPipe - 1), ",");
                                     if (sMajorMinor.Length == 2) {
                                         // no grandparent form, one header
-                                        sType = sMajorMinor[1];
+                                        sField = sMajorMinor[1];
                                         var forms = Strings.Split(sMajorMinor[0], ".");
                                         sMajor = forms[0];
                                         // ToInteger throws on a non-numeric instance, which
                                         // abandons the whole file through the outer catch.
-                                        lField = Conversions.ToInteger(forms[1]);
+                                        iInstance = Conversions.ToInteger(forms[1]);
                                         // AACI instances are filed under AACG with the instance
                                         // shifted by one, so AACI.1 becomes AACG.2. The
                                         // grandparent case below applies the same shift.
                                         if ((sMajor ?? "") == "AACI") {
                                             sMajor = "AACG";
-                                            lField += 1;
+                                            iInstance += 1;
                                         }
                                     }
                                     else if (sMajorMinor.Length == 3) {
                                         // parent form and child form
                                         string[] parent = Strings.Split(sMajorMinor[0], ".");
-                                        sType3 = parent[0];
-                                        sType2 = parent[1];
+                                        sParentForm = parent[0];
+                                        sParentMult = parent[1];
                                         var forms = Strings.Split(sMajorMinor[1], ".");
                                         sMajor = forms[0];
-                                        sType = sMajorMinor[2];
-                                        sType5 = forms[0];
-                                        lField = Conversions.ToInteger(forms[1]);
-                                        sType4 = forms[1];
+                                        sField = sMajorMinor[2];
+                                        sGrandparentForm = forms[0];
+                                        iInstance = Conversions.ToInteger(forms[1]);
+                                        sGrandparentMult = forms[1];
                                         // Records the parent of each child instance. Only the
                                         // first parent seen for a child key is kept.
-                                        if (!fgpr.ContainsKey(sType5 + "." + sType4)) {
-                                            fgpr.Add(sType5 + "." + sType4, sType3 + "." + sType2);
+                                        if (!oParents.ContainsKey(sGrandparentForm + "." + sGrandparentMult)) {
+                                            oParents.Add(sGrandparentForm + "." + sGrandparentMult, sParentForm + "." + sParentMult);
                                         }
                                     }
                                     else if (sMajorMinor.Length == 4) {
                                         // grandparent, parent, and child forms
                                         var grandparentforms = Strings.Split(sMajorMinor[0], ".");
-                                        sType5 = grandparentforms[0];
-                                        sType4 = grandparentforms[1];
-                                        if ((sType5 ?? "") == "AACI") {
-                                            sType5 = "AACG";
-                                            sType4 = Conversions.ToString(1 + Conversion.Val(grandparentforms[1]));
+                                        sGrandparentForm = grandparentforms[0];
+                                        sGrandparentMult = grandparentforms[1];
+                                        if ((sGrandparentForm ?? "") == "AACI") {
+                                            sGrandparentForm = "AACG";
+                                            sGrandparentMult = Conversions.ToString(1 + Conversion.Val(grandparentforms[1]));
 
                                         }
 
                                         var parentforms = Strings.Split(sMajorMinor[1], ".");
-                                        sType3 = parentforms[0];
-                                        sType2 = parentforms[1];
+                                        sParentForm = parentforms[0];
+                                        sParentMult = parentforms[1];
                                         var forms = Strings.Split(sMajorMinor[2], ".");
                                         sMajor = forms[0];
-                                        sType = sMajorMinor[3];
-                                        lField = Conversions.ToInteger(forms[1]);
+                                        sField = sMajorMinor[3];
+                                        iInstance = Conversions.ToInteger(forms[1]);
                                         // When the grandparent is AAEB and was recorded earlier as
                                         // a child, everything moves up one level: AAEB becomes the
                                         // parent and its recorded parent becomes the grandparent.
-                                        if ((sType5 ?? "") == "AAEB") {
-                                            string PMinor = string.Empty;
-                                            if (fgpr.TryGetValue(sType5 + "." + sType4, out PMinor)) {
-                                                var ParentChildForms = Strings.Split(PMinor, ".");
-                                                sType3 = sType5;
-                                                sType2 = sType4;
-                                                sType5 = ParentChildForms[0];
-                                                sType4 = ParentChildForms[1];
+                                        if ((sGrandparentForm ?? "") == "AAEB") {
+                                            string sParent = string.Empty;
+                                            if (oParents.TryGetValue(sGrandparentForm + "." + sGrandparentMult, out sParent)) {
+                                                var ParentChildForms = Strings.Split(sParent, ".");
+                                                sParentForm = sGrandparentForm;
+                                                sParentMult = sGrandparentMult;
+                                                sGrandparentForm = ParentChildForms[0];
+                                                sGrandparentMult = ParentChildForms[1];
                                             }
                                         }
                                     }
@@ -187,30 +187,30 @@ namespace TTaxView23 {
                                 // A new block starts whenever form or instance changes. Lines from
                                 // the same form that are not next to each other therefore produce
                                 // repeated blocks.
-                                if ((sform ?? "") != (sMajor + "." + lField.ToString())) {
+                                if ((sform ?? "") != (sMajor + "." + iInstance.ToString())) {
                                     if (Strings.Len(xFormData.ToString()) > 0) {
                                         xorder.Append(xFormData.ToString());
                                     }
 
                                     xFormData = new StringBuilder();
-                                    sform = sMajor + "." + lField.ToString();
+                                    sform = sMajor + "." + iInstance.ToString();
                                     xFormData.Append(sform + "\r\n");
                                     // Grandparent lines are written only for AAGK forms; parent
                                     // lines are written for any form that has a parent. A
-                                    // three-part line holds the form itself in sType5, so it has
-                                    // no grandparent.
-                                    if (Strings.Len(sType5) > 0 && (sMajor ?? "") == "AAGK" && (sType5 ?? "") != sMajor) {
-                                        xFormData.Append("	GRANDPARENTFORM," + sType5 + "\r\n");
-                                        xFormData.Append("	GRANDPARENTMULT," + sType4 + "\r\n");
+                                    // three-part line holds the form itself in sGrandparentForm, so
+                                    // it has no grandparent.
+                                    if (Strings.Len(sGrandparentForm) > 0 && (sMajor ?? "") == "AAGK" && (sGrandparentForm ?? "") != sMajor) {
+                                        xFormData.Append("	GRANDPARENTFORM," + sGrandparentForm + "\r\n");
+                                        xFormData.Append("	GRANDPARENTMULT," + sGrandparentMult + "\r\n");
                                     }
 
-                                    if (Strings.Len(sType3) > 0) {
-                                        xFormData.Append("	PARENTFORM," + sType3 + "\r\n");
-                                        xFormData.Append("	PARENTMULT," + sType2 + "\r\n");
+                                    if (Strings.Len(sParentForm) > 0) {
+                                        xFormData.Append("	PARENTFORM," + sParentForm + "\r\n");
+                                        xFormData.Append("	PARENTMULT," + sParentMult + "\r\n");
                                     }
                                 }
 
-                                xFormData.Append("	" + sType + "," + sText + "\r\n");
+                                xFormData.Append("	" + sField + "," + sText + "\r\n");
                             }
                         }
                     }
