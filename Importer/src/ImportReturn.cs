@@ -434,7 +434,7 @@ namespace Importer
                         }
                         else
                         {
-                            data = data.Substring(start, (int)(length > data.Length - start ? data.Length - start : length));
+                            data = data.Substring(start, length > data.Length - start ? data.Length - start : length);
                         }
                     }
 
@@ -629,7 +629,7 @@ namespace Importer
                             // IF compares exactly, with no trimming. A mismatch keeps the current
                             // value. It consumes three ops: IF, the compare value and the
                             // replacement.
-                            if (debugImportReturn && debugImportReturn)
+                            if (debugImportReturn)
                             {
                                 Log.Debug("IF: Replacing value with specified value");
                             }
