@@ -741,11 +741,11 @@ namespace Importer
                             // Every character after "STRIP" is removed from the data. For example,
                             // "STRIP-/" turns "12-34/5" into "12345". The characters are
                             // case-sensitive because only the keyword test is uppercased.
-                            string field2 = localops[i].Substring(5);
+                            string stripChars = localops[i].Substring(5);
 
-                            for (int j = 0; j < field2.Length; j++)
+                            for (int j = 0; j < stripChars.Length; j++)
                             {
-                                char c = field2[j];
+                                char c = stripChars[j];
 
                                 if (!string.IsNullOrEmpty(data))
                                 {
@@ -786,21 +786,21 @@ namespace Importer
                             if (!string.IsNullOrEmpty(data))
                             {
                                 string allowed = null;
-                                string field2 = localops[i].Substring(5);
+                                string allowCodes = localops[i].Substring(5);
 
                                 // The word COMMA is taken out before the letters are read.
                                 // Otherwise its 'A' would allow all letters and its other letters
                                 // would be allowed literally.
-                                int commapos = field2.IndexOf("COMMA", StringComparison.OrdinalIgnoreCase);
+                                int commapos = allowCodes.IndexOf("COMMA", StringComparison.OrdinalIgnoreCase);
                                 if (commapos != -1)
                                 {
                                     allowed = ",";
-                                    field2 = field2.Left(commapos) + field2.Substring(commapos + 5);
+                                    allowCodes = allowCodes.Left(commapos) + allowCodes.Substring(commapos + 5);
                                 }
 
-                                for (int j = 0; j < field2.Length; j++)
+                                for (int j = 0; j < allowCodes.Length; j++)
                                 {
-                                    char letter = field2[j];
+                                    char letter = allowCodes[j];
                                     // The codes are case-sensitive. 'A' allows letters, 'N' allows
                                     // digits and '-', and a lowercase 'b' allows a space. Any
                                     // other character allows itself. For example, "ALLOWNb" turns
