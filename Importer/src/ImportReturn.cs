@@ -285,10 +285,9 @@ namespace Importer
                 int start = 0;
                 int length = 0;
 
-                // Added 'occurrence' hard coded value to field spec,
-                // to enable the ability to point to additional
-                // orcurrences in each node.
-                // The orcurrence number now accompanies the spec that
+                // An 'occurrence' value hard coded in the field spec
+                // points to additional occurrences in each node.
+                // The occurrence number accompanies the spec that
                 // directs extraction of the data from the node AND
                 // optionally it accompanies defining a custom key
                 // for recording the data associated with the ops
