@@ -596,16 +596,16 @@ namespace Importer
                     // point in the walk. Once the AAAE case has moved rows out into dependent
                     // records, their code fields are no longer found here. The outcome therefore
                     // depends on whether AABF is walked before or after AAAE.
-                    XmlNodeList http_listOfheaders = retDoc.SelectNodes("TAXRETURN/TAXFORM [ @NAME='AAAE' ]");
-                    Log.DebugFormat("{0} additional dependent worksheets present", http_listOfheaders.Count);
-                    if (http_listOfheaders.Count > 0)
+                    XmlNodeList dependentWorksheets = retDoc.SelectNodes("TAXRETURN/TAXFORM [ @NAME='AAAE' ]");
+                    Log.DebugFormat("{0} additional dependent worksheets present", dependentWorksheets.Count);
+                    if (dependentWorksheets.Count > 0)
                     {
-                        for (var i = 0; i < http_listOfheaders.Count; i++)
+                        for (var i = 0; i < dependentWorksheets.Count; i++)
                         {
                             for (var j = 0; j < ADDLDEP_ROWS; j++)
                             {
                                 var col = 1 + (j * ADDLDEP_COLS);
-                                var dependentCodeData = ((XmlElement)http_listOfheaders[i]).GetFieldData(col + ADDLDEP_COL_CODE);
+                                var dependentCodeData = ((XmlElement)dependentWorksheets[i]).GetFieldData(col + ADDLDEP_COL_CODE);
                                 if (dependentCodeData != null)
                                 {
                                     if (dependentCodeData == "1" ||
@@ -924,50 +924,50 @@ namespace Importer
                                             Variables.Add("$SFNAME", SpouseFirstName);
                                             Variables.Add("$SLNAME", SpouseLastName);
 
-                                            String hh_mainAddressCareOf = null;
-                                            String hh_mailingAddress = null;
-                                            String hh_mailingCity = null;
-                                            String hh_mailingState = null;
-                                            String hh_mailingZip = null;
+                                            String mainAddressCareOf = null;
+                                            String mailingAddress = null;
+                                            String mailingCity = null;
+                                            String mailingState = null;
+                                            String mailingZip = null;
 
-                                            XmlAttribute http_mainAddressCareOfNode = (XmlAttribute)formElement.SelectSingleNode("FIELD[@NAME=\"18\"]/@DATA");
-                                            XmlAttribute http_mailingAddressNode = (XmlAttribute)formElement.SelectSingleNode("FIELD[@NAME=\"19\"]/@DATA");
-                                            XmlAttribute http_mailingCityNode = (XmlAttribute)formElement.SelectSingleNode("FIELD[@NAME=\"20\"]/@DATA");
-                                            XmlAttribute http_mailingStateNode = (XmlAttribute)formElement.SelectSingleNode("FIELD[@NAME=\"21\"]/@DATA");
+                                            XmlAttribute mainAddressCareOfNode = (XmlAttribute)formElement.SelectSingleNode("FIELD[@NAME=\"18\"]/@DATA");
+                                            XmlAttribute mailingAddressNode = (XmlAttribute)formElement.SelectSingleNode("FIELD[@NAME=\"19\"]/@DATA");
+                                            XmlAttribute mailingCityNode = (XmlAttribute)formElement.SelectSingleNode("FIELD[@NAME=\"20\"]/@DATA");
+                                            XmlAttribute mailingStateNode = (XmlAttribute)formElement.SelectSingleNode("FIELD[@NAME=\"21\"]/@DATA");
                                             XmlAttribute mailingZipCodeNode = (XmlAttribute)formElement.SelectSingleNode("FIELD[@NAME=\"22\"]/@DATA");
 
-                                            if (http_mainAddressCareOfNode != null)
+                                            if (mainAddressCareOfNode != null)
                                             {
-                                                hh_mainAddressCareOf = http_mainAddressCareOfNode.Value;
+                                                mainAddressCareOf = mainAddressCareOfNode.Value;
                                             }
-                                            if (http_mailingAddressNode != null)
+                                            if (mailingAddressNode != null)
                                             {
-                                                hh_mailingAddress = http_mailingAddressNode.Value;
+                                                mailingAddress = mailingAddressNode.Value;
                                             }
-                                            if (http_mailingCityNode != null)
+                                            if (mailingCityNode != null)
                                             {
-                                                hh_mailingCity = http_mailingCityNode.Value;
+                                                mailingCity = mailingCityNode.Value;
                                             }
-                                            if (http_mailingStateNode != null)
+                                            if (mailingStateNode != null)
                                             {
-                                                hh_mailingState = http_mailingStateNode.Value;
+                                                mailingState = mailingStateNode.Value;
                                             }
                                             if (mailingZipCodeNode != null)
                                             {
-                                                hh_mailingZip = mailingZipCodeNode.Value;
+                                                mailingZip = mailingZipCodeNode.Value;
                                             }
 
                                             // Missing address fields are stored as null values
                                             // rather than left out, so every $ key exists once
                                             // AABF gets this far.
-                                            Variables.Add("$ADDRCO", hh_mainAddressCareOf);
-                                            Variables.Add("$ADDR", hh_mailingAddress);
-                                            Variables.Add("$CITY", hh_mailingCity);
-                                            Variables.Add("$STATE", hh_mailingState);
-                                            Variables.Add("$ZIP", hh_mailingZip);
+                                            Variables.Add("$ADDRCO", mainAddressCareOf);
+                                            Variables.Add("$ADDR", mailingAddress);
+                                            Variables.Add("$CITY", mailingCity);
+                                            Variables.Add("$STATE", mailingState);
+                                            Variables.Add("$ZIP", mailingZip);
 
                                             // Resident states of taxpayer and spouse, defaulting to the mailing state
-                                            sTResSt = formElement.GetFieldData(85) ?? hh_mailingState;
+                                            sTResSt = formElement.GetFieldData(85) ?? mailingState;
                                             sSResSt = formElement.GetFieldData(158) ?? sTResSt;
                                             // These stamped values are the ones the AACC, AACJ and
                                             // rental resident checks compare against, through the
@@ -1038,112 +1038,112 @@ namespace Importer
                                                 #region Add the data elements for the dependents
 
                                                 // Using the first dependent row now
-                                                var http_depFirstName = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + formId.ToString() + "\"]");
+                                                var depFirstNameField = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + formId.ToString() + "\"]");
 
-                                                if (http_depFirstName != null)
+                                                if (depFirstNameField != null)
                                                 {
                                                     // AppendChild moves the field out of AABF into the
                                                     // new record, and the field is then renamed. AABF no
                                                     // longer holds these fields afterwards, so a second
                                                     // pass over the same form would find nothing to
                                                     // extract.
-                                                    depForm.AppendChild(http_depFirstName);
-                                                    http_depFirstName.SetAttribute("NAME", "FNAME");
-                                                    if (http_depFirstName.HasAttribute("DATA"))
+                                                    depForm.AppendChild(depFirstNameField);
+                                                    depFirstNameField.SetAttribute("NAME", "FNAME");
+                                                    if (depFirstNameField.HasAttribute("DATA"))
                                                     {
-                                                        sDepFirstName = http_depFirstName.GetAttribute("DATA");
+                                                        sDepFirstName = depFirstNameField.GetAttribute("DATA");
                                                     }
                                                 }
 
-                                                var http_depLastName = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formId + 1).ToString() + "\"]");
-                                                if (http_depLastName != null)
+                                                var depLastName = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formId + 1).ToString() + "\"]");
+                                                if (depLastName != null)
                                                 {
-                                                    depForm.AppendChild(http_depLastName);
-                                                    http_depLastName.SetAttribute("NAME", "LNAME");
-                                                    if (http_depLastName.HasAttribute("DATA"))
+                                                    depForm.AppendChild(depLastName);
+                                                    depLastName.SetAttribute("NAME", "LNAME");
+                                                    if (depLastName.HasAttribute("DATA"))
                                                     {
-                                                        sDepFirstName += " " + http_depLastName.GetAttribute("DATA");
+                                                        sDepFirstName += " " + depLastName.GetAttribute("DATA");
                                                     }
                                                 }
 
-                                                XmlElement http_depDOB = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formId + 2).ToString() + "\"]");
+                                                XmlElement depDOB = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formId + 2).ToString() + "\"]");
                                                 // Now add the field element, transplanted from the original main form
-                                                if (http_depDOB != null)
+                                                if (depDOB != null)
                                                 {
-                                                    depForm.AppendChild(http_depDOB);
-                                                    http_depDOB.SetAttribute("NAME", "DOB");
+                                                    depForm.AppendChild(depDOB);
+                                                    depDOB.SetAttribute("NAME", "DOB");
                                                 }
 
                                                 // Add the SSN
-                                                XmlElement http_depSSN = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formId + 3).ToString() + "\"]");
-                                                if (http_depSSN != null)
+                                                XmlElement depSSN = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formId + 3).ToString() + "\"]");
+                                                if (depSSN != null)
                                                 {
-                                                    depForm.AppendChild(http_depSSN);
-                                                    http_depSSN.SetAttribute("NAME", "SSN");
+                                                    depForm.AppendChild(depSSN);
+                                                    depSSN.SetAttribute("NAME", "SSN");
                                                 }
 
-                                                XmlElement http_depRelationship = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formId + 4).ToString() + "\"]");
-                                                if (http_depRelationship != null)
+                                                XmlElement depRelationship = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formId + 4).ToString() + "\"]");
+                                                if (depRelationship != null)
                                                 {
-                                                    depForm.AppendChild(http_depRelationship);
-                                                    http_depRelationship.SetAttribute("NAME", "RELATIONSHIP");
+                                                    depForm.AppendChild(depRelationship);
+                                                    depRelationship.SetAttribute("NAME", "RELATIONSHIP");
                                                 }
 
-                                                XmlElement http_depTotalMonths = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formId + 5).ToString() + "\"]");
+                                                XmlElement depTotalMonths = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formId + 5).ToString() + "\"]");
 
-                                                if (http_depTotalMonths != null)
+                                                if (depTotalMonths != null)
                                                 {
-                                                    depForm.AppendChild(http_depTotalMonths);
-                                                    http_depTotalMonths.SetAttribute("NAME", "MONTHS");
+                                                    depForm.AppendChild(depTotalMonths);
+                                                    depTotalMonths.SetAttribute("NAME", "MONTHS");
                                                 }
 
                                                 // Dependent Code
-                                                XmlElement http_depCode = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (152 + iLoop).ToString() + "\"]");
+                                                XmlElement depCode = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (152 + iLoop).ToString() + "\"]");
                                                 // Per-row fields outside the six-field block are
                                                 // numbered by row index i: code 152+i, DC 170+i, EIC
                                                 // 146+i and CTC 178+i.
-                                                if (http_depCode != null)
+                                                if (depCode != null)
                                                 {
-                                                    depForm.AppendChild(http_depCode);
-                                                    http_depCode.SetAttribute("NAME", "CODE");
+                                                    depForm.AppendChild(depCode);
+                                                    depCode.SetAttribute("NAME", "CODE");
                                                 }
 
-                                                XmlElement http_CareDep = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (170 + iLoop).ToString() + "\"]");
-                                                if (http_CareDep != null)
+                                                XmlElement CareDep = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (170 + iLoop).ToString() + "\"]");
+                                                if (CareDep != null)
                                                 {
-                                                    depForm.AppendChild(http_CareDep);
-                                                    http_CareDep.SetAttribute("NAME", "DC");
+                                                    depForm.AppendChild(CareDep);
+                                                    CareDep.SetAttribute("NAME", "DC");
                                                 }
 
-                                                XmlElement http_EICStatus = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (146 + iLoop).ToString() + "\"]");
-                                                if (http_EICStatus != null)
+                                                XmlElement EICStatus = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (146 + iLoop).ToString() + "\"]");
+                                                if (EICStatus != null)
                                                 {
-                                                    depForm.AppendChild(http_EICStatus);
-                                                    http_EICStatus.SetAttribute("NAME", "EIC");
+                                                    depForm.AppendChild(EICStatus);
+                                                    EICStatus.SetAttribute("NAME", "EIC");
                                                 }
 
-                                                XmlElement http_ChildTaxCredit = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (178 + iLoop).ToString() + "\"]");
-                                                if (http_ChildTaxCredit != null)
+                                                XmlElement ChildTaxCredit = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (178 + iLoop).ToString() + "\"]");
+                                                if (ChildTaxCredit != null)
                                                 {
-                                                    depForm.AppendChild(http_ChildTaxCredit);
-                                                    http_ChildTaxCredit.SetAttribute("NAME", "CTC");
+                                                    depForm.AppendChild(ChildTaxCredit);
+                                                    ChildTaxCredit.SetAttribute("NAME", "CTC");
                                                 }
 
-                                                XmlElement http_Age;
+                                                XmlElement Age;
                                                 // The first dependent's age is in field 163, the others follow 174
                                                 if (iLoop == 0)
                                                 {
-                                                    http_Age = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + "163" + "\"]");
+                                                    Age = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + "163" + "\"]");
                                                 }
                                                 else
                                                 {
                                                     // Rows 1 to 3 read fields 175 to 177.
-                                                    http_Age = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (174 + iLoop).ToString() + "\"]");
+                                                    Age = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (174 + iLoop).ToString() + "\"]");
                                                 }
-                                                if (http_Age != null)
+                                                if (Age != null)
                                                 {
-                                                    depForm.AppendChild(http_Age);
-                                                    http_Age.SetAttribute("NAME", "AGE");
+                                                    depForm.AppendChild(Age);
+                                                    Age.SetAttribute("NAME", "AGE");
                                                 }
                                                 #endregion Add the data elements for the dependents
 
@@ -1153,7 +1153,7 @@ namespace Importer
                                                     // A missing code, a code field without DATA, or code
                                                     // 0 makes the row a NonDependent record. Any other
                                                     // code makes it a Dependent.
-                                                    if (http_depCode == null || !http_depCode.HasAttribute("DATA") || http_depCode.GetAttribute("DATA") == "0")
+                                                    if (depCode == null || !depCode.HasAttribute("DATA") || depCode.GetAttribute("DATA") == "0")
                                                     {
                                                         Log.DebugFormat("Adding non-dependent {0}", sDepFirstName);
                                                         depForm.SetAttribute("NAME", "NonDependent");
@@ -1253,86 +1253,86 @@ namespace Importer
                                             #region Add the data elements for the dependents
 
                                             // Using the first dependent row now
-                                            var http_depFirstName = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + formID + "\"]");
-                                            if (http_depFirstName != null)
+                                            var depFirstNameField = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + formID + "\"]");
+                                            if (depFirstNameField != null)
                                             {
                                                 // Append the more specific node to the new element
-                                                depForm.AppendChild(http_depFirstName);
-                                                http_depFirstName.SetAttribute("NAME", "FNAME");
-                                                if (http_depFirstName.HasAttribute("DATA"))
+                                                depForm.AppendChild(depFirstNameField);
+                                                depFirstNameField.SetAttribute("NAME", "FNAME");
+                                                if (depFirstNameField.HasAttribute("DATA"))
                                                 {
-                                                    depFirstName = http_depFirstName.GetAttribute("DATA");
+                                                    depFirstName = depFirstNameField.GetAttribute("DATA");
                                                 }
                                             }
 
-                                            var http_depLastName = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + 1) + "\"]");
-                                            if (http_depLastName != null)
+                                            var depLastName = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + 1) + "\"]");
+                                            if (depLastName != null)
                                             {
-                                                depForm.AppendChild(http_depLastName);
-                                                http_depLastName.SetAttribute("NAME", "LNAME");
-                                                if (http_depLastName.HasAttribute("DATA"))
+                                                depForm.AppendChild(depLastName);
+                                                depLastName.SetAttribute("NAME", "LNAME");
+                                                if (depLastName.HasAttribute("DATA"))
                                                 {
-                                                    depFirstName += " " + http_depLastName.GetAttribute("DATA");
+                                                    depFirstName += " " + depLastName.GetAttribute("DATA");
                                                 }
                                             }
 
-                                            XmlElement http_depNameControl = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + 2) + "\"]");
-                                            if (http_depNameControl != null)
+                                            XmlElement depNameControl = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + 2) + "\"]");
+                                            if (depNameControl != null)
                                             {
-                                                depForm.AppendChild(http_depNameControl);
-                                                http_depNameControl.SetAttribute("NAME", "NameControl");
+                                                depForm.AppendChild(depNameControl);
+                                                depNameControl.SetAttribute("NAME", "NameControl");
                                             }
 
-                                            XmlElement http_depDOB = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + 3) + "\"]");
+                                            XmlElement depDOB = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + 3) + "\"]");
                                             // Now add the field element, transplanted from the original main form
-                                            if (http_depDOB != null)
+                                            if (depDOB != null)
                                             {
-                                                depForm.AppendChild(http_depDOB);
-                                                http_depDOB.SetAttribute("NAME", "DOB");
+                                                depForm.AppendChild(depDOB);
+                                                depDOB.SetAttribute("NAME", "DOB");
                                             }
-                                            XmlElement http_depAge = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + 4) + "\"]");
-                                            if (http_depAge != null)
+                                            XmlElement depAge = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + 4) + "\"]");
+                                            if (depAge != null)
                                             {
-                                                depForm.AppendChild(http_depAge);
-                                                http_depAge.SetAttribute("NAME", "AGE");
+                                                depForm.AppendChild(depAge);
+                                                depAge.SetAttribute("NAME", "AGE");
                                             }
 
                                             // Add the SSN
-                                            XmlElement http_depSSN = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + 5) + "\"]");
-                                            if (http_depSSN != null)
+                                            XmlElement depSSN = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + 5) + "\"]");
+                                            if (depSSN != null)
                                             {
-                                                depForm.AppendChild(http_depSSN);
-                                                http_depSSN.SetAttribute("NAME", "SSN");
+                                                depForm.AppendChild(depSSN);
+                                                depSSN.SetAttribute("NAME", "SSN");
                                             }
 
-                                            XmlElement http_depRelationship = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + 6) + "\"]");
-                                            if (http_depRelationship != null)
+                                            XmlElement depRelationship = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + 6) + "\"]");
+                                            if (depRelationship != null)
                                             {
-                                                depForm.AppendChild(http_depRelationship);
-                                                http_depRelationship.SetAttribute("NAME", "RELATIONSHIP");
+                                                depForm.AppendChild(depRelationship);
+                                                depRelationship.SetAttribute("NAME", "RELATIONSHIP");
                                             }
 
-                                            XmlElement http_depTotalMonths = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + 7) + "\"]");
+                                            XmlElement depTotalMonths = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + 7) + "\"]");
 
-                                            if (http_depTotalMonths != null)
+                                            if (depTotalMonths != null)
                                             {
-                                                depForm.AppendChild(http_depTotalMonths);
-                                                http_depTotalMonths.SetAttribute("NAME", "MONTHS");
+                                                depForm.AppendChild(depTotalMonths);
+                                                depTotalMonths.SetAttribute("NAME", "MONTHS");
                                             }
 
                                             // Dependent Code
-                                            XmlElement http_depCode = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + 8) + "\"]");
-                                            if (http_depCode != null)
+                                            XmlElement depCode = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + 8) + "\"]");
+                                            if (depCode != null)
                                             {
-                                                depForm.AppendChild(http_depCode);
-                                                http_depCode.SetAttribute("NAME", "CODE");
+                                                depForm.AppendChild(depCode);
+                                                depCode.SetAttribute("NAME", "CODE");
                                             }
 
-                                            XmlElement http_CareDep = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + 9) + "\"]");
-                                            if (http_CareDep != null)
+                                            XmlElement CareDep = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + 9) + "\"]");
+                                            if (CareDep != null)
                                             {
-                                                depForm.AppendChild(http_CareDep);
-                                                http_CareDep.SetAttribute("NAME", "CTC");
+                                                depForm.AppendChild(CareDep);
+                                                CareDep.SetAttribute("NAME", "CTC");
                                             }
 
                                             #endregion Add the data elements for the dependents
@@ -1341,7 +1341,7 @@ namespace Importer
 
                                             if (depForm.ChildNodes.Count > 0)
                                             {
-                                                if (http_depCode == null || !http_depCode.HasAttribute("DATA") || http_depCode.GetAttribute("DATA") == "0")
+                                                if (depCode == null || !depCode.HasAttribute("DATA") || depCode.GetAttribute("DATA") == "0")
                                                 {
                                                     Log.DebugFormat("Adding non-dependent {0}", depFirstName);
                                                     depForm.SetAttribute("NAME", "NonDependent");
@@ -1373,26 +1373,26 @@ namespace Importer
                                         for (var i = 0; i < 6; i++)
                                         {
                                             // some items will come up blank
-                                            XmlElement http_taxpayerId = null;
-                                            XmlElement http_amount = null;
+                                            XmlElement taxpayerId = null;
+                                            XmlElement amount = null;
 
                                             // Interest pairs are fields 10/11 through 20/21, so
                                             // pair 2 is fields 14 and 15. A record is made only
                                             // when both fields of the pair exist; a lone field
                                             // stays on AACB.
-                                            http_taxpayerId = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 2) + 10) + "\"]");
-                                            http_amount = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 2) + 11) + "\"]");
+                                            taxpayerId = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 2) + 10) + "\"]");
+                                            amount = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 2) + 11) + "\"]");
 
-                                            if (http_taxpayerId != null && http_amount != null)
+                                            if (taxpayerId != null && amount != null)
                                             {
                                                 var depForm = retDoc.CreateElement("TAXFORM");
 
                                                 // Append the more specific node to the new element
-                                                depForm.AppendChild(http_taxpayerId);
-                                                http_taxpayerId.SetAttribute("NAME", "Payer");
+                                                depForm.AppendChild(taxpayerId);
+                                                taxpayerId.SetAttribute("NAME", "Payer");
 
-                                                depForm.AppendChild(http_amount);
-                                                http_amount.SetAttribute("NAME", "NetAmount");
+                                                depForm.AppendChild(amount);
+                                                amount.SetAttribute("NAME", "NetAmount");
 
                                                 depForm.SetAttribute("GENERAL", "T");
                                                 depForm.SetAttribute("NAME", "1099I");
@@ -1404,24 +1404,24 @@ namespace Importer
                                         for (var i = 0; i < 10; i++)
                                         {
                                             // some items will come up blank
-                                            XmlElement http_taxpayerId = null;
-                                            XmlElement http_amount = null;
+                                            XmlElement taxpayerId = null;
+                                            XmlElement amount = null;
 
                                             // Dividend pairs are fields 32/33 through 50/51, ten
                                             // pairs. Both fields must exist, as for interest.
-                                            http_taxpayerId = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 2) + 32) + "\"]");
-                                            http_amount = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 2) + 33) + "\"]");
+                                            taxpayerId = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 2) + 32) + "\"]");
+                                            amount = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 2) + 33) + "\"]");
 
-                                            if (http_taxpayerId != null && http_amount != null)
+                                            if (taxpayerId != null && amount != null)
                                             {
                                                 var depForm = retDoc.CreateElement("TAXFORM");
 
                                                 // Append the more specific node to the new element
-                                                depForm.AppendChild(http_taxpayerId);
-                                                http_taxpayerId.SetAttribute("NAME", "Payer");
+                                                depForm.AppendChild(taxpayerId);
+                                                taxpayerId.SetAttribute("NAME", "Payer");
 
-                                                depForm.AppendChild(http_amount);
-                                                http_amount.SetAttribute("NAME", "Ordinary");
+                                                depForm.AppendChild(amount);
+                                                amount.SetAttribute("NAME", "Ordinary");
 
                                                 depForm.SetAttribute("GENERAL", "T");
                                                 depForm.SetAttribute("NAME", "1099D");
@@ -1454,65 +1454,65 @@ namespace Importer
                                             // Create a new structure to replace the tax form element
                                             var depForm = retDoc.CreateElement("TAXFORM");
                                             // Payer's Name
-                                            XmlElement http_IntPayerName = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 10) + 1) + "\"]");
-                                            if (http_IntPayerName != null)
+                                            XmlElement IntPayerName = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 10) + 1) + "\"]");
+                                            if (IntPayerName != null)
                                             {
-                                                depForm.AppendChild(http_IntPayerName);
-                                                http_IntPayerName.SetAttribute("NAME", "Payer");
+                                                depForm.AppendChild(IntPayerName);
+                                                IntPayerName.SetAttribute("NAME", "Payer");
                                             }
                                             // Amount
-                                            XmlElement http_IntAmount = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 10) + 2) + "\"]");
-                                            if (http_IntAmount != null)
+                                            XmlElement IntAmount = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 10) + 2) + "\"]");
+                                            if (IntAmount != null)
                                             {
 
-                                                depForm.AppendChild(http_IntAmount);
-                                                http_IntAmount.SetAttribute("NAME", "Amount");
+                                                depForm.AppendChild(IntAmount);
+                                                IntAmount.SetAttribute("NAME", "Amount");
                                                 depForm.SetAttribute("GENERAL", "T");
                                                 // GENERAL is set only on rows that have an amount
                                                 // field. An amount that does not parse counts as 0.
-                                                decimal.TryParse(http_IntAmount.GetAttribute("DATA"), out vgGross);
+                                                decimal.TryParse(IntAmount.GetAttribute("DATA"), out vgGross);
                                             }
                                             // Tax Saved Jacket
-                                            XmlElement http_IntTSJ = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 10) + 3) + "\"]");
-                                            if (http_IntTSJ != null)
+                                            XmlElement IntTSJ = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 10) + 3) + "\"]");
+                                            if (IntTSJ != null)
                                             {
-                                                depForm.AppendChild(http_IntTSJ);
-                                                http_IntTSJ.SetAttribute("NAME", "TSJ");
+                                                depForm.AppendChild(IntTSJ);
+                                                IntTSJ.SetAttribute("NAME", "TSJ");
                                             }
                                             // State EF Exempt Amount/Custodial
-                                            XmlElement http_IntStateEFCustodial = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 10) + 5) + "\"]");
-                                            if (http_IntStateEFCustodial != null)
+                                            XmlElement IntStateEFCustodial = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 10) + 5) + "\"]");
+                                            if (IntStateEFCustodial != null)
                                             {
-                                                depForm.AppendChild(http_IntStateEFCustodial);
-                                                http_IntStateEFCustodial.SetAttribute("NAME", "StateAdjAmount");
-                                                decimal.TryParse(http_IntStateEFCustodial.GetAttribute("DATA"), out vgStateEFCustodial);
+                                                depForm.AppendChild(IntStateEFCustodial);
+                                                IntStateEFCustodial.SetAttribute("NAME", "StateAdjAmount");
+                                                decimal.TryParse(IntStateEFCustodial.GetAttribute("DATA"), out vgStateEFCustodial);
                                             }
                                             // Plus or Minus with State EF Exempt Amount/Custodial
-                                            XmlElement http_IntStateEFCustodialPM = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 10) + 4) + "\"]");
+                                            XmlElement IntStateEFCustodialPM = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 10) + 4) + "\"]");
                                             // The sign field is read after the amount on purpose,
                                             // because the flip needs the parsed value. A "-" turns
                                             // a custodial amount of 120 into -120, which later
                                             // yields StateExemptInterest 120. A plus sign or a
                                             // blank yields none.
-                                            if (http_IntStateEFCustodialPM != null)
+                                            if (IntStateEFCustodialPM != null)
                                             {
-                                                depForm.AppendChild(http_IntStateEFCustodialPM);
-                                                http_IntStateEFCustodialPM.SetAttribute("NAME", "StateAdjPlusMinus");
-                                                if (http_IntStateEFCustodialPM.GetAttribute("DATA") == "-")
+                                                depForm.AppendChild(IntStateEFCustodialPM);
+                                                IntStateEFCustodialPM.SetAttribute("NAME", "StateAdjPlusMinus");
+                                                if (IntStateEFCustodialPM.GetAttribute("DATA") == "-")
                                                 {
                                                     // Negate custodial interest
                                                     vgStateEFCustodial = -vgStateEFCustodial;
                                                 }
                                             }
                                             // NAEOB
-                                            XmlElement http_IntNAEOB = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 10) + 6) + "\"]");
-                                            if (http_IntNAEOB != null)
+                                            XmlElement IntNAEOB = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 10) + 6) + "\"]");
+                                            if (IntNAEOB != null)
                                             {
-                                                depForm.AppendChild(http_IntNAEOB);
-                                                http_IntNAEOB.SetAttribute("NAME", "NAEOB");
-                                                if (http_IntNAEOB.HasAttribute("DATA"))
+                                                depForm.AppendChild(IntNAEOB);
+                                                IntNAEOB.SetAttribute("NAME", "NAEOB");
+                                                if (IntNAEOB.HasAttribute("DATA"))
                                                 {
-                                                    vgNAEOB = http_IntNAEOB.GetAttribute("DATA");
+                                                    vgNAEOB = IntNAEOB.GetAttribute("DATA");
                                                 }
                                                 // E is handled after the row is built, through
                                                 // TaxExemptInterest. N, A, O and B each set a flag
@@ -1535,45 +1535,45 @@ namespace Importer
                                                         depForm.SetAttribute("ABP", "T");
                                                         break;
                                                     default:
-                                                        Log.WarnFormat("Ubnknown NAEOB type processing interest record {0}: {1}", i, http_IntNAEOB.GetAttribute("DATA"));
+                                                        Log.WarnFormat("Ubnknown NAEOB type processing interest record {0}: {1}", i, IntNAEOB.GetAttribute("DATA"));
                                                         break;
                                                 }
                                             }
                                             // Accrued/Premium/OID Adjustment
-                                            XmlElement http_IntNAEOBAmount = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 10) + 7) + "\"]");
-                                            if (http_IntNAEOBAmount != null)
+                                            XmlElement IntNAEOBAmount = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 10) + 7) + "\"]");
+                                            if (IntNAEOBAmount != null)
                                             {
-                                                depForm.AppendChild(http_IntNAEOBAmount);
-                                                http_IntNAEOBAmount.SetAttribute("NAME", "NAEOBAmount");
+                                                depForm.AppendChild(IntNAEOBAmount);
+                                                IntNAEOBAmount.SetAttribute("NAME", "NAEOBAmount");
                                                 // The +7 amount goes into vgStateWithholding and the
                                                 // +8 amount into vgStateEFForeign. Those two
                                                 // variables feed the NetAmount test and
                                                 // TaxExemptInterest below.
-                                                decimal.TryParse(http_IntNAEOBAmount.GetAttribute("DATA"), out vgStateWithholding);
+                                                decimal.TryParse(IntNAEOBAmount.GetAttribute("DATA"), out vgStateWithholding);
                                             }
                                             // State EF Exempt Amount/AMTPAB
-                                            XmlElement http_IntStateEFAMTPAB = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 10) + 8) + "\"]");
-                                            if (http_IntStateEFAMTPAB != null)
+                                            XmlElement IntStateEFAMTPAB = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 10) + 8) + "\"]");
+                                            if (IntStateEFAMTPAB != null)
                                             {
-                                                depForm.AppendChild(http_IntStateEFAMTPAB);
-                                                http_IntStateEFAMTPAB.SetAttribute("NAME", "AMTPAB");
-                                                decimal.TryParse(http_IntStateEFAMTPAB.GetAttribute("DATA"), out vgStateEFForeign);
+                                                depForm.AppendChild(IntStateEFAMTPAB);
+                                                IntStateEFAMTPAB.SetAttribute("NAME", "AMTPAB");
+                                                decimal.TryParse(IntStateEFAMTPAB.GetAttribute("DATA"), out vgStateEFForeign);
                                             }
                                             // State EF Exempt Amount/Early Withdrawal Penalty
-                                            XmlElement http_IntEarlyWithdrawalPenalty = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 10) + 9) + "\"]");
-                                            if (http_IntEarlyWithdrawalPenalty != null)
+                                            XmlElement IntEarlyWithdrawalPenalty = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 10) + 9) + "\"]");
+                                            if (IntEarlyWithdrawalPenalty != null)
                                             {
-                                                depForm.AppendChild(http_IntEarlyWithdrawalPenalty);
-                                                http_IntEarlyWithdrawalPenalty.SetAttribute("NAME", "EarlyPenalty");
-                                                decimal.TryParse(http_IntEarlyWithdrawalPenalty.GetAttribute("DATA"), out vgStateEFMuni);
+                                                depForm.AppendChild(IntEarlyWithdrawalPenalty);
+                                                IntEarlyWithdrawalPenalty.SetAttribute("NAME", "EarlyPenalty");
+                                                decimal.TryParse(IntEarlyWithdrawalPenalty.GetAttribute("DATA"), out vgStateEFMuni);
                                             }
                                             // Federal withholding
-                                            XmlElement http_IntForeignTaxPaid = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 10) + 10) + "\"]");
-                                            if (http_IntForeignTaxPaid != null)
+                                            XmlElement IntForeignTaxPaid = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 10) + 10) + "\"]");
+                                            if (IntForeignTaxPaid != null)
                                             {
-                                                depForm.AppendChild(http_IntForeignTaxPaid);
-                                                http_IntForeignTaxPaid.SetAttribute("NAME", "FedWithheld");
-                                                decimal.TryParse(http_IntForeignTaxPaid.GetAttribute("DATA"), out vgCID);
+                                                depForm.AppendChild(IntForeignTaxPaid);
+                                                IntForeignTaxPaid.SetAttribute("NAME", "FedWithheld");
+                                                decimal.TryParse(IntForeignTaxPaid.GetAttribute("DATA"), out vgCID);
                                             }
                                             // Add an element to properly calculate total interest
                                             if (depForm.ChildNodes.Count > 0)
@@ -1584,26 +1584,26 @@ namespace Importer
                                                 // none; gross 500 with 200 and 0 adds NetAmount 500.
                                                 if ((vgGross - vgStateWithholding - vgStateEFForeign) != 0)
                                                 {
-                                                    var http_NetAmount = retDoc.CreateElement("FIELD");
-                                                    http_NetAmount.SetAttribute("NAME", "NetAmount");
-                                                    http_NetAmount.SetAttribute("DATA", vgGross.ToString());
-                                                    depForm.AppendChild(http_NetAmount);
+                                                    var NetAmount = retDoc.CreateElement("FIELD");
+                                                    NetAmount.SetAttribute("NAME", "NetAmount");
+                                                    NetAmount.SetAttribute("DATA", vgGross.ToString());
+                                                    depForm.AppendChild(NetAmount);
                                                 }
                                                 // For E rows the +7 amount is written as
                                                 // TaxExemptInterest.
                                                 if (vgNAEOB == "E")
                                                 {
-                                                    var http_TaxExemptInterest = retDoc.CreateElement("FIELD");
-                                                    http_TaxExemptInterest.SetAttribute("NAME", "TaxExemptInterest");
-                                                    http_TaxExemptInterest.SetAttribute("DATA", vgStateWithholding.ToString());
-                                                    depForm.AppendChild(http_TaxExemptInterest);
+                                                    var TaxExemptInterest = retDoc.CreateElement("FIELD");
+                                                    TaxExemptInterest.SetAttribute("NAME", "TaxExemptInterest");
+                                                    TaxExemptInterest.SetAttribute("DATA", vgStateWithholding.ToString());
+                                                    depForm.AppendChild(TaxExemptInterest);
                                                 }
                                                 if (vgStateEFCustodial < 0)
                                                 {
-                                                    var http_StateExemptInterest = retDoc.CreateElement("FIELD");
-                                                    http_StateExemptInterest.SetAttribute("NAME", "StateExemptInterest");
-                                                    http_StateExemptInterest.SetAttribute("DATA", (-vgStateEFCustodial).ToString());
-                                                    depForm.AppendChild(http_StateExemptInterest);
+                                                    var StateExemptInterest = retDoc.CreateElement("FIELD");
+                                                    StateExemptInterest.SetAttribute("NAME", "StateExemptInterest");
+                                                    StateExemptInterest.SetAttribute("DATA", (-vgStateEFCustodial).ToString());
+                                                    depForm.AppendChild(StateExemptInterest);
                                                 }
 
                                                 depForm.SetAttribute("NAME", "1099I");
@@ -1627,76 +1627,76 @@ namespace Importer
                                             // Create a new structure to replace the tax form element
                                             var depForm = retDoc.CreateElement("TAXFORM");
                                             // Payer
-                                            XmlElement http_DivPayerName = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 13) + 1) + "\"]");
-                                            if (http_DivPayerName != null)
+                                            XmlElement DivPayerName = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 13) + 1) + "\"]");
+                                            if (DivPayerName != null)
                                             {
                                                 // A row whose payer text contains FROM K-1, in any
                                                 // letter case, is skipped before any of its fields
                                                 // are moved. Those fields stay on AAAL and are
                                                 // discarded when AAAL is removed.
-                                                if (http_DivPayerName.GetAttribute("DATA").ToUpper().Contains("FROM K-1"))
+                                                if (DivPayerName.GetAttribute("DATA").ToUpper().Contains("FROM K-1"))
                                                 {
                                                     continue;
                                                 }
-                                                depForm.AppendChild(http_DivPayerName);
-                                                http_DivPayerName.SetAttribute("NAME", "Payer");
+                                                depForm.AppendChild(DivPayerName);
+                                                DivPayerName.SetAttribute("NAME", "Payer");
                                             }
 
                                             // Box 1a
-                                            XmlElement http_DivAmount = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 13) + 2) + "\"]");
-                                            if (http_DivAmount != null)
+                                            XmlElement DivAmount = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 13) + 2) + "\"]");
+                                            if (DivAmount != null)
                                             {
-                                                depForm.AppendChild(http_DivAmount);
-                                                http_DivAmount.SetAttribute("NAME", "Ordinary");
+                                                depForm.AppendChild(DivAmount);
+                                                DivAmount.SetAttribute("NAME", "Ordinary");
                                             }
 
                                             // Box 1b     
-                                            XmlElement http_DivQualified = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 13) + 3) + "\"]");
-                                            if (http_DivQualified != null)
+                                            XmlElement DivQualified = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 13) + 3) + "\"]");
+                                            if (DivQualified != null)
                                             {
-                                                depForm.AppendChild(http_DivQualified);
-                                                http_DivQualified.SetAttribute("NAME", "Qualified");
+                                                depForm.AppendChild(DivQualified);
+                                                DivQualified.SetAttribute("NAME", "Qualified");
                                             }
 
                                             // TSJ
-                                            XmlElement http_DivTSJ = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 13) + 4) + "\"]");
-                                            if (http_DivTSJ != null)
+                                            XmlElement DivTSJ = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 13) + 4) + "\"]");
+                                            if (DivTSJ != null)
                                             {
-                                                depForm.AppendChild(http_DivTSJ);
-                                                http_DivTSJ.SetAttribute("NAME", "TSJ");
+                                                depForm.AppendChild(DivTSJ);
+                                                DivTSJ.SetAttribute("NAME", "TSJ");
                                             }
 
-                                            XmlElement http_DivStateExemptInterest = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 13) + 6) + "\"]");
-                                            if (http_DivStateExemptInterest != null)
+                                            XmlElement DivStateExemptInterest = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 13) + 6) + "\"]");
+                                            if (DivStateExemptInterest != null)
                                             {
-                                                depForm.AppendChild(http_DivStateExemptInterest);
-                                                http_DivStateExemptInterest.SetAttribute("NAME", "StateAdjAmount");
-                                                decimal.TryParse(http_DivStateExemptInterest.GetAttribute("DATA"), out vgAmount);
+                                                depForm.AppendChild(DivStateExemptInterest);
+                                                DivStateExemptInterest.SetAttribute("NAME", "StateAdjAmount");
+                                                decimal.TryParse(DivStateExemptInterest.GetAttribute("DATA"), out vgAmount);
                                             }
 
                                             // As with interest, the sign at +5 is applied only
                                             // after the +6 amount has been parsed.
-                                            XmlElement http_DivPM = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 13) + 5) + "\"]");
-                                            if (http_DivPM != null)
+                                            XmlElement DivPM = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 13) + 5) + "\"]");
+                                            if (DivPM != null)
                                             {
-                                                depForm.AppendChild(http_DivPM);
-                                                http_DivPM.SetAttribute("NAME", "StateAdjPlusMinus");
-                                                if (http_DivPM.GetAttribute("DATA") == "-")
+                                                depForm.AppendChild(DivPM);
+                                                DivPM.SetAttribute("NAME", "StateAdjPlusMinus");
+                                                if (DivPM.GetAttribute("DATA") == "-")
                                                 {
                                                     vgAmount = -vgAmount;
                                                 }
                                             }
 
                                             // Nominee
-                                            XmlElement http_DivNominee = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 13) + 7) + "\"]");
-                                            if (http_DivNominee != null)
+                                            XmlElement DivNominee = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 13) + 7) + "\"]");
+                                            if (DivNominee != null)
                                             {
-                                                depForm.AppendChild(http_DivNominee);
-                                                http_DivNominee.SetAttribute("NAME", "Nominee");
+                                                depForm.AppendChild(DivNominee);
+                                                DivNominee.SetAttribute("NAME", "Nominee");
                                                 String vgNominee = "";
-                                                if (http_DivNominee.HasAttribute("DATA"))
+                                                if (DivNominee.HasAttribute("DATA"))
                                                 {
-                                                    vgNominee = http_DivNominee.GetAttribute("DATA");
+                                                    vgNominee = DivNominee.GetAttribute("DATA");
                                                 }
                                                 if (vgNominee == "N")
                                                 {
@@ -1704,46 +1704,46 @@ namespace Importer
                                                 }
                                             }
 
-                                            XmlElement http_DivCapGain = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 13) + 8) + "\"]");
-                                            if (http_DivCapGain != null)
+                                            XmlElement DivCapGain = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 13) + 8) + "\"]");
+                                            if (DivCapGain != null)
                                             {
-                                                depForm.AppendChild(http_DivCapGain);
-                                                http_DivCapGain.SetAttribute("NAME", "CapGain");
+                                                depForm.AppendChild(DivCapGain);
+                                                DivCapGain.SetAttribute("NAME", "CapGain");
                                             }
 
-                                            XmlElement http_dDiv1250 = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 13) + 9) + "\"]");
-                                            if (http_dDiv1250 != null)
+                                            XmlElement dDiv1250 = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 13) + 9) + "\"]");
+                                            if (dDiv1250 != null)
                                             {
-                                                depForm.AppendChild(http_dDiv1250);
-                                                http_dDiv1250.SetAttribute("NAME", "1250");
+                                                depForm.AppendChild(dDiv1250);
+                                                dDiv1250.SetAttribute("NAME", "1250");
                                             }
 
-                                            XmlElement http_Div28pct = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 13) + 10) + "\"]");
-                                            if (http_Div28pct != null)
+                                            XmlElement Div28pct = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 13) + 10) + "\"]");
+                                            if (Div28pct != null)
                                             {
-                                                depForm.AppendChild(http_Div28pct);
-                                                http_Div28pct.SetAttribute("NAME", "28pct");
+                                                depForm.AppendChild(Div28pct);
+                                                Div28pct.SetAttribute("NAME", "28pct");
                                             }
 
-                                            XmlElement http_DivFedWithheld = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 13) + 11) + "\"]");
-                                            if (http_DivFedWithheld != null)
+                                            XmlElement DivFedWithheld = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 13) + 11) + "\"]");
+                                            if (DivFedWithheld != null)
                                             {
-                                                depForm.AppendChild(http_DivFedWithheld);
-                                                http_DivFedWithheld.SetAttribute("NAME", "FedWithheld");
+                                                depForm.AppendChild(DivFedWithheld);
+                                                DivFedWithheld.SetAttribute("NAME", "FedWithheld");
                                             }
 
-                                            XmlElement http_DivForeignTaxPaid = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 13) + 12) + "\"]");
-                                            if (http_DivForeignTaxPaid != null)
+                                            XmlElement DivForeignTaxPaid = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 13) + 12) + "\"]");
+                                            if (DivForeignTaxPaid != null)
                                             {
-                                                depForm.AppendChild(http_DivForeignTaxPaid);
-                                                http_DivForeignTaxPaid.SetAttribute("NAME", "ExemptIntDiv");
+                                                depForm.AppendChild(DivForeignTaxPaid);
+                                                DivForeignTaxPaid.SetAttribute("NAME", "ExemptIntDiv");
                                             }
 
-                                            XmlElement http_DivAMTPAB = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 13) + 13) + "\"]");
-                                            if (http_DivAMTPAB != null)
+                                            XmlElement DivAMTPAB = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 13) + 13) + "\"]");
+                                            if (DivAMTPAB != null)
                                             {
-                                                depForm.AppendChild(http_DivAMTPAB);
-                                                http_DivAMTPAB.SetAttribute("NAME", "AMTPAB");
+                                                depForm.AppendChild(DivAMTPAB);
+                                                DivAMTPAB.SetAttribute("NAME", "AMTPAB");
                                             }
 
                                             if (depForm.ChildNodes.Count > 0)
@@ -1751,10 +1751,10 @@ namespace Importer
                                                 if (vgAmount < 0)
                                                 {
                                                     // Add the state exempt amount
-                                                    var http_StateExemptInterest = retDoc.CreateElement("FIELD");
-                                                    http_StateExemptInterest.SetAttribute("NAME", "StateExemptInterest");
-                                                    http_StateExemptInterest.SetAttribute("DATA", (-vgAmount).ToString());
-                                                    depForm.AppendChild(http_StateExemptInterest);
+                                                    var StateExemptInterest = retDoc.CreateElement("FIELD");
+                                                    StateExemptInterest.SetAttribute("NAME", "StateExemptInterest");
+                                                    StateExemptInterest.SetAttribute("DATA", (-vgAmount).ToString());
+                                                    depForm.AppendChild(StateExemptInterest);
 
                                                 }
                                                 // Every dividend record carries NOMINEE: T when the
@@ -1781,62 +1781,62 @@ namespace Importer
                                         for (var i = 0; i < 25; i++)
                                         {
                                             // Create a new structure to replace the tax form element
-                                            var http_SellerFinancedForm = retDoc.CreateElement("TAXFORM");
-                                            XmlElement http_SellerFinancedPayer = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 7) + 3) + "\"]");
-                                            if (http_SellerFinancedPayer != null)
+                                            var SellerFinancedForm = retDoc.CreateElement("TAXFORM");
+                                            XmlElement SellerFinancedPayer = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 7) + 3) + "\"]");
+                                            if (SellerFinancedPayer != null)
                                             {
-                                                http_SellerFinancedForm.AppendChild(http_SellerFinancedPayer);
-                                                http_SellerFinancedPayer.SetAttribute("NAME", "Payer");
+                                                SellerFinancedForm.AppendChild(SellerFinancedPayer);
+                                                SellerFinancedPayer.SetAttribute("NAME", "Payer");
                                             }
 
-                                            XmlElement http_SellerFinancedPayerAddress = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 7) + 4) + "\"]");
-                                            if (http_SellerFinancedPayerAddress != null)
+                                            XmlElement SellerFinancedPayerAddress = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 7) + 4) + "\"]");
+                                            if (SellerFinancedPayerAddress != null)
                                             {
-                                                http_SellerFinancedForm.AppendChild(http_SellerFinancedPayerAddress);
-                                                http_SellerFinancedPayerAddress.SetAttribute("NAME", "Address");
+                                                SellerFinancedForm.AppendChild(SellerFinancedPayerAddress);
+                                                SellerFinancedPayerAddress.SetAttribute("NAME", "Address");
                                             }
 
-                                            XmlElement http_SellerFinancedPayerAddressZip = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 7) + 5) + "\"]");
-                                            if (http_SellerFinancedPayerAddressZip != null)
+                                            XmlElement SellerFinancedPayerAddressZip = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 7) + 5) + "\"]");
+                                            if (SellerFinancedPayerAddressZip != null)
                                             {
-                                                http_SellerFinancedForm.AppendChild(http_SellerFinancedPayerAddressZip);
-                                                http_SellerFinancedPayerAddressZip.SetAttribute("NAME", "Zip");
+                                                SellerFinancedForm.AppendChild(SellerFinancedPayerAddressZip);
+                                                SellerFinancedPayerAddressZip.SetAttribute("NAME", "Zip");
                                             }
 
-                                            XmlElement http_SellerFinancedPayerAddressCity = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 7) + 6) + "\"]");
-                                            if (http_SellerFinancedPayerAddressCity != null)
+                                            XmlElement SellerFinancedPayerAddressCity = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 7) + 6) + "\"]");
+                                            if (SellerFinancedPayerAddressCity != null)
                                             {
-                                                http_SellerFinancedForm.AppendChild(http_SellerFinancedPayerAddressCity);
-                                                http_SellerFinancedPayerAddressCity.SetAttribute("NAME", "City");
+                                                SellerFinancedForm.AppendChild(SellerFinancedPayerAddressCity);
+                                                SellerFinancedPayerAddressCity.SetAttribute("NAME", "City");
                                             }
 
-                                            XmlElement http_SellerFinancedPayerAddressState = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 7) + 7) + "\"]");
-                                            if (http_SellerFinancedPayerAddressState != null)
+                                            XmlElement SellerFinancedPayerAddressState = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 7) + 7) + "\"]");
+                                            if (SellerFinancedPayerAddressState != null)
                                             {
-                                                http_SellerFinancedForm.AppendChild(http_SellerFinancedPayerAddressState);
-                                                http_SellerFinancedPayerAddressState.SetAttribute("NAME", "State");
+                                                SellerFinancedForm.AppendChild(SellerFinancedPayerAddressState);
+                                                SellerFinancedPayerAddressState.SetAttribute("NAME", "State");
                                             }
 
-                                            XmlElement http_SellerFinancedPayerTin = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 7) + 8) + "\"]");
-                                            if (http_SellerFinancedPayerTin != null)
+                                            XmlElement SellerFinancedPayerTin = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 7) + 8) + "\"]");
+                                            if (SellerFinancedPayerTin != null)
                                             {
-                                                http_SellerFinancedForm.AppendChild(http_SellerFinancedPayerTin);
-                                                http_SellerFinancedPayerTin.SetAttribute("NAME", "TIN");
+                                                SellerFinancedForm.AppendChild(SellerFinancedPayerTin);
+                                                SellerFinancedPayerTin.SetAttribute("NAME", "TIN");
                                             }
 
-                                            XmlElement http_SellerFinancedAmount = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 7) + 9) + "\"]");
-                                            if (http_SellerFinancedAmount != null)
+                                            XmlElement SellerFinancedAmount = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 7) + 9) + "\"]");
+                                            if (SellerFinancedAmount != null)
                                             {
-                                                http_SellerFinancedForm.AppendChild(http_SellerFinancedAmount);
-                                                http_SellerFinancedAmount.SetAttribute("NAME", "Amount");
+                                                SellerFinancedForm.AppendChild(SellerFinancedAmount);
+                                                SellerFinancedAmount.SetAttribute("NAME", "Amount");
                                             }
 
-                                            if (http_SellerFinancedForm.ChildNodes.Count > 0)
+                                            if (SellerFinancedForm.ChildNodes.Count > 0)
                                             {
                                                 // Any field present makes a record, even without an
                                                 // amount.
-                                                http_SellerFinancedForm.SetAttribute("NAME", "1099I-SFM");
-                                                ((XmlElement)formElement.ParentNode).AppendChild(http_SellerFinancedForm);
+                                                SellerFinancedForm.SetAttribute("NAME", "1099I-SFM");
+                                                ((XmlElement)formElement.ParentNode).AppendChild(SellerFinancedForm);
                                             }
                                         }
 
@@ -1877,41 +1877,41 @@ namespace Importer
                                         for (var i = 0; i < ADDLDEP_ROWS; i++)
                                         {
                                             var stmForm = retDoc.CreateElement("TAXFORM");
-                                            var http_Description = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 7) + 1) + "\"]");
-                                            if (http_Description != null)
+                                            var Description = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 7) + 1) + "\"]");
+                                            if (Description != null)
                                             {
-                                                stmForm.AppendChild(http_Description);
-                                                http_Description.SetAttribute("NAME", "Description");
+                                                stmForm.AppendChild(Description);
+                                                Description.SetAttribute("NAME", "Description");
                                             }
-                                            var http_DateAcquired = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 7) + 2) + "\"]");
-                                            if (http_DateAcquired != null)
+                                            var DateAcquired = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 7) + 2) + "\"]");
+                                            if (DateAcquired != null)
                                             {
-                                                stmForm.AppendChild(http_DateAcquired);
-                                                http_DateAcquired.SetAttribute("NAME", "DateAcquired");
+                                                stmForm.AppendChild(DateAcquired);
+                                                DateAcquired.SetAttribute("NAME", "DateAcquired");
                                             }
-                                            var http_DateSold = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 7) + 3) + "\"]");
-                                            if (http_DateSold != null)
+                                            var DateSold = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 7) + 3) + "\"]");
+                                            if (DateSold != null)
                                             {
-                                                stmForm.AppendChild(http_DateSold);
-                                                http_DateSold.SetAttribute("NAME", "DateSold");
+                                                stmForm.AppendChild(DateSold);
+                                                DateSold.SetAttribute("NAME", "DateSold");
                                             }
-                                            var http_SalesPrice = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 7) + 4) + "\"]");
-                                            if (http_SalesPrice != null)
+                                            var SalesPrice = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 7) + 4) + "\"]");
+                                            if (SalesPrice != null)
                                             {
-                                                stmForm.AppendChild(http_SalesPrice);
-                                                http_SalesPrice.SetAttribute("NAME", "SalesPrice");
+                                                stmForm.AppendChild(SalesPrice);
+                                                SalesPrice.SetAttribute("NAME", "SalesPrice");
                                             }
-                                            var http_CostOrBasis = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 7) + 5) + "\"]");
-                                            if (http_CostOrBasis != null)
+                                            var CostOrBasis = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 7) + 5) + "\"]");
+                                            if (CostOrBasis != null)
                                             {
-                                                stmForm.AppendChild(http_CostOrBasis);
-                                                http_CostOrBasis.SetAttribute("NAME", "CostOrBasis");
+                                                stmForm.AppendChild(CostOrBasis);
+                                                CostOrBasis.SetAttribute("NAME", "CostOrBasis");
                                             }
-                                            var http_TSJ = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 7) + 6) + "\"]");
-                                            if (http_TSJ != null)
+                                            var TSJ = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 7) + 6) + "\"]");
+                                            if (TSJ != null)
                                             {
-                                                stmForm.AppendChild(http_TSJ);
-                                                http_TSJ.SetAttribute("NAME", "TSJ");
+                                                stmForm.AppendChild(TSJ);
+                                                TSJ.SetAttribute("NAME", "TSJ");
                                             }
                                             if (stmForm.ChildNodes.Count > 0)
                                             {
@@ -1932,48 +1932,48 @@ namespace Importer
                                         {
                                             var code = "B";
                                             var ltmForm = retDoc.CreateElement("TAXFORM");
-                                            var http_Description = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 8) + 1) + "\"]");
-                                            if (http_Description != null)
+                                            var Description = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 8) + 1) + "\"]");
+                                            if (Description != null)
                                             {
-                                                ltmForm.AppendChild(http_Description);
-                                                http_Description.SetAttribute("NAME", "Description");
+                                                ltmForm.AppendChild(Description);
+                                                Description.SetAttribute("NAME", "Description");
                                             }
-                                            var http_DateAcquired = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 8) + 2) + "\"]");
-                                            if (http_DateAcquired != null)
+                                            var DateAcquired = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 8) + 2) + "\"]");
+                                            if (DateAcquired != null)
                                             {
-                                                ltmForm.AppendChild(http_DateAcquired);
-                                                http_DateAcquired.SetAttribute("NAME", "DateAcquired");
+                                                ltmForm.AppendChild(DateAcquired);
+                                                DateAcquired.SetAttribute("NAME", "DateAcquired");
                                             }
-                                            var http_DateSold = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 8) + 3) + "\"]");
-                                            if (http_DateSold != null)
+                                            var DateSold = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 8) + 3) + "\"]");
+                                            if (DateSold != null)
                                             {
-                                                ltmForm.AppendChild(http_DateSold);
-                                                http_DateSold.SetAttribute("NAME", "DateSold");
+                                                ltmForm.AppendChild(DateSold);
+                                                DateSold.SetAttribute("NAME", "DateSold");
                                             }
-                                            var http_SalesPrice = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 8) + 4) + "\"]");
-                                            if (http_SalesPrice != null)
+                                            var SalesPrice = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 8) + 4) + "\"]");
+                                            if (SalesPrice != null)
                                             {
-                                                ltmForm.AppendChild(http_SalesPrice);
-                                                http_SalesPrice.SetAttribute("NAME", "SalesPrice");
+                                                ltmForm.AppendChild(SalesPrice);
+                                                SalesPrice.SetAttribute("NAME", "SalesPrice");
                                             }
-                                            var http_CostOrBasis = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 8) + 5) + "\"]");
-                                            if (http_CostOrBasis != null)
+                                            var CostOrBasis = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 8) + 5) + "\"]");
+                                            if (CostOrBasis != null)
                                             {
-                                                ltmForm.AppendChild(http_CostOrBasis);
-                                                http_CostOrBasis.SetAttribute("NAME", "CostOrBasis");
+                                                ltmForm.AppendChild(CostOrBasis);
+                                                CostOrBasis.SetAttribute("NAME", "CostOrBasis");
                                             }
-                                            var http_TSJ = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 8) + 6) + "\"]");
-                                            if (http_TSJ != null)
+                                            var TSJ = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 8) + 6) + "\"]");
+                                            if (TSJ != null)
                                             {
-                                                ltmForm.AppendChild(http_TSJ);
-                                                http_TSJ.SetAttribute("NAME", "TSJ");
+                                                ltmForm.AppendChild(TSJ);
+                                                TSJ.SetAttribute("NAME", "TSJ");
                                             }
-                                            var http_Rate28Pct = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 8) + 7) + "\"]");
-                                            if (http_Rate28Pct != null)
+                                            var Rate28Pct = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 8) + 7) + "\"]");
+                                            if (Rate28Pct != null)
                                             {
-                                                ltmForm.AppendChild(http_Rate28Pct);
-                                                http_Rate28Pct.SetAttribute("NAME", "Rate28Pct");
-                                                if (http_Rate28Pct.HasAttribute("DATA"))
+                                                ltmForm.AppendChild(Rate28Pct);
+                                                Rate28Pct.SetAttribute("NAME", "Rate28Pct");
+                                                if (Rate28Pct.HasAttribute("DATA"))
                                                 {
                                                     code = "F";
                                                 }
@@ -2003,34 +2003,34 @@ namespace Importer
                                             // starts at field 49.
                                             var rowStart = i * ADDLDEP_COLS;
 
-                                            var http_Description = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (rowStart + 1) + "\"]");
-                                            if (http_Description != null)
+                                            var Description = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (rowStart + 1) + "\"]");
+                                            if (Description != null)
                                             {
-                                                http_Description.SetAttribute("NAME", "Description_" + i.ToString());
+                                                Description.SetAttribute("NAME", "Description_" + i.ToString());
                                             }
-                                            var http_Flag1099 = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (rowStart + 2) + "\"]");
-                                            if (http_Flag1099 != null)
+                                            var Flag1099 = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (rowStart + 2) + "\"]");
+                                            if (Flag1099 != null)
                                             {
-                                                http_Flag1099.SetAttribute("NAME", "Flag1099_" + i.ToString());
+                                                Flag1099.SetAttribute("NAME", "Flag1099_" + i.ToString());
                                             }
-                                            var http_TSJ = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (rowStart + 3) + "\"]");
-                                            if (http_TSJ != null)
+                                            var TSJ = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (rowStart + 3) + "\"]");
+                                            if (TSJ != null)
                                             {
-                                                http_TSJ.SetAttribute("NAME", "TSJ_" + i.ToString());
+                                                TSJ.SetAttribute("NAME", "TSJ_" + i.ToString());
                                             }
-                                            var http_AdjCode = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (rowStart + 5) + "\"]");
-                                            if (http_AdjCode != null)
+                                            var AdjCode = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (rowStart + 5) + "\"]");
+                                            if (AdjCode != null)
                                             {
-                                                http_AdjCode.SetAttribute("NAME", "AdjCode_" + i.ToString());
+                                                AdjCode.SetAttribute("NAME", "AdjCode_" + i.ToString());
                                             }
-                                            var http_DateAcquired = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (rowStart + 6) + "\"]");
-                                            if (http_DateAcquired != null)
+                                            var DateAcquired = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (rowStart + 6) + "\"]");
+                                            if (DateAcquired != null)
                                             {
-                                                http_DateAcquired.SetAttribute("NAME", "DateAcquired_" + i.ToString());
+                                                DateAcquired.SetAttribute("NAME", "DateAcquired_" + i.ToString());
                                                 // VA/RI/OUS as the acquisition date makes the row
                                                 // long term. It leaves dateAcquired at MinValue, so
                                                 // the holding-period test below is skipped.
-                                                if (http_DateAcquired.HasAttribute("DATA") && http_DateAcquired.Attributes["DATA"].Value == "VA/RI/OUS")
+                                                if (DateAcquired.HasAttribute("DATA") && DateAcquired.Attributes["DATA"].Value == "VA/RI/OUS")
                                                 {
                                                     if (debugTaxWise)
                                                     {
@@ -2038,7 +2038,7 @@ namespace Importer
                                                     }
                                                     code = "B";
                                                 }
-                                                else if (!http_DateAcquired.HasAttribute("DATA") || !DateTime.TryParse(http_DateAcquired.Attributes["DATA"].Value, out dateAcquired))
+                                                else if (!DateAcquired.HasAttribute("DATA") || !DateTime.TryParse(DateAcquired.Attributes["DATA"].Value, out dateAcquired))
                                                 {
                                                     if (debugTaxWise)
                                                     {
@@ -2047,16 +2047,16 @@ namespace Importer
                                                     dateAcquired = DateTime.MinValue;
                                                 }
                                             }
-                                            var http_DateSold = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (rowStart + 7) + "\"]");
-                                            if (http_DateSold != null)
+                                            var DateSold = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (rowStart + 7) + "\"]");
+                                            if (DateSold != null)
                                             {
-                                                http_DateSold.SetAttribute("NAME", "DateSold_" + i.ToString());
+                                                DateSold.SetAttribute("NAME", "DateSold_" + i.ToString());
                                                 // A sale date that is missing or does not parse
                                                 // becomes MaxValue, so any parsed acquisition date
                                                 // counts as long term. A DateSold field that is
                                                 // absent altogether leaves MinValue and skips the
                                                 // test. Dates are parsed with the current culture.
-                                                if (!http_DateSold.HasAttribute("DATA") || !DateTime.TryParse(http_DateSold.Attributes["DATA"].Value, out dateSold))
+                                                if (!DateSold.HasAttribute("DATA") || !DateTime.TryParse(DateSold.Attributes["DATA"].Value, out dateSold))
                                                 {
                                                     if (debugTaxWise)
                                                     {
@@ -2082,11 +2082,11 @@ namespace Importer
                                                     code = "B";
                                                 }
                                             }
-                                            var http_Rate28Pct = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (rowStart + 4) + "\"]");
-                                            if (http_Rate28Pct != null)
+                                            var Rate28Pct = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (rowStart + 4) + "\"]");
+                                            if (Rate28Pct != null)
                                             {
-                                                http_Rate28Pct.SetAttribute("NAME", "Rate28Pct_" + i.ToString());
-                                                if (http_Rate28Pct.HasAttribute("DATA"))
+                                                Rate28Pct.SetAttribute("NAME", "Rate28Pct_" + i.ToString());
+                                                if (Rate28Pct.HasAttribute("DATA"))
                                                 {
                                                     if (debugTaxWise)
                                                     {
@@ -2095,26 +2095,26 @@ namespace Importer
                                                     code = "F";
                                                 }
                                             }
-                                            var http_SalesPrice = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (rowStart + 8) + "\"]");
-                                            if (http_SalesPrice != null)
+                                            var SalesPrice = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (rowStart + 8) + "\"]");
+                                            if (SalesPrice != null)
                                             {
-                                                http_SalesPrice.SetAttribute("NAME", "SalesPrice_" + i.ToString());
+                                                SalesPrice.SetAttribute("NAME", "SalesPrice_" + i.ToString());
                                             }
-                                            var http_CostOrBasis = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (rowStart + 9) + "\"]");
-                                            if (http_CostOrBasis != null)
+                                            var CostOrBasis = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (rowStart + 9) + "\"]");
+                                            if (CostOrBasis != null)
                                             {
-                                                http_CostOrBasis.SetAttribute("NAME", "CostOrBasis_" + i.ToString());
+                                                CostOrBasis.SetAttribute("NAME", "CostOrBasis_" + i.ToString());
                                             }
-                                            var http_Adjustment = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (rowStart + 10) + "\"]");
-                                            if (http_Adjustment != null)
+                                            var Adjustment = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (rowStart + 10) + "\"]");
+                                            if (Adjustment != null)
                                             {
-                                                http_Adjustment.SetAttribute("NAME", "Adjustment_" + i.ToString());
+                                                Adjustment.SetAttribute("NAME", "Adjustment_" + i.ToString());
                                             }
-                                            var http_SLFlag = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (rowStart + 12) + "\"]");
-                                            if (http_SLFlag != null)
+                                            var SLFlag = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (rowStart + 12) + "\"]");
+                                            if (SLFlag != null)
                                             {
-                                                http_SLFlag.SetAttribute("NAME", "SLFlag_" + i.ToString());
-                                                if (http_SLFlag.HasAttribute("DATA") && http_SLFlag.Attributes["DATA"].Value == "S")
+                                                SLFlag.SetAttribute("NAME", "SLFlag_" + i.ToString());
+                                                if (SLFlag.HasAttribute("DATA") && SLFlag.Attributes["DATA"].Value == "S")
                                                 {
                                                     if (debugTaxWise)
                                                     {
@@ -2126,10 +2126,10 @@ namespace Importer
                                             // Code_i holds the outcome for row i. The form takes
                                             // the name SCHED_D_WKS, so these coded fields are read
                                             // from that record rather than from separate records.
-                                            var http_Code = retDoc.CreateElement("FIELD");
-                                            http_Code.SetAttribute("NAME", "Code_" + i.ToString());
-                                            http_Code.SetAttribute("DATA", code);
-                                            formElement.AppendChild(http_Code);
+                                            var Code = retDoc.CreateElement("FIELD");
+                                            Code.SetAttribute("NAME", "Code_" + i.ToString());
+                                            Code.SetAttribute("DATA", code);
+                                            formElement.AppendChild(Code);
                                             formElement.SetAttribute("NAME", "SCHED_D_WKS");
                                         }
                                         break;
@@ -2183,12 +2183,12 @@ namespace Importer
                                 case "AAGB":
                                     {
                                         Log.Debug("Preprocessing AAGB - K-1 Partnership/S Corp");
-                                        var http_K1Type = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"3\"]");
+                                        var K1Type = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"3\"]");
                                         // Type is the field 3 value in upper case. A field without
                                         // DATA sets no Type.
-                                        if (http_K1Type != null && http_K1Type.HasAttribute("DATA"))
+                                        if (K1Type != null && K1Type.HasAttribute("DATA"))
                                         {
-                                            formElement.SetAttribute("Type", http_K1Type.Attributes["DATA"].Value.ToUpper());
+                                            formElement.SetAttribute("Type", K1Type.Attributes["DATA"].Value.ToUpper());
                                         }
                                         break;
                                     }
@@ -2275,23 +2275,23 @@ namespace Importer
                                         for (var i = 0; i < 4; i++)
                                         {
                                             var recForm = retDoc.CreateElement("TAXFORM");
-                                            var http_Description = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (3 + i) + "\"]");
-                                            if (http_Description != null)
+                                            var Description = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (3 + i) + "\"]");
+                                            if (Description != null)
                                             {
-                                                recForm.AppendChild(http_Description);
-                                                http_Description.SetAttribute("NAME", "Description");
+                                                recForm.AppendChild(Description);
+                                                Description.SetAttribute("NAME", "Description");
                                             }
-                                            var http_DateInService = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (43 + i) + "\"]");
-                                            if (http_DateInService != null)
+                                            var DateInService = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (43 + i) + "\"]");
+                                            if (DateInService != null)
                                             {
-                                                recForm.AppendChild(http_DateInService);
-                                                http_DateInService.SetAttribute("NAME", "DateInService");
+                                                recForm.AppendChild(DateInService);
+                                                DateInService.SetAttribute("NAME", "DateInService");
                                             }
-                                            var http_DateNoQual = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (47 + i) + "\"]");
-                                            if (http_DateNoQual != null)
+                                            var DateNoQual = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (47 + i) + "\"]");
+                                            if (DateNoQual != null)
                                             {
-                                                recForm.AppendChild(http_DateNoQual);
-                                                http_DateNoQual.SetAttribute("NAME", "DateNoQual");
+                                                recForm.AppendChild(DateNoQual);
+                                                DateNoQual.SetAttribute("NAME", "DateNoQual");
                                             }
                                             if (recForm.ChildNodes.Count > 0)
                                             {
@@ -2497,24 +2497,24 @@ namespace Importer
 
                             assetNumber = formElement.GetAttribute("INSTANCEMAJOR");
 
-                            var http_Asset_desc = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"1\"]");
-                            if (http_Asset_desc != null)
+                            var Asset_desc = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"1\"]");
+                            if (Asset_desc != null)
                             {
-                                assetDescription = http_Asset_desc.GetAttribute("DATA");
+                                assetDescription = Asset_desc.GetAttribute("DATA");
                                 formElement.SetAttribute("Desc", assetDescription);
                             }
 
-                            var http_Asset_dateAcquired = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"2\"]");
-                            if (http_Asset_dateAcquired != null)
+                            var Asset_dateAcquired = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"2\"]");
+                            if (Asset_dateAcquired != null)
                             {
-                                assetDateAcquired = http_Asset_dateAcquired.GetAttribute("DATA");
+                                assetDateAcquired = Asset_dateAcquired.GetAttribute("DATA");
 
                             }
 
-                            var http_Asset_dateSold = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"82\"]");
-                            if (http_Asset_dateSold != null)
+                            var Asset_dateSold = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"82\"]");
+                            if (Asset_dateSold != null)
                             {
-                                assetDateSold = http_Asset_dateSold.GetAttribute("DATA");
+                                assetDateSold = Asset_dateSold.GetAttribute("DATA");
 
                             }
 
