@@ -652,8 +652,8 @@ namespace Importer
                                             // and the residency states
                                             #region "Add key fields - Id #, Fiscal ends and taxpayer/spouse information"
 
-                                            String formattedBusinessTIN = null;
-                                            String businessTIN = null;
+                                            String taxpayerTIN = null;
+                                            String spouseTIN = null;
 
                                             // Filing status n the applicable major element
                                             XmlAttribute filingStatusAttrib = (XmlAttribute)formElement.SelectSingleNode("FIELD[@NAME=\"26\"]/@DATA");
@@ -662,39 +662,39 @@ namespace Importer
 
                                             #region "SSNs and TINs & mappings"
                                             // TSTIN is used by the output to match a record with a "spouse" group
-                                            XmlAttribute formattedBusinessTINAttrib = (XmlAttribute)formElement.SelectSingleNode("FIELD[@NAME=\"13\"]/@DATA");
+                                            XmlAttribute taxpayerTINAttrib = (XmlAttribute)formElement.SelectSingleNode("FIELD[@NAME=\"13\"]/@DATA");
                                             // The value from field 15, or from field 9 when 15 is
                                             // absent, goes to the spouse keys of TSTIN and to
                                             // $STIN. The field 13 value goes to $TTIN. Dashes are
                                             // removed from all of them.
-                                            XmlAttribute numericBusinessTINAttrib = (XmlAttribute)formElement.SelectSingleNode("FIELD[@NAME=\"15\"]/@DATA");
-                                            if (numericBusinessTINAttrib == null) { numericBusinessTINAttrib = (XmlAttribute)formElement.SelectSingleNode("FIELD[@NAME=\"9\"]/@DATA"); }
-                                            if (formattedBusinessTINAttrib != null) { formattedBusinessTIN = formattedBusinessTINAttrib.Value.Replace("-", ""); }
-                                            if (numericBusinessTINAttrib != null) { businessTIN = numericBusinessTINAttrib.Value.Replace("-", ""); }
-                                            Log.DebugFormat("Adding TINs '{0}' and '{1}'", formattedBusinessTIN ?? "<null>", businessTIN ?? "<null>");
+                                            XmlAttribute spouseTINAttrib = (XmlAttribute)formElement.SelectSingleNode("FIELD[@NAME=\"15\"]/@DATA");
+                                            if (spouseTINAttrib == null) { spouseTINAttrib = (XmlAttribute)formElement.SelectSingleNode("FIELD[@NAME=\"9\"]/@DATA"); }
+                                            if (taxpayerTINAttrib != null) { taxpayerTIN = taxpayerTINAttrib.Value.Replace("-", ""); }
+                                            if (spouseTINAttrib != null) { spouseTIN = spouseTINAttrib.Value.Replace("-", ""); }
+                                            Log.DebugFormat("Adding TINs '{0}' and '{1}'", taxpayerTIN ?? "<null>", spouseTIN ?? "<null>");
                                             // A nine-digit field 13 value that differs from the
                                             // ID-derived _SSN replaces it. The return is keyed by
                                             // that value from here on, including the TSTIN
                                             // taxpayer keys and the ImportReturn built at the end.
-                                            if (!string.IsNullOrEmpty(formattedBusinessTIN) && (formattedBusinessTIN.Length == 9) && formattedBusinessTIN != _SSN)
+                                            if (!string.IsNullOrEmpty(taxpayerTIN) && (taxpayerTIN.Length == 9) && taxpayerTIN != _SSN)
                                             {
-                                                _SSN = formattedBusinessTIN;
+                                                _SSN = taxpayerTIN;
                                             }
                                             // A non-empty spouse number is what the rest of AABF
                                             // treats as the sign of a spouse. It drives the spouse
                                             // last-name fallback, the spouse full name and the
                                             // joint entries.
-                                            if (!string.IsNullOrEmpty(businessTIN))
+                                            if (!string.IsNullOrEmpty(spouseTIN))
                                             {
-                                                TSTIN.Add("2", businessTIN);
+                                                TSTIN.Add("2", spouseTIN);
                                             }
-                                            if (!string.IsNullOrEmpty(businessTIN))
+                                            if (!string.IsNullOrEmpty(spouseTIN))
                                             {
-                                                TSTIN.Add("S", businessTIN);
+                                                TSTIN.Add("S", spouseTIN);
                                             }
-                                            if (!string.IsNullOrEmpty(businessTIN))
+                                            if (!string.IsNullOrEmpty(spouseTIN))
                                             {
-                                                TSTIN.Add("s", businessTIN);
+                                                TSTIN.Add("s", spouseTIN);
                                             }
                                             #endregion "SSNs and TINs & mappings"
 
@@ -769,7 +769,7 @@ namespace Importer
                                             if (spouseLastNameAttrib != null) { SpouseLastName = spouseLastNameAttrib.Value; }
                                             // With a spouse number present, a missing spouse last
                                             // name takes the taxpayer's.
-                                            if (string.IsNullOrEmpty(SpouseLastName) && !string.IsNullOrEmpty(businessTIN))
+                                            if (string.IsNullOrEmpty(SpouseLastName) && !string.IsNullOrEmpty(spouseTIN))
                                             {
                                                 SpouseLastName = LastName;
                                             }
@@ -821,7 +821,7 @@ namespace Importer
                                             // space, so the taxpayer keys below are always added.
                                             var FullName = (FirstName + " " + MiddleInit + " " + LastName).Replace("  ", " ");
                                             String SpouseFullName = null;
-                                            if (!string.IsNullOrEmpty(businessTIN))
+                                            if (!string.IsNullOrEmpty(spouseTIN))
                                             {
                                                 // A spouse full name exists only with a spouse
                                                 // number. Its last name falls back to the
@@ -867,7 +867,7 @@ namespace Importer
                                             }
 
                                             // also add based on filing status
-                                            if (!string.IsNullOrEmpty(businessTIN))
+                                            if (!string.IsNullOrEmpty(spouseTIN))
                                             {
                                                 string taxpayerSpouseFirstName = FirstName + " & " + SpouseFirstName;
                                                 string taxpayerSpouseLastName;
@@ -915,11 +915,11 @@ namespace Importer
 
                                             // Save some variables that'll be useful elsewhere
                                             Variables.Add("$FS", filingStatus);
-                                            Variables.Add("$TTIN", formattedBusinessTIN);
+                                            Variables.Add("$TTIN", taxpayerTIN);
                                             Variables.Add("$TNAME", FullName);
                                             Variables.Add("$TFNAME", FirstName);
                                             Variables.Add("$TLNAME", LastName);
-                                            Variables.Add("$STIN", businessTIN);
+                                            Variables.Add("$STIN", spouseTIN);
                                             Variables.Add("$SNAME", SpouseFullName);
                                             Variables.Add("$SFNAME", SpouseFirstName);
                                             Variables.Add("$SLNAME", SpouseLastName);
@@ -1373,23 +1373,23 @@ namespace Importer
                                         for (var i = 0; i < 6; i++)
                                         {
                                             // some items will come up blank
-                                            XmlElement taxpayerId = null;
+                                            XmlElement payer = null;
                                             XmlElement amount = null;
 
                                             // Interest pairs are fields 10/11 through 20/21, so
                                             // pair 2 is fields 14 and 15. A record is made only
                                             // when both fields of the pair exist; a lone field
                                             // stays on AACB.
-                                            taxpayerId = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 2) + 10) + "\"]");
+                                            payer = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 2) + 10) + "\"]");
                                             amount = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 2) + 11) + "\"]");
 
-                                            if (taxpayerId != null && amount != null)
+                                            if (payer != null && amount != null)
                                             {
                                                 var depForm = retDoc.CreateElement("TAXFORM");
 
                                                 // Append the more specific node to the new element
-                                                depForm.AppendChild(taxpayerId);
-                                                taxpayerId.SetAttribute("NAME", "Payer");
+                                                depForm.AppendChild(payer);
+                                                payer.SetAttribute("NAME", "Payer");
 
                                                 depForm.AppendChild(amount);
                                                 amount.SetAttribute("NAME", "NetAmount");
@@ -1404,21 +1404,21 @@ namespace Importer
                                         for (var i = 0; i < 10; i++)
                                         {
                                             // some items will come up blank
-                                            XmlElement taxpayerId = null;
+                                            XmlElement payer = null;
                                             XmlElement amount = null;
 
                                             // Dividend pairs are fields 32/33 through 50/51, ten
                                             // pairs. Both fields must exist, as for interest.
-                                            taxpayerId = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 2) + 32) + "\"]");
+                                            payer = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 2) + 32) + "\"]");
                                             amount = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 2) + 33) + "\"]");
 
-                                            if (taxpayerId != null && amount != null)
+                                            if (payer != null && amount != null)
                                             {
                                                 var depForm = retDoc.CreateElement("TAXFORM");
 
                                                 // Append the more specific node to the new element
-                                                depForm.AppendChild(taxpayerId);
-                                                taxpayerId.SetAttribute("NAME", "Payer");
+                                                depForm.AppendChild(payer);
+                                                payer.SetAttribute("NAME", "Payer");
 
                                                 depForm.AppendChild(amount);
                                                 amount.SetAttribute("NAME", "Ordinary");
@@ -1438,10 +1438,10 @@ namespace Importer
                                         Log.Debug("Preprocessing AAAK - Schedule B Interest Statement");
                                         decimal vgGross;
                                         decimal vgStateEFCustodial;
-                                        decimal vgStateEFForeign;
-                                        decimal vgCID;
-                                        decimal vgStateWithholding;
-                                        decimal vgStateEFMuni;
+                                        decimal vgAMTPAB;
+                                        decimal vgFedWithheld;
+                                        decimal vgNAEOBAmount;
+                                        decimal vgEarlyPenalty;
 
                                         string vgNAEOB;
                                         // Row i spans fields 10i+1 to 10i+10, so row 2 is fields
@@ -1449,7 +1449,7 @@ namespace Importer
                                         // TryParse only runs for fields that exist.
                                         for (var i = 0; i < ADDLDEP_ROWS; i++)
                                         {
-                                            vgGross = 0; vgStateEFCustodial = 0; vgStateEFForeign = 0; vgCID = 0; vgStateWithholding = 0; vgStateEFMuni = 0;
+                                            vgGross = 0; vgStateEFCustodial = 0; vgAMTPAB = 0; vgFedWithheld = 0; vgNAEOBAmount = 0; vgEarlyPenalty = 0;
                                             vgNAEOB = "";
                                             // Create a new structure to replace the tax form element
                                             var depForm = retDoc.CreateElement("TAXFORM");
@@ -1545,11 +1545,11 @@ namespace Importer
                                             {
                                                 depForm.AppendChild(IntNAEOBAmount);
                                                 IntNAEOBAmount.SetAttribute("NAME", "NAEOBAmount");
-                                                // The +7 amount goes into vgStateWithholding and the
-                                                // +8 amount into vgStateEFForeign. Those two
+                                                // The +7 amount goes into vgNAEOBAmount and the
+                                                // +8 amount into vgAMTPAB. Those two
                                                 // variables feed the NetAmount test and
                                                 // TaxExemptInterest below.
-                                                decimal.TryParse(IntNAEOBAmount.GetAttribute("DATA"), out vgStateWithholding);
+                                                decimal.TryParse(IntNAEOBAmount.GetAttribute("DATA"), out vgNAEOBAmount);
                                             }
                                             // State EF Exempt Amount/AMTPAB
                                             XmlElement IntStateEFAMTPAB = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 10) + 8) + "\"]");
@@ -1557,7 +1557,7 @@ namespace Importer
                                             {
                                                 depForm.AppendChild(IntStateEFAMTPAB);
                                                 IntStateEFAMTPAB.SetAttribute("NAME", "AMTPAB");
-                                                decimal.TryParse(IntStateEFAMTPAB.GetAttribute("DATA"), out vgStateEFForeign);
+                                                decimal.TryParse(IntStateEFAMTPAB.GetAttribute("DATA"), out vgAMTPAB);
                                             }
                                             // State EF Exempt Amount/Early Withdrawal Penalty
                                             XmlElement IntEarlyWithdrawalPenalty = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 10) + 9) + "\"]");
@@ -1565,15 +1565,15 @@ namespace Importer
                                             {
                                                 depForm.AppendChild(IntEarlyWithdrawalPenalty);
                                                 IntEarlyWithdrawalPenalty.SetAttribute("NAME", "EarlyPenalty");
-                                                decimal.TryParse(IntEarlyWithdrawalPenalty.GetAttribute("DATA"), out vgStateEFMuni);
+                                                decimal.TryParse(IntEarlyWithdrawalPenalty.GetAttribute("DATA"), out vgEarlyPenalty);
                                             }
                                             // Federal withholding
-                                            XmlElement IntForeignTaxPaid = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 10) + 10) + "\"]");
-                                            if (IntForeignTaxPaid != null)
+                                            XmlElement IntFedWithheld = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + ((i * 10) + 10) + "\"]");
+                                            if (IntFedWithheld != null)
                                             {
-                                                depForm.AppendChild(IntForeignTaxPaid);
-                                                IntForeignTaxPaid.SetAttribute("NAME", "FedWithheld");
-                                                decimal.TryParse(IntForeignTaxPaid.GetAttribute("DATA"), out vgCID);
+                                                depForm.AppendChild(IntFedWithheld);
+                                                IntFedWithheld.SetAttribute("NAME", "FedWithheld");
+                                                decimal.TryParse(IntFedWithheld.GetAttribute("DATA"), out vgFedWithheld);
                                             }
                                             // Add an element to properly calculate total interest
                                             if (depForm.ChildNodes.Count > 0)
@@ -1582,7 +1582,7 @@ namespace Importer
                                                 // only when gross minus the +7 and +8 amounts is not
                                                 // zero. Example: gross 500 with 200 and 300 adds
                                                 // none; gross 500 with 200 and 0 adds NetAmount 500.
-                                                if ((vgGross - vgStateWithholding - vgStateEFForeign) != 0)
+                                                if ((vgGross - vgNAEOBAmount - vgAMTPAB) != 0)
                                                 {
                                                     var NetAmount = retDoc.CreateElement("FIELD");
                                                     NetAmount.SetAttribute("NAME", "NetAmount");
@@ -1595,7 +1595,7 @@ namespace Importer
                                                 {
                                                     var TaxExemptInterest = retDoc.CreateElement("FIELD");
                                                     TaxExemptInterest.SetAttribute("NAME", "TaxExemptInterest");
-                                                    TaxExemptInterest.SetAttribute("DATA", vgStateWithholding.ToString());
+                                                    TaxExemptInterest.SetAttribute("DATA", vgNAEOBAmount.ToString());
                                                     depForm.AppendChild(TaxExemptInterest);
                                                 }
                                                 if (vgStateEFCustodial < 0)
