@@ -247,27 +247,27 @@ namespace Importer
         {
             try
             {
-                TTaxClients Clients2 = Loader.Load(folder, sysType);
-                if (Clients2 != null)
+                TTaxClients loadedClients = Loader.Load(folder, sysType);
+                if (loadedClients != null)
                 {
                     if (debugTaxWise)
                     {
-                        Log.DebugFormat("... {0} {1} clients in folder '{2}'", Clients2.Count, sysType, folder);
+                        Log.DebugFormat("... {0} {1} clients in folder '{2}'", loadedClients.Count, sysType, folder);
                     }
                     // The first collection loaded for a user is stored as is. Collections of later
                     // system types are appended into that same collection.
                     if (this.Clients.ContainsKey(User))
                     {
-                        foreach (TTaxClient client in Clients2)
+                        foreach (TTaxClient client in loadedClients)
                         {
                             Clients[User].Add(client);
                         }
                     }
                     else
                     {
-                        this.Clients.Add(User, Clients2);
+                        this.Clients.Add(User, loadedClients);
                     }
-                    return Clients2.Count;
+                    return loadedClients.Count;
                 }
                 else
                 {
@@ -1328,11 +1328,11 @@ namespace Importer
                                                 depCode.SetAttribute("NAME", "CODE");
                                             }
 
-                                            XmlElement CareDep = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + 9) + "\"]");
-                                            if (CareDep != null)
+                                            XmlElement ChildTaxCredit = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + 9) + "\"]");
+                                            if (ChildTaxCredit != null)
                                             {
-                                                depForm.AppendChild(CareDep);
-                                                CareDep.SetAttribute("NAME", "CTC");
+                                                depForm.AppendChild(ChildTaxCredit);
+                                                ChildTaxCredit.SetAttribute("NAME", "CTC");
                                             }
 
                                             #endregion Add the data elements for the dependents
