@@ -2620,32 +2620,32 @@ namespace Importer
                                     assetGrandParent = realAssetParent;
                                     assetGrandParentMultiple = realAssetParentMultiple;
 
-                                    var del_AACG_AAEC_AACF_parentFormElement = retDoc.CreateElement("FIELD");
-                                    del_AACG_AAEC_AACF_parentFormElement.SetAttribute("NAME", "PARENTFORM");
-                                    del_AACG_AAEC_AACF_parentFormElement.SetAttribute("DATA", assetParent);
-                                    formElement.AppendChild(del_AACG_AAEC_AACF_parentFormElement);
+                                    var replacementParentForm = retDoc.CreateElement("FIELD");
+                                    replacementParentForm.SetAttribute("NAME", "PARENTFORM");
+                                    replacementParentForm.SetAttribute("DATA", assetParent);
+                                    formElement.AppendChild(replacementParentForm);
 
-                                    var del_AACG_AAEC_AACF_parentMultElement = retDoc.CreateElement("FIELD");
-                                    del_AACG_AAEC_AACF_parentMultElement.SetAttribute("NAME", "PARENTMULT");
-                                    del_AACG_AAEC_AACF_parentMultElement.SetAttribute("DATA", assetParentMultiple);
-                                    formElement.AppendChild(del_AACG_AAEC_AACF_parentMultElement);
+                                    var replacementParentMult = retDoc.CreateElement("FIELD");
+                                    replacementParentMult.SetAttribute("NAME", "PARENTMULT");
+                                    replacementParentMult.SetAttribute("DATA", assetParentMultiple);
+                                    formElement.AppendChild(replacementParentMult);
 
-                                    var del_AACG_AAEC_AACF_grandParentFormElement = retDoc.CreateElement("FIELD");
-                                    del_AACG_AAEC_AACF_grandParentFormElement.SetAttribute("NAME", "GRANDPARENTFORM");
-                                    del_AACG_AAEC_AACF_grandParentFormElement.SetAttribute("DATA", assetGrandParent);
-                                    formElement.AppendChild(del_AACG_AAEC_AACF_grandParentFormElement);
+                                    var replacementGrandParentForm = retDoc.CreateElement("FIELD");
+                                    replacementGrandParentForm.SetAttribute("NAME", "GRANDPARENTFORM");
+                                    replacementGrandParentForm.SetAttribute("DATA", assetGrandParent);
+                                    formElement.AppendChild(replacementGrandParentForm);
 
-                                    var del_AACG_AAEC_AACF_grandParentMultElement = retDoc.CreateElement("FIELD");
-                                    del_AACG_AAEC_AACF_grandParentMultElement.SetAttribute("NAME", "GRANDPARENTMULT");
-                                    del_AACG_AAEC_AACF_grandParentMultElement.SetAttribute("DATA", assetGrandParentMultiple);
-                                    formElement.AppendChild(del_AACG_AAEC_AACF_grandParentMultElement);
+                                    var replacementGrandParentMult = retDoc.CreateElement("FIELD");
+                                    replacementGrandParentMult.SetAttribute("NAME", "GRANDPARENTMULT");
+                                    replacementGrandParentMult.SetAttribute("DATA", assetGrandParentMultiple);
+                                    formElement.AppendChild(replacementGrandParentMult);
 
                                     // Re-pointed so the rental and AACI fix-ups below rename these
                                     // new fields, not the ones already renamed here.
-                                    parentElement = del_AACG_AAEC_AACF_parentFormElement;
-                                    parentMultipleElement = del_AACG_AAEC_AACF_parentMultElement;
-                                    grandParentElement = del_AACG_AAEC_AACF_grandParentFormElement;
-                                    grandParentMultipleElement = del_AACG_AAEC_AACF_grandParentMultElement;
+                                    parentElement = replacementParentForm;
+                                    parentMultipleElement = replacementParentMult;
+                                    grandParentElement = replacementGrandParentForm;
+                                    grandParentMultipleElement = replacementGrandParentMult;
 
                                     Log.DebugFormat("Updated asset to reflect {0}-{1} as parent and {2}-{3} as grandparent", assetParent ?? "<NULL>", assetParentMultiple ?? "<NULL>", assetGrandParent ?? "<NULL>", assetGrandParentMultiple ?? "<NULL>");
                                 }
@@ -2700,18 +2700,18 @@ namespace Importer
                                     assetGrandParent = realAssetGrandParent;
                                     assetGrandParentMultiple = realAssetGrandParentMultiple;
 
-                                    var del_F_E_grandParentFormElement = retDoc.CreateElement("FIELD");
-                                    del_F_E_grandParentFormElement.SetAttribute("NAME", "GRANDPARENTFORM");
-                                    del_F_E_grandParentFormElement.SetAttribute("DATA", assetGrandParent);
-                                    formElement.AppendChild(del_F_E_grandParentFormElement);
+                                    var replacementGrandParentForm = retDoc.CreateElement("FIELD");
+                                    replacementGrandParentForm.SetAttribute("NAME", "GRANDPARENTFORM");
+                                    replacementGrandParentForm.SetAttribute("DATA", assetGrandParent);
+                                    formElement.AppendChild(replacementGrandParentForm);
 
-                                    var del_F_E_grandParentMultElement = retDoc.CreateElement("FIELD");
-                                    del_F_E_grandParentMultElement.SetAttribute("NAME", "GRANDPARENTMULT");
-                                    del_F_E_grandParentMultElement.SetAttribute("DATA", assetGrandParentMultiple);
-                                    formElement.AppendChild(del_F_E_grandParentMultElement);
+                                    var replacementGrandParentMult = retDoc.CreateElement("FIELD");
+                                    replacementGrandParentMult.SetAttribute("NAME", "GRANDPARENTMULT");
+                                    replacementGrandParentMult.SetAttribute("DATA", assetGrandParentMultiple);
+                                    formElement.AppendChild(replacementGrandParentMult);
 
-                                    grandParentElement = del_F_E_grandParentFormElement;
-                                    grandParentMultipleElement = del_F_E_grandParentMultElement;
+                                    grandParentElement = replacementGrandParentForm;
+                                    grandParentMultipleElement = replacementGrandParentMult;
                                 }
 
                                 // add associated rental property code to mark line 10 as active
@@ -2756,22 +2756,22 @@ namespace Importer
                                 // ProcessRentalWorksheet applies the same shift, so worksheets and
                                 // assets end up pointing at the same AACG.
                                 assetParent = "AACG";
-                                int a = -1;
-                                if (Int32.TryParse(assetParentMultiple, out a))
+                                int iParentMultiple = -1;
+                                if (Int32.TryParse(assetParentMultiple, out iParentMultiple))
                                 {
-                                    a += 1;
-                                    assetParentMultiple = a.ToString();
+                                    iParentMultiple += 1;
+                                    assetParentMultiple = iParentMultiple.ToString();
                                 }
-                                var del_AACG_AACI_parentFormElement = retDoc.CreateElement("FIELD");
-                                del_AACG_AACI_parentFormElement.SetAttribute("NAME", "PARENTFORM");
-                                del_AACG_AACI_parentFormElement.SetAttribute("DATA", assetParent);
-                                formElement.AppendChild(del_AACG_AACI_parentFormElement);
-                                var del_AACG_AACI_parentMultElement = retDoc.CreateElement("FIELD");
-                                del_AACG_AACI_parentMultElement.SetAttribute("NAME", "PARENTMULT");
-                                del_AACG_AACI_parentMultElement.SetAttribute("DATA", assetParentMultiple);
-                                formElement.AppendChild(del_AACG_AACI_parentMultElement);
-                                parentElement = del_AACG_AACI_parentFormElement;
-                                parentMultipleElement = del_AACG_AACI_parentMultElement;
+                                var replacementParentForm = retDoc.CreateElement("FIELD");
+                                replacementParentForm.SetAttribute("NAME", "PARENTFORM");
+                                replacementParentForm.SetAttribute("DATA", assetParent);
+                                formElement.AppendChild(replacementParentForm);
+                                var replacementParentMult = retDoc.CreateElement("FIELD");
+                                replacementParentMult.SetAttribute("NAME", "PARENTMULT");
+                                replacementParentMult.SetAttribute("DATA", assetParentMultiple);
+                                formElement.AppendChild(replacementParentMult);
+                                parentElement = replacementParentForm;
+                                parentMultipleElement = replacementParentMult;
                                 Log.DebugFormat("Parent referred to AACI record. Changed to as {0} intance {1}", assetParent ?? "<NULL>", assetParentMultiple ?? "<NULL>");
                             }
 
@@ -2782,22 +2782,22 @@ namespace Importer
                                 grandParentMultipleElement.SetAttribute("NAME", "ORIGGRANDPARENTMULT-AACI-FIX");
                                 // Same shift for the grandparent: AACI n becomes AACG n + 1.
                                 assetGrandParent = "AACG";
-                                int a = -1;
-                                if (Int32.TryParse(assetGrandParentMultiple, out a))
+                                int iGrandParentMultiple = -1;
+                                if (Int32.TryParse(assetGrandParentMultiple, out iGrandParentMultiple))
                                 {
-                                    a += 1;
-                                    assetGrandParentMultiple = a.ToString();
+                                    iGrandParentMultiple += 1;
+                                    assetGrandParentMultiple = iGrandParentMultiple.ToString();
                                 }
-                                var del_K_F_grandParentFormElement = retDoc.CreateElement("FIELD");
-                                del_K_F_grandParentFormElement.SetAttribute("NAME", "GRANDPARENTFORM");
-                                del_K_F_grandParentFormElement.SetAttribute("DATA", assetGrandParent);
-                                formElement.AppendChild(del_K_F_grandParentFormElement);
-                                var del_K_F_grandParentMultElement = retDoc.CreateElement("FIELD");
-                                del_K_F_grandParentMultElement.SetAttribute("NAME", "GRANDPARENTMULT");
-                                del_K_F_grandParentMultElement.SetAttribute("DATA", assetGrandParentMultiple);
-                                formElement.AppendChild(del_K_F_grandParentMultElement);
-                                grandParentElement = del_K_F_grandParentFormElement;
-                                grandParentMultipleElement = del_K_F_grandParentMultElement;
+                                var replacementGrandParentForm = retDoc.CreateElement("FIELD");
+                                replacementGrandParentForm.SetAttribute("NAME", "GRANDPARENTFORM");
+                                replacementGrandParentForm.SetAttribute("DATA", assetGrandParent);
+                                formElement.AppendChild(replacementGrandParentForm);
+                                var replacementGrandParentMult = retDoc.CreateElement("FIELD");
+                                replacementGrandParentMult.SetAttribute("NAME", "GRANDPARENTMULT");
+                                replacementGrandParentMult.SetAttribute("DATA", assetGrandParentMultiple);
+                                formElement.AppendChild(replacementGrandParentMult);
+                                grandParentElement = replacementGrandParentForm;
+                                grandParentMultipleElement = replacementGrandParentMult;
                                 Log.DebugFormat("Grandparent referred to AACI record. Changed to as {0} intance {1}", assetGrandParent ?? "<NULL>", assetGrandParentMultiple ?? "<NULL>");
                             }
 
@@ -3037,13 +3037,13 @@ namespace Importer
             int physAddressID, int physCityID, int physStateID, int physZipID)
         {
             var physAddress = source.GetFieldData(physAddressID);
-            var phyCity = source.GetFieldData(physCityID);
+            var physCity = source.GetFieldData(physCityID);
             var physState = source.GetFieldData(physStateID);
             var physZip = source.GetFieldData(physZipID);
 
             // Compare elements and determine if whole address is the same
             if (String.Compare(mainAddress, physAddress, true) == 0 &&
-                String.Compare(mainCity, phyCity, true) == 0 &&
+                String.Compare(mainCity, physCity, true) == 0 &&
                 String.Compare(mainState, physState, true) == 0 &&
                 String.Compare(mainZip?.Replace("-", ""), physZip?.Replace("-", ""), true) == 0) //remove '-'
             {
@@ -3053,7 +3053,7 @@ namespace Importer
             {
                 source.SetFieldData(PEIPrefix + "PHYS_DOMESTIC_INDICATOR", "X");
                 source.SetFieldData(PEIPrefix + "PHYS_ADDR", physAddress);
-                source.SetFieldData(PEIPrefix + "PHYS_CITY", phyCity);
+                source.SetFieldData(PEIPrefix + "PHYS_CITY", physCity);
                 source.SetFieldData(PEIPrefix + "PHYS_ST", physState);
                 source.SetFieldData(PEIPrefix + "PHYS_ZIP", physZip);
             }
@@ -3302,7 +3302,7 @@ namespace Importer
             Int32 digit2 = 0;
             Int32 digit3 = 0;
             Int32 digit4 = 0;
-            Int32 a = 0;
+            Int32 iNumber = 0;
 
             digit1 = sForm[0] - 'A';
             digit2 = sForm[1] - 'A';
@@ -3321,17 +3321,17 @@ namespace Importer
                 return 0;
             }
 
-            a = digit1 * 16 * 16 * 16;
-            a += (digit2 * 16 * 16);
-            a += (digit3 * 16);
-            a += digit4;
+            iNumber = digit1 * 16 * 16 * 16;
+            iNumber += (digit2 * 16 * 16);
+            iNumber += (digit3 * 16);
+            iNumber += digit4;
 
             if (debugTaxWise)
             {
-                Log.DebugFormat("FormNameToNumber {0} = {1} {2} {3} {4} = {5}", sForm, digit1, digit2, digit3, digit4, a);
+                Log.DebugFormat("FormNameToNumber {0} = {1} {2} {3} {4} = {5}", sForm, digit1, digit2, digit3, digit4, iNumber);
             }
 
-            return a;
+            return iNumber;
         }
 
         private string FormRename(string sForm)
@@ -3603,9 +3603,9 @@ namespace Importer
             decimal decBusUse = 100.0m;
             decimal ptgminimumbusinessmiles = 100.0m;
             bool bNeedLog = false;
-            string[] formula2;
+            string[] formulaParts;
 
-            formula2 = formula.ToUpper().Split('.');
+            formulaParts = formula.ToUpper().Split('.');
 
             // Trim all parameters
             Int32 j;
@@ -3616,7 +3616,7 @@ namespace Importer
                 Log.DebugFormat("ARG{0} = '{1}'", j, args[j]);
             }
 
-            switch (formula2[0])
+            switch (formulaParts[0])
             {
                 case "ASSET":
 
@@ -3626,7 +3626,7 @@ namespace Importer
                         conv = "";
                     decimal decYear = new decimal(0.0);
 
-                    if (formula2.Length > 1)
+                    if (formulaParts.Length > 1)
                     {
                         Log.Debug("ASSET processing");
 
@@ -3996,7 +3996,7 @@ namespace Importer
                         }
 
                         // Return as request by caller
-                        switch (formula2[1])
+                        switch (formulaParts[1])
                         {
                             // Returns one column of the mapping per call; an unknown second part
                             // returns an empty string.
@@ -4007,7 +4007,7 @@ namespace Importer
                             case "CONV": return Conv;
                             default:
                                 Log.WarnFormat("Compute: Subformula paraeter '{0}' does not exist.  Specified formula: {1}",
-                                    formula2[1], formula);
+                                    formulaParts[1], formula);
                                 return "";
                         }
                     }
@@ -4235,7 +4235,7 @@ namespace Importer
             }
             // An unknown formula returns an empty string after a warning. With a debugger
             // attached, execution also stops here.
-            Log.WarnFormat("COMPUTE: TaxWise formula '{0}' does not exist.  Specified formula: {1}", formula2[0], formula);
+            Log.WarnFormat("COMPUTE: TaxWise formula '{0}' does not exist.  Specified formula: {1}", formulaParts[0], formula);
             if (System.Diagnostics.Debugger.IsAttached)
             {
                 System.Diagnostics.Debugger.Break();
