@@ -447,16 +447,16 @@ namespace Importer
                 // Walk through tax forms
                 foreach (XmlElement formElement in retDoc.SelectNodes("/TAXRETURN/TAXFORM"))
                 {
-                    // Original_formName starts as the source code but is overwritten with the
-                    // renamed name below. Original_formInstance keeps the source instance.
-                    var Original_formName = formElement.GetAttribute("NAME");
-                    var Original_formInstance = formElement.GetAttribute("INSTANCEMAJOR");
+                    // formName starts as the source code but is overwritten with the
+                    // renamed name below. formInstance keeps the source instance.
+                    var formName = formElement.GetAttribute("NAME");
+                    var formInstance = formElement.GetAttribute("INSTANCEMAJOR");
 
                     formElement.SetAttribute("TAXTYPE", sTaxType);
 
                     // Get a sortable form number.
                     // The form number should reflect the ORIGINAL form.
-                    var formNumber = FormNameToNumber(Original_formName);
+                    var formNumber = FormNameToNumber(formName);
                     // Names outside the A to P scheme give 0 and get no FORM_NUMBER attribute.
                     if (formNumber > 0)
                     {
@@ -466,29 +466,29 @@ namespace Importer
                     try
                     {
                         // Rename form if needed.
-                        string newFormName = FormRename(Original_formName, sTaxType, returnType);
-                        // From here on Original_formName holds the new name. The switches below
+                        string newFormName = FormRename(formName, sTaxType, returnType);
+                        // From here on formName holds the new name. The switches below
                         // therefore match renamed names: business cases use names such as
                         // 1120_BAL_6, while individual cases mostly see the unchanged source
                         // codes. The same source code can become different forms depending on the
                         // return's tax type.
-                        if (Original_formName != newFormName)
+                        if (formName != newFormName)
                         {
                             if (debugTaxWise)
                             {
-                                Log.DebugFormat("Renaming form {0} to {1}", Original_formName, newFormName);
+                                Log.DebugFormat("Renaming form {0} to {1}", formName, newFormName);
                             }
                             // TW_NAME keeps the source code only for forms that were actually
                             // renamed.
-                            formElement.SetAttribute("TW_NAME", Original_formName);
+                            formElement.SetAttribute("TW_NAME", formName);
                             formElement.SetAttribute("NAME", newFormName);
-                            Original_formName = newFormName;
+                            formName = newFormName;
                         }
                         else
                         {
                             if (debugTaxWise)
                             {
-                                Log.DebugFormat("Form {0} does not have a new name", Original_formName);
+                                Log.DebugFormat("Form {0} does not have a new name", formName);
                             }
                         }
 
@@ -497,35 +497,35 @@ namespace Importer
                         {
                             // The PARENTFORM field value goes through the same renaming as form
                             // names, so it keeps naming the renamed parent form.
-                            var Original_parentFormName = formElement.GetFieldData("PARENTFORM");
+                            var parentName = formElement.GetFieldData("PARENTFORM");
                             if (debugTaxWise)
                             {
-                                Log.DebugFormat("Form {0} has a parent form ({1})", Original_formName, Original_parentFormName);
+                                Log.DebugFormat("Form {0} has a parent form ({1})", formName, parentName);
                             }
 
-                            var F_parentFormName = FormRename(Original_parentFormName, sTaxType, returnType);
-                            if (Original_parentFormName != F_parentFormName)
+                            var newParentName = FormRename(parentName, sTaxType, returnType);
+                            if (parentName != newParentName)
                             {
                                 if (debugTaxWise)
                                 {
-                                    Log.DebugFormat("Renaming parent form {0} to {1} for {2}", Original_parentFormName, F_parentFormName, newFormName);
+                                    Log.DebugFormat("Renaming parent form {0} to {1} for {2}", parentName, newParentName, newFormName);
                                 }
                                 // change field contents, keeping the original in TW_PARENTFORM
-                                formElement.SetFieldData("TW_PARENTFORM", Original_parentFormName);
-                                formElement.SetFieldData("PARENTFORM", F_parentFormName);
-                                Original_parentFormName = F_parentFormName;
+                                formElement.SetFieldData("TW_PARENTFORM", parentName);
+                                formElement.SetFieldData("PARENTFORM", newParentName);
+                                parentName = newParentName;
 
                             }
                             else
                             {
                                 if (debugTaxWise)
                                 {
-                                    Log.DebugFormat("Parent Form {0} does not have a new name", Original_parentFormName);
+                                    Log.DebugFormat("Parent Form {0} does not have a new name", parentName);
                                 }
                             }
 
                             // always set attribute
-                            formElement.SetAttribute("PARENTFORM", Original_parentFormName);
+                            formElement.SetAttribute("PARENTFORM", parentName);
                             // PARENTMULT is copied unchanged; only names are renamed here, never
                             // instance numbers.
                             formElement.SetAttribute("PARENTMULT", formElement.GetFieldData("PARENTMULT"));
@@ -534,7 +534,7 @@ namespace Importer
                         {
                             if (debugTaxWise)
                             {
-                                Log.DebugFormat("Form {0} does not have a parent form", Original_formName);
+                                Log.DebugFormat("Form {0} does not have a parent form", formName);
                             }
                         }
 
@@ -543,40 +543,40 @@ namespace Importer
                         {
                             // This handles the GPFORM field. The asset block further down reads a
                             // separate GRANDPARENTFORM field, which this block does not rename.
-                            var Original_gpFormName = formElement.GetFieldData("GPFORM");
+                            var gpName = formElement.GetFieldData("GPFORM");
                             if (debugTaxWise)
                             {
-                                Log.DebugFormat("Form {0} has a grandparent form ({1})", Original_formName, Original_gpFormName);
+                                Log.DebugFormat("Form {0} has a grandparent form ({1})", formName, gpName);
                             }
-                            var F_gpFormName = FormRename(Original_gpFormName, sTaxType, returnType);
-                            if (Original_gpFormName != F_gpFormName)
+                            var newGpName = FormRename(gpName, sTaxType, returnType);
+                            if (gpName != newGpName)
                             {
                                 if (debugTaxWise)
                                 {
-                                    Log.DebugFormat("Renaming grandparent form {0} to {1} for {2}", Original_gpFormName, F_gpFormName, newFormName);
+                                    Log.DebugFormat("Renaming grandparent form {0} to {1} for {2}", gpName, newGpName, newFormName);
                                 }
                                 // change field contents
-                                formElement.SetFieldData("TW_GPFORM", Original_gpFormName);
-                                formElement.SetFieldData("GPFORM", F_gpFormName);
-                                Original_gpFormName = F_gpFormName;
+                                formElement.SetFieldData("TW_GPFORM", gpName);
+                                formElement.SetFieldData("GPFORM", newGpName);
+                                gpName = newGpName;
                             }
                             else
                             {
                                 if (debugTaxWise)
                                 {
-                                    Log.DebugFormat("Grandparent Form {0} does not have a new name", Original_gpFormName);
+                                    Log.DebugFormat("Grandparent Form {0} does not have a new name", gpName);
                                 }
                             }
 
                             // always set attribute
-                            formElement.SetAttribute("GPFORM", Original_gpFormName);
+                            formElement.SetAttribute("GPFORM", gpName);
                             formElement.SetAttribute("PARENTMULT", formElement.GetFieldData("PARENTMULT"));
                         }
                         else
                         {
                             if (debugTaxWise)
                             {
-                                Log.DebugFormat("Form {0} does not have a grandparent form", Original_formName);
+                                Log.DebugFormat("Form {0} does not have a grandparent form", formName);
                             }
                         }
                     }
@@ -584,7 +584,7 @@ namespace Importer
                     {
                         // A rename failure is logged, and the form is still processed below under
                         // whatever name it had reached.
-                        Log.ErrorFormat("{0} thrown renaming form {1}: {2}", e.GetType().Name, Original_formName, e.Message);
+                        Log.ErrorFormat("{0} thrown renaming form {1}: {2}", e.GetType().Name, formName, e.Message);
                     }
 
                     bool include1040DepRecords = true; // Should main information attach main info dependents?
@@ -626,7 +626,7 @@ namespace Importer
                         // through the asset block further down.
                         if (returnType == ProductTypes.Individual)
                         {
-                            switch (Original_formName)
+                            switch (formName)
                             {
                                 case "AABF": // "Main Info" record
                                     {
@@ -2217,7 +2217,7 @@ namespace Importer
                             // AAEF, AAFN and AADG cases compare against. Those comparisons see it
                             // only if a main form was walked earlier; before that the sMain values
                             // are null.
-                            switch (Original_formName)
+                            switch (formName)
                             {
                                 case "1120":
                                     sMainAddress = formElement.GetFieldData(6);
@@ -2357,7 +2357,7 @@ namespace Importer
                                     }
                                 case "1065_F":
                                     {
-                                        var otherExpenses = formElement.GetOrAddForm("1065_F_OTHEXP", Original_formInstance);
+                                        var otherExpenses = formElement.GetOrAddForm("1065_F_OTHEXP", formInstance);
                                         var expenseFields = new string[] { "82", "84", "86", "88", "90", "103" };
                                         foreach (var fieldId in expenseFields)
                                         {
@@ -2390,7 +2390,7 @@ namespace Importer
                                         var incomeFields = new string[] { "63", "68", "73", "78" };
                                         // Example: field 73 on 8825_2 is index 2, so it becomes
                                         // property row 7.
-                                        var rowOffset = Original_formName == "8825_1" ? 0 : 4;
+                                        var rowOffset = formName == "8825_1" ? 0 : 4;
                                         for (int idx = 0; idx < incomeFields.Length; idx++)
                                         {
                                             if (!string.IsNullOrWhiteSpace(formElement.GetFieldData(incomeFields[idx])))
@@ -2487,7 +2487,7 @@ namespace Importer
                         // its key in the three ASSET maps, which are filled with Add. A second
                         // asset with the same instance therefore throws, and the catch below skips
                         // the rest of this block for that asset.
-                        if (Original_formName == "AAGK" || Original_formName == "ASSET")
+                        if (formName == "AAGK" || formName == "ASSET")
                         {
                             // Remember the assets, their description, date acquired and date sold
                             String assetNumber = null;
@@ -2846,7 +2846,7 @@ namespace Importer
                     {
                         // A failure in any step for one form is logged and the walk moves on to
                         // the next form. Changes made before the failure stay in the document.
-                        Log.WarnFormat("{0} thrown processing a {1} record:  {2}", exception.GetType().Name, Original_formName, exception);
+                        Log.WarnFormat("{0} thrown processing a {1} record:  {2}", exception.GetType().Name, formName, exception);
                     }
                 } // Processing all elements
 
