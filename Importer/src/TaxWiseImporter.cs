@@ -1265,7 +1265,7 @@ namespace Importer
                                                 }
                                             }
 
-                                            var depLastName = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + 1) + "\"]");
+                                            var depLastName = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + ADDLDEP_COL_LNAM) + "\"]");
                                             if (depLastName != null)
                                             {
                                                 depForm.AppendChild(depLastName);
@@ -1276,21 +1276,21 @@ namespace Importer
                                                 }
                                             }
 
-                                            XmlElement depNameControl = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + 2) + "\"]");
+                                            XmlElement depNameControl = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + ADDLDEP_COL_CTRL) + "\"]");
                                             if (depNameControl != null)
                                             {
                                                 depForm.AppendChild(depNameControl);
                                                 depNameControl.SetAttribute("NAME", "NameControl");
                                             }
 
-                                            XmlElement depDOB = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + 3) + "\"]");
+                                            XmlElement depDOB = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + ADDLDEP_COL_DOB) + "\"]");
                                             // Now add the field element, transplanted from the original main form
                                             if (depDOB != null)
                                             {
                                                 depForm.AppendChild(depDOB);
                                                 depDOB.SetAttribute("NAME", "DOB");
                                             }
-                                            XmlElement depAge = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + 4) + "\"]");
+                                            XmlElement depAge = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + ADDLDEP_COL_AGE) + "\"]");
                                             if (depAge != null)
                                             {
                                                 depForm.AppendChild(depAge);
@@ -1298,21 +1298,21 @@ namespace Importer
                                             }
 
                                             // Add the SSN
-                                            XmlElement depSSN = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + 5) + "\"]");
+                                            XmlElement depSSN = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + ADDLDEP_COL_SSN) + "\"]");
                                             if (depSSN != null)
                                             {
                                                 depForm.AppendChild(depSSN);
                                                 depSSN.SetAttribute("NAME", "SSN");
                                             }
 
-                                            XmlElement depRelationship = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + 6) + "\"]");
+                                            XmlElement depRelationship = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + ADDLDEP_COL_REL) + "\"]");
                                             if (depRelationship != null)
                                             {
                                                 depForm.AppendChild(depRelationship);
                                                 depRelationship.SetAttribute("NAME", "RELATIONSHIP");
                                             }
 
-                                            XmlElement depTotalMonths = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + 7) + "\"]");
+                                            XmlElement depTotalMonths = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + ADDLDEP_COL_MON) + "\"]");
 
                                             if (depTotalMonths != null)
                                             {
@@ -1321,14 +1321,14 @@ namespace Importer
                                             }
 
                                             // Dependent Code
-                                            XmlElement depCode = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + 8) + "\"]");
+                                            XmlElement depCode = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + ADDLDEP_COL_CODE) + "\"]");
                                             if (depCode != null)
                                             {
                                                 depForm.AppendChild(depCode);
                                                 depCode.SetAttribute("NAME", "CODE");
                                             }
 
-                                            XmlElement ChildTaxCredit = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + 9) + "\"]");
+                                            XmlElement ChildTaxCredit = (XmlElement)formElement.SelectSingleNode("FIELD[@NAME=\"" + (formID + ADDLDEP_COL_CTC) + "\"]");
                                             if (ChildTaxCredit != null)
                                             {
                                                 depForm.AppendChild(ChildTaxCredit);
@@ -2402,8 +2402,8 @@ namespace Importer
                                     }
                                 case "NOL":
                                     {
-                                        // Twenty carryover slots, counted back from the base year
-                                        // written in this case. Slot 20 is the year before the
+                                        // Twenty carryover slots, counted back from the tax year
+                                        // Util.ITAX_YEAR as base year. Slot 20 is the year before the
                                         // base year, and slot 1 is twenty years before it.
                                         int nolYears = 20;
                                         var nolForm = formElement.GetForm("STM_NOL");
@@ -2419,7 +2419,7 @@ namespace Importer
                                             nolForm = formElement.AddForm("STM_NOL");
                                             for (int idx = 1; idx < nolYears + 1; idx++)
                                             {
-                                                int nolYear = 2023 - (nolYears + 1 - idx);
+                                                int nolYear = Util.ITAX_YEAR - (nolYears + 1 - idx);
                                                 if (debugTaxWise)
                                                 {
                                                     Log.DebugFormat("Creating NOL record {0} for year {1}", idx, nolYear);
@@ -2452,7 +2452,7 @@ namespace Importer
                                         // the base year gives 20, and twenty years before gives 1.
                                         // The base year itself gives 21, which the range test
                                         // rejects.
-                                        int yearIndex = nolYears + 1 - (2023 - iYear);
+                                        int yearIndex = nolYears + 1 - (Util.ITAX_YEAR - iYear);
                                         if (yearIndex < 1 || yearIndex > nolYears)
                                         {
                                             Log.WarnFormat("NOL Year index out of range.  Year {0} index {1}", iYear, yearIndex);
