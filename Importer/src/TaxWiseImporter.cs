@@ -1172,7 +1172,7 @@ namespace Importer
                                                     // TAXRETURN.
                                                     depForm.SetAttribute("INSTANCEMAJOR", iLoop.ToString());
 
-                                                    ((XmlElement)formElement.ParentNode).AppendChild(depForm);
+                                                    formElement.ParentNode.AppendChild(depForm);
                                                 }
                                             }
                                             #endregion "Extract Taxpayer/Spouse's Dependents"
@@ -1358,7 +1358,7 @@ namespace Importer
                                                 // INSTANCEMAJOR.
                                                 depForm.SetAttribute("INSTANCEMAJOR", j.ToString());
 
-                                                ((XmlElement)formElement.ParentNode).AppendChild(depForm);
+                                                formElement.ParentNode.AppendChild(depForm);
                                             }
                                         }
                                         // AAAE stays in the return, marked through
@@ -1397,7 +1397,7 @@ namespace Importer
                                                 depForm.SetAttribute("GENERAL", "T");
                                                 depForm.SetAttribute("NAME", "1099I");
 
-                                                ((XmlElement)formElement.ParentNode).AppendChild(depForm);
+                                                formElement.ParentNode.AppendChild(depForm);
                                             }
                                         }
                                         // Dividend payers: split each payer/amount pair into its own 1099D record
@@ -1426,7 +1426,7 @@ namespace Importer
                                                 depForm.SetAttribute("GENERAL", "T");
                                                 depForm.SetAttribute("NAME", "1099D");
 
-                                                ((XmlElement)formElement.ParentNode).AppendChild(depForm);
+                                                formElement.ParentNode.AppendChild(depForm);
                                             }
                                         }
                                         // AACB itself is kept, holding whatever fields were not
@@ -1608,7 +1608,7 @@ namespace Importer
 
                                                 depForm.SetAttribute("NAME", "1099I");
 
-                                                ((XmlElement)formElement.ParentNode).AppendChild(depForm);
+                                                formElement.ParentNode.AppendChild(depForm);
                                             }
                                         }
                                         // Remove the form because the individual records were copied to the parent
@@ -1766,7 +1766,7 @@ namespace Importer
 
                                                 depForm.SetAttribute("NAME", "1099D");
 
-                                                ((XmlElement)formElement.ParentNode).AppendChild(depForm);
+                                                formElement.ParentNode.AppendChild(depForm);
                                             }
                                         }
                                         // Remove the form because the individual records were copied to the parent
@@ -1836,7 +1836,7 @@ namespace Importer
                                                 // Any field present makes a record, even without an
                                                 // amount.
                                                 SellerFinancedForm.SetAttribute("NAME", "1099I-SFM");
-                                                ((XmlElement)formElement.ParentNode).AppendChild(SellerFinancedForm);
+                                                formElement.ParentNode.AppendChild(SellerFinancedForm);
                                             }
                                         }
 
@@ -1917,7 +1917,7 @@ namespace Importer
                                             {
                                                 stmForm.SetAttribute("NAME", "SCHED_D_STM");
                                                 stmForm.SetAttribute("Code", " ");
-                                                ((XmlElement)formElement.ParentNode).AppendChild(stmForm);
+                                                formElement.ParentNode.AppendChild(stmForm);
                                             }
                                         }
                                         break;
@@ -1982,7 +1982,7 @@ namespace Importer
                                             {
                                                 ltmForm.SetAttribute("NAME", "SCHED_D_LTM");
                                                 ltmForm.SetAttribute("Code", code);
-                                                ((XmlElement)formElement.ParentNode).AppendChild(ltmForm);
+                                                formElement.ParentNode.AppendChild(ltmForm);
                                             }
                                         }
                                         break;
@@ -2296,7 +2296,7 @@ namespace Importer
                                             if (recForm.ChildNodes.Count > 0)
                                             {
                                                 recForm.SetAttribute("NAME", "4255_REC");
-                                                ((XmlElement)formElement.ParentNode).AppendChild(recForm);
+                                                formElement.ParentNode.AppendChild(recForm);
                                             }
                                         }
                                         break;
@@ -2963,11 +2963,11 @@ namespace Importer
                         // mark the business interest for hiding, and hide all its assets as well
                         currentForm.SetAttribute("NAME", "AAGB_DNC");
 
-                        foreach (Object asset in retDoc.SelectNodes(
+                        foreach (XmlElement asset in retDoc.SelectNodes(
                             String.Format("TAXRETURN/TAXFORM [ @NAME='{0}' and @GRANDPARENTFORM_FINAL='{1}' and @GRANDPARENTMULT_FINAL='{2}']",
                             "ASSET", "AAGB", currentForm.GetAttribute("INSTANCEMAJOR"))))
                         {
-                            ((XmlElement)asset).SetAttribute("NAME", "ASSET_DNC");
+                            asset.SetAttribute("NAME", "ASSET_DNC");
                         }
                     }
                 }
@@ -3241,7 +3241,7 @@ namespace Importer
                     parent.SetAttribute("NAME", parentForm);
                     parent.SetAttribute("INSTANCEMAJOR", parentInstance.ToString());
                     Log.DebugFormat("Cannot find parent on path {0} - appending", parentPath);
-                    ((XmlElement)element.ParentNode).AppendChild(parent);
+                    element.ParentNode.AppendChild(parent);
                 }
 
                 foreach (int sourceField in fieldMap.Keys)
@@ -3537,11 +3537,11 @@ namespace Importer
                             {
                                 // special case - order by form then by instance
                                 iInstance = (iInstance * 4);
-                                iInstance = iInstance + (Convert.ToChar(Property[1]) - 'D');
+                                iInstance = iInstance + (Property[1] - 'D');
                             }
                             else
                             {
-                                iInstance = (Convert.ToChar(Property[1]) - (Int32)64); // A => 1, B => 2, C => 3, D => 4
+                                iInstance = (Property[1] - 64); // A => 1, B => 2, C => 3, D => 4
                             }
                             Property = Instance + Property.Substring(1, 1).ToUpper();  // this is only the row number
                         }
